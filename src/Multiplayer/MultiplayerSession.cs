@@ -609,7 +609,7 @@ namespace Devolution.Multiplayer
                 var card = new Rect(20f + (slot++) * (cardWidth + 8f), 20f, cardWidth, 64f);
                 Fill(card, new Color(.08f, .08f, .08f, .9f));
                 var image = new Rect(card.x + 6, card.y + 6, 52, 52);
-                var portrait = player.Portrait != null && player.Portrait.RenderedFrames > 0
+                Texture portrait = player.Portrait != null && player.Portrait.RenderedFrames > 0
                     ? player.Portrait.Texture : crewPortrait;
                 if (portrait != null)
                     GUI.DrawTexture(image, portrait, ScaleMode.ScaleToFit, true);
@@ -880,7 +880,7 @@ namespace Devolution.Multiplayer
             foreach (var player in NetworkPlayer.Players.Values.OrderBy(p => p.OwnerClientId))
             {
                 float rowY = y + (slot++) * rosterRow;
-                var portrait = player.Portrait != null && player.Portrait.RenderedFrames > 0
+                Texture portrait = player.Portrait != null && player.Portrait.RenderedFrames > 0
                     ? player.Portrait.Texture : crewPortrait;
                 if (portrait != null)
                     GUI.DrawTexture(new Rect(x, rowY, 64, 64), portrait, ScaleMode.ScaleToFit, true);

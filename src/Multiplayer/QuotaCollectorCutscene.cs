@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Devolution.CarMechanic.HighwayTraffic;
+using static Devolution.CarMechanic.HighwayTraffic;
 using Devolution.Effects;
 using UnityEngine;
 using Devolution.Multiplayer;

@@ -25,6 +25,9 @@ namespace Devolution.Player
         }
         public Slot[] Slots { get; }
 
+        /// <summary>Whether a position lies inside the store interior that the shelves span.</summary>
+        public bool ContainsPlayer(Vector3 position) => interior.Contains(position);
+
         public StoreShelves(WorldSync world)
         {
             this.world = world;

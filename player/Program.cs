@@ -1,0 +1,68 @@
+// The example host: does what Unity's player does for the game, and no more. It hands the content to the engine
+// stand-in, starts the player loop with SampleScene, turns lines of standard input into input and prints the screen.
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using StandIn;
+
+static class Program
+{
+    static int Main(string[] args)
+    {
+        string Option(string name, string fallback)
+        {
+            int at = Array.IndexOf(args, name);
+            return at >= 0 && at + 1 < args.Length ? args[at + 1] : fallback;
+        }
+        var settings = new HostSettings
+        {
+            CloudProjectId = Option("--cloud-project", Environment.GetEnvironmentVariable("DEVOLUTION_CLOUD_PROJECT") ?? ""),
+            PlayerPrefsPath = Option("--prefs", Path.Combine(Environment.CurrentDirectory, "playerprefs.txt")),
+        };
+        Host.Start(Devolution.Content.GameContent.Create(), "SampleScene", settings);
+        Host.Frames(2);
+        PrintScreen();
+        string line;
+        while (Host.Running && (line = Console.ReadLine()) != null)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith('#')) continue;
+            int space = line.IndexOf(' ');
+            string verb = space < 0 ? line : line[..space], rest = space < 0 ? "" : line[(space + 1)..].Trim();
+            var words = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            float Number(int index, float fallback) => words.Length > index ? float.Parse(words[index], CultureInfo.InvariantCulture) : fallback;
+            bool done = true;
+            switch (verb)
+            {
+                case "click": done = Host.Click(rest); break;
+                case "type":
+                    int equals = rest.IndexOf('=');
+                    done = equals > 0 && Host.Type(rest[..equals], rest[(equals + 1)..]);
+                    break;
+                case "slide": done = Host.Slide((int)Number(0, 0), Number(1, 0)); break;
+                case "press": Host.Hold(words[0], Number(1, Host.FrameTime)); break;
+                case "tap": Host.Tap(words[0]); break;
+                case "mouse": Host.MoveMouse(Number(0, 0), Number(1, 0)); break;
+                case "scroll": Host.Scroll(Number(0, 0)); break;
+                case "wait": Host.Run(Number(0, 1)); break;
+                case "screen": PrintScreen(); continue;
+                case "log": foreach (var entry in Host.Log) Console.WriteLine(entry); continue;
+                case "quit": Host.Stop(); return 0;
+                default: Console.WriteLine($"? unknown input '{verb}': click, type, slide, press, tap, mouse, scroll, wait, screen, log, quit"); continue;
+            }
+            if (!done) Console.WriteLine($"? nothing on screen takes '{line}'");
+            Host.Frame();
+            PrintScreen();
+        }
+        Host.Stop();
+        return 0;
+    }
+
+    static void PrintScreen()
+    {
+        Console.WriteLine("--- screen ---");
+        foreach (var control in Host.Screen.Where(c => c.Kind != "Texture" && c.Text.Length > 0))
+            Console.WriteLine($"[{control.Kind}{(control.Enabled ? "" : ", disabled")}{(control.Name.Length > 0 ? " " + control.Name : "")}] {control.Text.Replace("\n", " / ")}");
+    }
+}
