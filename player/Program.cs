@@ -62,7 +62,14 @@ static class Program
     static void PrintScreen()
     {
         Console.WriteLine("--- screen ---");
+        string letters = "";
         foreach (var control in Host.Screen.Where(c => c.Kind != "Texture" && c.Text.Length > 0))
+        {
+            // Text drawn a letter at a time (the wordmark) prints as one line.
+            if (control.Kind == "Label" && control.Text.Length == 1) { letters += control.Text; continue; }
+            if (letters.Length > 0) { Console.WriteLine("[Label] " + letters); letters = ""; }
             Console.WriteLine($"[{control.Kind}{(control.Enabled ? "" : ", disabled")}{(control.Name.Length > 0 ? " " + control.Name : "")}] {control.Text.Replace("\n", " / ")}");
+        }
+        if (letters.Length > 0) Console.WriteLine("[Label] " + letters);
     }
 }

@@ -15,16 +15,6 @@ namespace Unity.Netcode.Components
     }
 }
 
-namespace Unity.Netcode
-{
-    // The game's NetworkPlayer looks this component up by this name through `using Unity.Netcode;` and src/ has no class
-    // of that name: an owner-authoritative NetworkTransform, as Netcode's samples write it.
-    public class OwnerNetworkTransform : Components.NetworkTransform
-    {
-        protected override bool OnIsServerAuthoritative() => false;
-    }
-}
-
 namespace Unity.Netcode.Transports.UTP
 {
     public class UnityTransport : NetworkTransport { }

@@ -106,10 +106,10 @@ namespace UnityEngine.AI
         public float baseOffset;
         public bool autoBraking = true;
 
-        [NonSerialized] bool placed, stopped, pathSet;
+        [NonSerialized] bool placed, pending, stopped, pathSet;
         [NonSerialized] Vector3 target, currentVelocity;
 
-        public bool isOnNavMesh => isActiveAndEnabled && placed && NavMesh.HasData(agentTypeID);
+        public bool isOnNavMesh => isActiveAndEnabled && Placed && NavMesh.HasData(agentTypeID);
         public bool isStopped { get => stopped; set => stopped = value; }
         public bool hasPath => pathSet && isOnNavMesh;
         public Vector3 destination => pathSet ? target : NavPosition;
@@ -125,17 +125,26 @@ namespace UnityEngine.AI
             return true;
         }
 
-        void OnEnable()
+        // An enabled agent is snapped onto the ground when first used, so one disabled again at once never moves.
+        bool Placed
         {
-            placed = Place(NavPosition);
-            if (!placed) Debug.LogWarning("Failed to create agent because it is not close enough to the NavMesh");
+            get
+            {
+                if (!pending) return placed;
+                pending = false;
+                placed = Place(NavPosition);
+                if (!placed) Debug.LogWarning("Failed to create agent because it is not close enough to the NavMesh");
+                return placed;
+            }
         }
-        void OnDisable() { placed = pathSet = false; currentVelocity = Vector3.zero; }
+
+        void OnEnable() { pending = true; placed = false; }
+        void OnDisable() { placed = pending = pathSet = false; currentVelocity = Vector3.zero; }
 
         public bool Warp(Vector3 newPosition)
         {
             if (!isActiveAndEnabled) return false;
-            pathSet = false; currentVelocity = Vector3.zero;
+            pending = pathSet = false; currentVelocity = Vector3.zero;
             placed = Place(newPosition);
             return placed;
         }

@@ -62,7 +62,7 @@ namespace UnityEngine
         public AudioClip clip
         {
             get => m_Clip;
-            set { if (ReferenceEquals(value, m_Clip)) return; m_Clip = value; playing = false; position = 0f; }
+            set { if (ReferenceEquals(value, m_Clip)) return; m_Clip = value; playing = seeked = false; position = 0f; }
         }
         public float time
         {
@@ -120,8 +120,8 @@ namespace UnityEngine
             float length = m_Clip != null ? m_Clip.length : 0f;
             position += step;
             if (position < length) return;
-            if (loop && length > 0f) position %= length;
-            else if (!loop) { playing = false; position = 0f; }
+            if (loop) position = length > 0f ? position % length : 0f;
+            else { playing = false; position = 0f; }
         }
     }
 

@@ -39,7 +39,7 @@ namespace StandIn
         public static void Start(Content content, string firstScene, HostSettings settings)
         {
             Stop();
-            Settings.LayerNames = content.Layers;
+            Array.Copy(content.Layers, LayerMask.Names, LayerMask.Names.Length);
             Settings.NavAgentTypes = content.NavAgentTypes;
             Settings.CloudProjectId = settings.CloudProjectId ?? "";
             Settings.PlayerPrefsPath = settings.PlayerPrefsPath ?? "";
@@ -62,7 +62,8 @@ namespace StandIn
         // Ends the game: every object goes and the engine's state starts over for the next Start.
         public static void Stop()
         {
-            if (PlayerLoop.Running) InContext(PlayerLoop.Reset);
+            // Unity writes PlayerPrefs out when the player quits.
+            if (PlayerLoop.Running) { PlayerPrefs.Save(); InContext(PlayerLoop.Reset); }
             PlayerLoop.Reset();
             SceneManager.Reset(); UnityEngine.Resources.Reset(); UnityEngine.Resources.Builders.Clear(); SceneManager.Builders.Clear();
             Time.Reset(); UnityEngine.Input.Reset(); UnityEngine.GUI.Reset(); PlayerPrefs.Reset(); UnityEngine.Screen.Reset(); Cursor.Reset();

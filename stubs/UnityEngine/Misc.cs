@@ -9,7 +9,6 @@ namespace UnityEngine
     // What a Unity project keeps in its settings, handed in by the host.
     internal static class Settings
     {
-        internal static string[] LayerNames = new string[32];
         internal static Dictionary<string, int> NavAgentTypes = new();
         internal static string CloudProjectId = "";
         internal static string PlayerPrefsPath = "";

@@ -185,8 +185,8 @@ namespace UnityEngine
             {
                 var c = colliders[i];
                 if (!Queried(c, layerMask, query)) continue;
-                var s = c.Shape();
-                if (c.cachedScene != 0 || !s.Touches(probe.Min, probe.Max) || PhysicsGeometry.Depth(probe, s, out _) <= 0) continue;
+                c.Refresh();
+                if (!c.cachedActive || c.cachedScene != 0 || !c.cached.Touches(probe.Min, probe.Max) || PhysicsGeometry.Depth(probe, c.cached, out _) <= 0) continue;
                 if (results != null)
                 {
                     if (count == results.Length) break;
@@ -216,14 +216,14 @@ namespace UnityEngine
             {
                 var c = colliders[i];
                 if (!Queried(c, layerMask, query)) continue;
-                var s = c.Shape();
-                if (c.cachedScene != 0 || !s.Touches(min, max)) continue;
-                if (radius > 0 && PhysicsGeometry.Depth(sphere, s, out _) > 0)
+                c.Refresh();
+                if (!c.cachedActive || c.cachedScene != 0 || !c.cached.Touches(min, max)) continue;
+                if (radius > 0 && PhysicsGeometry.Depth(sphere, c.cached, out _) > 0)
                 {
                     if (reportOverlaps) hits.Add(new RaycastHit { hitCollider = c, normal = -d });
                     continue;
                 }
-                if (PhysicsGeometry.Cast(s, origin, d, radius, out float t, out var point, out var normal) && t <= maxDistance)
+                if (PhysicsGeometry.Cast(c.cached, origin, d, radius, out float t, out var point, out var normal) && t <= maxDistance)
                     hits.Add(new RaycastHit { hitCollider = c, point = point, normal = normal, distance = t });
             }
             return hits;
@@ -245,6 +245,7 @@ namespace UnityEngine
         static bool[] pairs = new bool[256];
         static float[] startDepths = new float[256];
         static float stepLength;
+        static int touched;
 
         static void Gather(Vector3 min, Vector3 max, int scene, Func<Collider, bool> skip)
         {
@@ -254,13 +255,13 @@ namespace UnityEngine
             {
                 var c = colliders[i];
                 if (!c.enabled || c.isTrigger) continue;
-                var s = c.Shape();
-                if (c.cachedScene != scene || !s.Touches(min, max) || skip(c)) continue;
+                c.Refresh();
+                if (!c.cachedActive || c.cachedScene != scene || !c.cached.Touches(min, max) || skip(c)) continue;
                 int o = obstacles.Count;
                 if (pairs.Length < (o + 1) * m) { Array.Resize(ref pairs, (o + 1) * m * 2); Array.Resize(ref startDepths, pairs.Length); }
                 bool any = false;
                 for (int j = 0; j < m; j++) any |= pairs[o * m + j] = Collides(moverColliders[j], c);
-                if (any) obstacles.Add(s);
+                if (any) obstacles.Add(c.cached);
             }
             // Steps no longer than the thinnest mover, so nothing is passed through between two checks.
             stepLength = float.MaxValue;
@@ -320,7 +321,8 @@ namespace UnityEngine
                     else { hi = mid; pair = p; }
                 }
                 int m = movers.Count;
-                PairDepth(pair / m, pair % m, offset + motion * hi, out normal);
+                touched = pair / m;
+                PairDepth(touched, pair % m, offset + motion * hi, out normal);
                 return lo;
             }
             return 1;
@@ -364,6 +366,15 @@ namespace UnityEngine
 
         static float Flat(Vector3 v) => v.x * v.x + v.z * v.z;
 
+        // Whether the obstacle last touched is ground to stand on: a slope up to the limit, or a box's top even at its edge.
+        static bool Walkable(Vector3 offset, Vector3 normal, float cosLimit)
+        {
+            var s = obstacles[touched];
+            if (!s.IsBox) return normal.y > cosLimit;
+            var foot = movers[0].Moved(offset);
+            return s.UpmostFace(s.ClosestPoint(foot.A.y < foot.B.y ? foot.A : foot.B), normal).y > cosLimit;
+        }
+
         internal static CollisionFlags MoveCharacter(CharacterController controller, Vector3 motion, out Vector3 offset)
         {
             var shape = controller.WorldShape();
@@ -393,7 +404,7 @@ namespace UnityEngine
                     {
                         float down = Sweep(across, Vector3.down * rise, out var ground);
                         var landed = across + Vector3.down * (rise * down);
-                        if (down < 1 && ground.y > cosLimit && Flat(landed - offset) > Flat(slid - offset) + 1e-6f)
+                        if (down < 1 && Walkable(landed, ground, cosLimit) && Flat(landed - offset) > Flat(slid - offset) + 1e-6f)
                         {
                             slid = landed;
                             sideFlags = stepFlags | CollisionFlags.Below;
@@ -427,14 +438,14 @@ namespace UnityEngine
             stepping.Clear();
             stepMark++;
             foreach (var b in bodies)
-                if (!b.destroyed && !b.isKinematic && SceneOf(b.gameObject) == scene) { stepping.Add(b); b.mark = stepMark; b.parts.Clear(); }
+                if (!b.destroyed && !b.isKinematic && b.gameObject.activeInHierarchy && SceneOf(b.gameObject) == scene) { stepping.Add(b); b.mark = stepMark; b.parts.Clear(); }
             if (stepping.Count == 0 || dt <= 0) return;
             for (int i = 0; i < colliders.Count; i++)
             {
                 var c = colliders[i];
                 if (!c.enabled || c.isTrigger) continue;
-                c.Shape();
-                if (c.cachedBody is { } b && b.mark == stepMark) b.parts.Add(c);
+                c.Refresh();
+                if (c.cachedActive && c.cachedBody is { } b && b.mark == stepMark) b.parts.Add(c);
             }
             stepping.Sort((a, b) => Depth(a.transform).CompareTo(Depth(b.transform)));
             if (positions.Length < stepping.Count) { positions = new Vector3[stepping.Count * 2]; rotations = new Quaternion[positions.Length]; }
@@ -451,6 +462,63 @@ namespace UnityEngine
         }
 
         static int Depth(Transform t) { int d = 0; for (; t.parentValue is not null; t = t.parentValue) d++; return d; }
+
+        // A body come to rest lies down as toppling would leave it: a box on the face it leans to, a capsule along the ground.
+        static void Settle(Vector3 up, Vector3 offset, int scene, Func<Collider, bool> own, ref Vector3 position, ref Quaternion rotation)
+        {
+            int main = 0;
+            for (int j = 0; j < movers.Count; j++)
+            {
+                movers[j] = movers[j].Moved(offset);
+                if (movers[j].Volume > movers[main].Volume) main = j;
+            }
+            var s = movers[main];
+            Vector3 from, to;
+            if (s.IsBox)
+            {
+                var d = s.LocalDirection(-up);
+                float rx = Math.Abs(d.x) / Math.Max(s.Half.x, 1e-6f), ry = Math.Abs(d.y) / Math.Max(s.Half.y, 1e-6f), rz = Math.Abs(d.z) / Math.Max(s.Half.z, 1e-6f);
+                from = rx >= ry && rx >= rz ? s.X * Math.Sign(d.x) : ry >= rz ? s.Y * Math.Sign(d.y) : s.Z * Math.Sign(d.z);
+                to = -up;
+            }
+            else if ((s.B - s.A).sqrMagnitude > 1e-8f)
+            {
+                from = (s.B - s.A).normalized;
+                to = from - up * Vector3.Dot(from, up);
+                if (to.sqrMagnitude < 1e-6f) to = Vector3.Cross(up, Math.Abs(up.x) < .9f ? Vector3.right : Vector3.forward);
+                to = to.normalized;
+            }
+            else return;
+            var turn = Quaternion.FromToRotation(from, to);
+            if (Math.Abs(turn.w) > .99999f) return;
+            Vector3 pivot = Vector3.zero, min = s.Min, max = s.Max;
+            float total = 0;
+            foreach (var m in movers)
+            {
+                float volume = Math.Max(m.Volume, 1e-9f);
+                pivot += m.Center * volume; total += volume;
+                min = new Vector3(Math.Min(min.x, m.Min.x), Math.Min(min.y, m.Min.y), Math.Min(min.z, m.Min.z));
+                max = new Vector3(Math.Max(max.x, m.Max.x), Math.Max(max.y, m.Max.y), Math.Max(max.z, m.Max.z));
+            }
+            pivot /= total;
+            float size = (max - min).magnitude;
+            var reach = new Vector3(size, size, size);
+            Gather(min - reach, max + reach, scene, own);
+            unturned.Clear(); unturned.AddRange(movers);
+            for (int j = 0; j < movers.Count; j++) movers[j] = movers[j].Turned(turn, pivot);
+            // Up clear of the ground, then down onto it again; kept as it landed if that fails or leaves it sunk in something.
+            float lift = size * Sweep(Vector3.zero, up * size, out _);
+            float fall = Sweep(up * lift, -up * (lift + size), out _);
+            var rest = up * (lift - (lift + size) * fall);
+            bool sunk = false;
+            int count = movers.Count;
+            for (int o = 0; o < obstacles.Count && !sunk; o++)
+                for (int j = 0; j < count && !sunk; j++)
+                    sunk = pairs[o * count + j] && PhysicsGeometry.Depth(movers[j].Moved(rest), obstacles[o], out _) > .02f;
+            if (fall >= 1 || sunk) { movers.Clear(); movers.AddRange(unturned); return; }
+            rotation = turn * rotation;
+            position = pivot + turn * (position - pivot) + rest;
+        }
 
         static void Advance(Rigidbody body, float dt, int scene, ref Vector3 position, ref Quaternion rotation)
         {
@@ -531,7 +599,12 @@ namespace UnityEngine
                     motion -= n * Vector3.Dot(motion, n);
                 }
                 position += offset;
-                if (rests) { body.sleeping = true; v = w = Vector3.zero; }
+                if (rests)
+                {
+                    Settle(up, offset, scene, own, ref position, ref rotation);
+                    body.sleeping = true;
+                    v = w = Vector3.zero;
+                }
             }
             if (g.sqrMagnitude == 0 && v.sqrMagnitude < 1e-4f && w.sqrMagnitude < 1e-4f) { body.sleeping = true; v = w = Vector3.zero; }
             body.velocityValue = v;

@@ -19,22 +19,32 @@ namespace UnityEngine
         // Registry slot while active, and the world shape as of the physics world's last sync.
         [NonSerialized] internal int slot = -1;
         [NonSerialized] internal int cachedEpoch = -1, cachedScene;
+        [NonSerialized] internal bool cachedActive;
         [NonSerialized] internal PhysicsShape cached;
         [NonSerialized] internal Rigidbody cachedBody;
 
         internal virtual PhysicsShape WorldShape() { var p = transform.position; return PhysicsShape.Capsule(p, p, 0); }
         internal void Changed() => cachedEpoch = -1;
-        internal PhysicsShape Shape()
+        internal void Refresh()
         {
             int epoch = Physics.Epoch;
-            if (cachedEpoch != epoch)
-            {
-                cached = WorldShape();
-                cachedBody = Physics.BodyOf(transform);
-                cachedScene = Physics.SceneOf(gameObject);
-                cachedEpoch = epoch;
-            }
-            return cached;
+            if (cachedEpoch == epoch) return;
+            cached = WorldShape();
+            cachedBody = Physics.BodyOf(transform);
+            cachedScene = Physics.SceneOf(gameObject);
+            cachedActive = gameObject.activeInHierarchy;
+            cachedEpoch = epoch;
+        }
+
+        // World position, rotation and (lossy) scale in one walk up the hierarchy.
+        internal static void Pose(Transform t, out Vector3 position, out Quaternion rotation, out Vector3 scale)
+        {
+            var parent = t.parentValue;
+            if (parent is null) { position = t.localPosition; rotation = t.localRotation; scale = t.localScale; return; }
+            Pose(parent, out var p, out var r, out var s);
+            position = p + r * Vector3.Scale(s, t.localPosition);
+            rotation = r * t.localRotation;
+            scale = Vector3.Scale(s, t.localScale);
         }
 
         internal static float MaxAbs(float a, float b) => Math.Max(Math.Abs(a), Math.Abs(b));
@@ -52,10 +62,9 @@ namespace UnityEngine
 
         internal override PhysicsShape WorldShape()
         {
-            var t = transform;
-            var s = t.lossyScale;
+            Pose(transform, out var p, out var r, out var s);
             var half = new Vector3(Math.Abs(sizeValue.x * s.x), Math.Abs(sizeValue.y * s.y), Math.Abs(sizeValue.z * s.z)) * .5f;
-            return PhysicsShape.Box(t.TransformPoint(centerValue), t.rotation, half);
+            return PhysicsShape.Box(p + r * Vector3.Scale(s, centerValue), r, half);
         }
     }
 
@@ -68,9 +77,8 @@ namespace UnityEngine
 
         internal override PhysicsShape WorldShape()
         {
-            var t = transform;
-            var s = t.lossyScale;
-            var c = t.TransformPoint(centerValue);
+            Pose(transform, out var p, out var r, out var s);
+            var c = p + r * Vector3.Scale(s, centerValue);
             return PhysicsShape.Capsule(c, c, Math.Abs(radiusValue) * Math.Max(MaxAbs(s.x, s.y), Math.Abs(s.z)));
         }
     }
@@ -88,8 +96,7 @@ namespace UnityEngine
 
         internal override PhysicsShape WorldShape()
         {
-            var t = transform;
-            var s = t.lossyScale;
+            Pose(transform, out var p, out var rotation, out var s);
             Vector3 axis; float along, across;
             switch (directionValue)
             {
@@ -99,8 +106,8 @@ namespace UnityEngine
             }
             float r = Math.Abs(radiusValue) * across;
             float half = Math.Max(0, Math.Abs(heightValue) * along * .5f - r);
-            var c = t.TransformPoint(centerValue);
-            var a = t.rotation * axis * half;
+            var c = p + rotation * Vector3.Scale(s, centerValue);
+            var a = rotation * axis * half;
             return PhysicsShape.Capsule(c - a, c + a, r);
         }
     }
@@ -121,11 +128,10 @@ namespace UnityEngine
 
         internal override PhysicsShape WorldShape()
         {
-            var t = transform;
-            var s = t.lossyScale;
+            Pose(transform, out var p, out var rotation, out var s);
             float r = Math.Abs(radiusValue) * MaxAbs(s.x, s.z);
             float half = Math.Max(0, Math.Abs(heightValue * s.y) * .5f - r);
-            var c = t.TransformPoint(centerValue);
+            var c = p + rotation * Vector3.Scale(s, centerValue);
             return PhysicsShape.Capsule(c - Vector3.up * half, c + Vector3.up * half, r);
         }
 

@@ -110,6 +110,17 @@ namespace UnityEngine
             normal = Z * Sign(q.z); return dz;
         }
 
+        // Of the box's faces through p (a point on its surface), the normal facing most upward; `fallback` if none.
+        internal Vector3 UpmostFace(Vector3 p, Vector3 fallback)
+        {
+            var q = Local(p);
+            var best = fallback;
+            if (Math.Abs(q.x) >= Half.x - 2e-3f && X.y * Sign(q.x) > best.y) best = X * Sign(q.x);
+            if (Math.Abs(q.y) >= Half.y - 2e-3f && Y.y * Sign(q.y) > best.y) best = Y * Sign(q.y);
+            if (Math.Abs(q.z) >= Half.z - 2e-3f && Z.y * Sign(q.z) > best.y) best = Z * Sign(q.z);
+            return best;
+        }
+
         static float Sign(float v) => v < 0 ? -1f : 1f;
     }
 
