@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Devolution.Content;
+using Devolution.Multiplayer;
 using StandIn;
 using UnityEngine;
 using Xunit;
@@ -25,6 +26,16 @@ namespace Devolution.Tests
         {
             Host.Stop();
             File.Delete(PrefsPath);
+        }
+
+        // Hosts a game from the title screen, as a player does, and waits until the player is in game.
+        protected static void HostGame(string name = "Ann")
+        {
+            Click("Host game");
+            Type("Title player name", name);
+            Click("Create game");
+            Until(() => MultiplayerSession.Instance.InGame);
+            Host.Frame();
         }
 
         protected static string[] Texts => Host.Screen.Where(c => c.Kind != "Texture").Select(c => c.Text).ToArray();

@@ -607,6 +607,8 @@ namespace UnityEngine
                 }
             }
             if (g.sqrMagnitude == 0 && v.sqrMagnitude < 1e-4f && w.sqrMagnitude < 1e-4f) { body.sleeping = true; v = w = Vector3.zero; }
+            float length = (float)Math.Sqrt(Quaternion.Dot(rotation, rotation));
+            if (length > 1e-6f) rotation = new Quaternion(rotation.x / length, rotation.y / length, rotation.z / length, rotation.w / length);
             body.velocityValue = v;
             body.angularValue = w;
         }
