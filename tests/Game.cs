@@ -38,6 +38,48 @@ namespace Devolution.Tests
             Host.Frame();
         }
 
+        // The scene's player turns 0.12 degrees per point of mouse movement at sensitivity 1.
+        const float DegreesPerPoint = .12f;
+        protected static NetworkPlayer Me => NetworkPlayer.Local;
+
+        // Moves the mouse so the local player's eye looks straight at the target.
+        protected static void Face(Vector3 target)
+        {
+            var direction = target - Me.EyePosition;
+            float yaw = Mathf.Atan2(direction.x, direction.z) * Mathf.Rad2Deg;
+            float pitch = -Mathf.Atan2(direction.y, new Vector2(direction.x, direction.z).magnitude) * Mathf.Rad2Deg;
+            float scale = DegreesPerPoint * Player.DevolutionFirstPersonController.SensitivityMultiplier;
+            Host.MoveMouse(Mathf.DeltaAngle(Me.transform.eulerAngles.y, yaw) / scale, (Me.Movement.LookPitch - pitch) / scale);
+        }
+
+        // Sprints straight toward a point and stops the given distance short of it.
+        protected static void SprintTo(Vector3 point, float stopShort)
+        {
+            var flat = new Vector3(point.x, Me.EyePosition.y, point.z);
+            Face(flat);
+            float distance = Vector3.Distance(new Vector3(Me.transform.position.x, 0, Me.transform.position.z), new Vector3(point.x, 0, point.z)) - stopShort;
+            Host.Press("leftShift");
+            Host.Hold("w", distance / 5.4f);
+            Host.Release("leftShift");
+            Host.Frames(5);
+        }
+
+        protected static WorldSync.Item Stock(Player.ProductKind kind, bool forSale) =>
+            WorldSync.Instance.Items.First(i => i.Object.Kind == kind && i.Object.RequiresPurchase == forSale && i.Paid != forSale && i.Owner == WorldSync.Nobody && i.WeaponSource < 0);
+
+        // Looks at an item and presses E, then waits out the 0.08 s interaction cooldown.
+        protected static void TakeWithE(WorldSync.Item item)
+        {
+            Face(Player.StoreShelves.VisualBounds(item.Object).center);
+            Tap("e");
+        }
+
+        protected static void Tap(string key)
+        {
+            Host.Tap(key);
+            Host.Run(.1f);
+        }
+
         protected static string[] Texts => Host.Screen.Where(c => c.Kind != "Texture").Select(c => c.Text).ToArray();
         protected static string Screen => string.Concat(Texts);
         protected static bool Shows(string text) => Texts.Contains(text);

@@ -4,22 +4,89 @@ using UnityEngine;
 namespace Devolution.Content
 {
     /// <summary>
-    /// The scene "SampleScene" in its plainest working form: ground, and the scene's own player standing at the
-    /// store spawn, whose pose becomes every network player's spawn.
+    /// The scene "SampleScene" in its plainest working form: ground, the drive-through store with its shelves and
+    /// stock, a warehouse down the road with stock for sale, and the scene's own player standing at the store spawn,
+    /// whose pose becomes every network player's spawn.
     /// </summary>
     internal static class SampleScene
     {
         internal static readonly Vector3 SpawnPosition = new(0, 0, -3);
+        static readonly Quaternion FacingLeft = Quaternion.Euler(0, -90, 0), FacingRight = Quaternion.Euler(0, 90, 0), FacingStore = Quaternion.identity;
 
         internal static void Build()
         {
-            var ground = new GameObject("Ground");
-            var floor = ground.AddComponent<BoxCollider>();
-            floor.center = new Vector3(0, -.5f, 0);
-            floor.size = new Vector3(600, 1, 600);
-
+            Box("Ground", null, new Vector3(0, -.5f, 0), new Vector3(600, 1, 600));
+            Store();
+            Warehouse();
             var player = PlayerRig.Build("Player", false);
             player.transform.SetPositionAndRotation(SpawnPosition, Quaternion.identity);
+        }
+
+        // The store spans x -6..6 and z -5..5 and opens to the road at -z. The employee door is in the left wall.
+        static void Store()
+        {
+            var store = new GameObject("Drive Through Store").transform;
+            Box("Interior_Floor_Walkable", store, new Vector3(0, -.05f, 0), new Vector3(12, .1f, 10));
+            Box("Store_Wall_Back", store, new Vector3(0, 1.5f, 5.1f), new Vector3(12.4f, 3, .2f));
+            Box("Store_Wall_Right", store, new Vector3(6.1f, 1.5f, 0), new Vector3(.2f, 3, 10));
+            Box("Store_Wall_Left_Front", store, new Vector3(-6.1f, 1.5f, -3), new Vector3(.2f, 3, 4));
+            Box("Store_Wall_Left_Back", store, new Vector3(-6.1f, 1.5f, 3), new Vector3(.2f, 3, 4));
+            Box("EmployeeDoor_Frame_Left", store, new Vector3(-6.1f, 1.1f, -.95f), new Vector3(.2f, 2.2f, .1f));
+            Box("EmployeeDoor_Frame_Right", store, new Vector3(-6.1f, 1.1f, .95f), new Vector3(.2f, 2.2f, .1f));
+            Box("EmployeeDoor_Frame_Top", store, new Vector3(-6.1f, 2.6f, 0), new Vector3(.2f, .8f, 2));
+            // A low ceiling over the left front corner, which only a crouching player fits under.
+            Box("Store_LowCeiling", store, new Vector3(-4, 1.4f, -3), new Vector3(2, .2f, 2));
+            Shelf(store, "Store_EmptyShelves_Wall", new Vector3(5.5f, 0, -2), 4);
+            Shelf(store, "Store_EmptyShelves_CenterGondola", new Vector3(-1.5f, 0, 1.5f), 3);
+
+            var stock = new GameObject("Interactive Product Stock").transform;
+            // The wall shelf has one full tier; the gondola has stock on its +x side and room on both sides.
+            for (int i = 0; i < 3; i++) Item(stock, ProductKind.Cereal, new Vector3(5.3f, .52f, -3.3f + i * 1.3f), FacingLeft, false);
+            for (int i = 0; i < 2; i++) Item(stock, ProductKind.Milk, new Vector3(-1.3f, .52f, .5f + i), FacingRight, false);
+            Item(stock, ProductKind.Soda, new Vector3(-1.3f, 1.22f, 1.5f), FacingRight, false);
+            Item(stock, ProductKind.Apple, new Vector3(-1.3f, 1.22f, 2.5f), FacingRight, false);
+        }
+
+        // A warehouse 50 m behind the store: a rack of stock for sale facing the road to the store.
+        static void Warehouse()
+        {
+            var map = new GameObject("Corrected City Map").transform;
+            Box("WH_Floor", map, new Vector3(0, -.05f, -52), new Vector3(14, .1f, 8));
+            Box("WH_Wall_Back", map, new Vector3(0, 2, -56), new Vector3(14, 4, .2f));
+            Box("WH_Rack", map, new Vector3(0, .45f, -50.5f), new Vector3(6, .9f, 1));
+            var kinds = new[] { ProductKind.Tomato, ProductKind.Tomato, ProductKind.WaterBottle, ProductKind.WaterBottle, ProductKind.Bread, ProductKind.Pistol, ProductKind.SMG };
+            for (int i = 0; i < kinds.Length; i++) Item(map, kinds[i], new Vector3(-2.4f + i * .8f, .9f, -50.5f), FacingStore, true);
+        }
+
+        // A shelf unit along z: its renderer spans the whole unit; a back panel and two tier boards (tops at 0.52 and
+        // 1.22) carry its colliders.
+        static void Shelf(Transform store, string name, Vector3 floorCenter, float length)
+        {
+            var shelf = Box(name, store, floorCenter + Vector3.up, new Vector3(.8f, 2, length), false).transform;
+            Box("Back", shelf, Vector3.zero, new Vector3(.05f, 2, length));
+            Box("Board 1", shelf, new Vector3(0, -.5f, 0), new Vector3(.8f, .04f, length));
+            Box("Board 2", shelf, new Vector3(0, .2f, 0), new Vector3(.8f, .04f, length));
+        }
+
+        // A product standing with its bottom at the given point: a 0.2 m box with a renderer, a collider and a body.
+        static void Item(Transform parent, ProductKind kind, Vector3 bottom, Quaternion rotation, bool forSale)
+        {
+            var item = Box(ProductEconomy.DisplayName(kind), parent, bottom + Vector3.up * .1f, new Vector3(.2f, .2f, .2f));
+            item.transform.rotation = rotation;
+            item.AddComponent<Rigidbody>().isKinematic = true;
+            item.AddComponent<PickupItem>().Configure(kind, forSale);
+        }
+
+        // A box with a renderer and, unless told otherwise, a collider of its size.
+        static GameObject Box(string name, Transform parent, Vector3 position, Vector3 size, bool collider = true)
+        {
+            var box = new GameObject(name);
+            box.transform.SetParent(parent, false);
+            box.transform.localPosition = position;
+            box.AddComponent<MeshFilter>().sharedMesh = PlayerRig.Shape(name, size, Vector3.zero);
+            box.AddComponent<MeshRenderer>();
+            if (collider) box.AddComponent<BoxCollider>().size = size;
+            return box;
         }
     }
 }

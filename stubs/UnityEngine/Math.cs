@@ -75,7 +75,7 @@ namespace UnityEngine
             Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
     }
 
-    public struct Vector2 : IEquatable<Vector2>, IFormattable
+    public struct Vector2 : IFormattable
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
@@ -94,20 +94,12 @@ namespace UnityEngine
 
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-5f * 1e-5f;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
 
-        public bool Equals(Vector2 other) => x == other.x && y == other.y;
-        public override bool Equals(object other) => other is Vector2 v && Equals(v);
-        public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
         public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
         public string ToString(string format, IFormatProvider provider)
         {
             if (string.IsNullOrEmpty(format)) format = "F2";
@@ -202,7 +194,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Vector3 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
         public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
         public string ToString(string format, IFormatProvider provider)
         {
             if (string.IsNullOrEmpty(format)) format = "F2";
@@ -211,7 +202,7 @@ namespace UnityEngine
         }
     }
 
-    public struct Quaternion : IEquatable<Quaternion>, IFormattable
+    public struct Quaternion : IFormattable
     {
         public float x, y, z, w;
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
@@ -295,31 +286,34 @@ namespace UnityEngine
             return FromBasis(x, y, z);
         }
 
-        // Rotation whose matrix has columns x, y, z.
+        // Rotation whose matrix has columns x, y, z (Unity's MatrixToQuaternion).
         static Quaternion FromBasis(Vector3 x, Vector3 y, Vector3 z)
         {
-            float m00 = x.x, m10 = x.y, m20 = x.z, m01 = y.x, m11 = y.y, m21 = y.z, m02 = z.x, m12 = z.y, m22 = z.z;
-            float trace = m00 + m11 + m22;
+            float[,] m = { { x.x, y.x, z.x }, { x.y, y.y, z.y }, { x.z, y.z, z.z } };
+            float trace = m[0, 0] + m[1, 1] + m[2, 2];
             Quaternion q;
             if (trace > 0f)
             {
-                float s = (float)Math.Sqrt(trace + 1f) * 2f;
-                q = new Quaternion((m21 - m12) / s, (m02 - m20) / s, (m10 - m01) / s, 0.25f * s);
-            }
-            else if (m00 > m11 && m00 > m22)
-            {
-                float s = (float)Math.Sqrt(1f + m00 - m11 - m22) * 2f;
-                q = new Quaternion(0.25f * s, (m01 + m10) / s, (m02 + m20) / s, (m21 - m12) / s);
-            }
-            else if (m11 > m22)
-            {
-                float s = (float)Math.Sqrt(1f + m11 - m00 - m22) * 2f;
-                q = new Quaternion((m01 + m10) / s, 0.25f * s, (m12 + m21) / s, (m02 - m20) / s);
+                float root = (float)Math.Sqrt(trace + 1f);
+                q.w = 0.5f * root;
+                root = 0.5f / root;
+                q.x = (m[2, 1] - m[1, 2]) * root;
+                q.y = (m[0, 2] - m[2, 0]) * root;
+                q.z = (m[1, 0] - m[0, 1]) * root;
             }
             else
             {
-                float s = (float)Math.Sqrt(1f + m22 - m00 - m11) * 2f;
-                q = new Quaternion((m02 + m20) / s, (m12 + m21) / s, 0.25f * s, (m10 - m01) / s);
+                int i = 0;
+                if (m[1, 1] > m[0, 0]) i = 1;
+                if (m[2, 2] > m[i, i]) i = 2;
+                int j = (i + 1) % 3, k = (j + 1) % 3;
+                float root = (float)Math.Sqrt(m[i, i] - m[j, j] - m[k, k] + 1f);
+                float[] v = new float[3];
+                v[i] = 0.5f * root;
+                root = 0.5f / root;
+                v[j] = (m[j, i] + m[i, j]) * root;
+                v[k] = (m[k, i] + m[i, k]) * root;
+                q = new Quaternion(v[0], v[1], v[2], (m[k, j] - m[j, k]) * root);
             }
             return Normalize(q);
         }
@@ -334,7 +328,10 @@ namespace UnityEngine
             {
                 Vector3 ax = new Vector3(Math.Abs(from.x), Math.Abs(from.y), Math.Abs(from.z));
                 Vector3 pick = ax.x < ax.y ? (ax.x < ax.z ? Vector3.right : Vector3.forward) : (ax.y < ax.z ? Vector3.up : Vector3.forward);
+                // Half turn about an axis normal to both; the sign Unity's matrix conversion gives (largest component positive).
                 Vector3 axis = Vector3.Cross(from, pick).normalized;
+                float big = Math.Abs(axis.x) >= Math.Abs(axis.y) && Math.Abs(axis.x) >= Math.Abs(axis.z) ? axis.x : Math.Abs(axis.y) >= Math.Abs(axis.z) ? axis.y : axis.z;
+                if (big < 0f) axis = -axis;
                 return new Quaternion(axis.x, axis.y, axis.z, 0f);
             }
             Vector3 c = Vector3.Cross(from, to);
@@ -379,12 +376,6 @@ namespace UnityEngine
                 (xz - wy) * point.x + (yz + wx) * point.y + (1f - (xx + yy)) * point.z);
         }
 
-        public static bool operator ==(Quaternion a, Quaternion b) => IsEqualUsingDot(Dot(a, b));
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-
-        public bool Equals(Quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;
-        public override bool Equals(object other) => other is Quaternion q && Equals(q);
-        public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
         public override string ToString() => ToString(null, null);
         public string ToString(string format, IFormatProvider provider)
         {
@@ -395,7 +386,7 @@ namespace UnityEngine
     }
 
     // Column-major like Unity: mRC is row R, column C; points are column vectors (M * p).
-    public struct Matrix4x4 : IEquatable<Matrix4x4>
+    public struct Matrix4x4
     {
         public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
 
@@ -404,7 +395,7 @@ namespace UnityEngine
             get => this[row + column * 4];
             set => this[row + column * 4] = value;
         }
-        public float this[int index]
+        float this[int index]
         {
             get => index switch
             {
@@ -528,19 +519,9 @@ namespace UnityEngine
                     r[row, col] = a[row, 0] * b[0, col] + a[row, 1] * b[1, col] + a[row, 2] * b[2, col] + a[row, 3] * b[3, col];
             return r;
         }
-
-        public bool Equals(Matrix4x4 other)
-        {
-            for (int i = 0; i < 16; i++) if (!this[i].Equals(other[i])) return false;
-            return true;
-        }
-        public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
-        public override int GetHashCode() { int h = 0; for (int i = 0; i < 16; i++) h = h * 31 + this[i].GetHashCode(); return h; }
-        public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
-        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
     }
 
-    public struct Color : IEquatable<Color>
+    public struct Color
     {
         public float r, g, b, a;
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
@@ -577,21 +558,10 @@ namespace UnityEngine
             }
         }
 
-        public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-        public static Color operator -(Color a, Color b) => new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
-        public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
         public static Color operator *(Color a, float b) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
-        public static Color operator *(float b, Color a) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
-        public static Color operator /(Color a, float b) => new Color(a.r / b, a.g / b, a.b / b, a.a / b);
-        public static bool operator ==(Color lhs, Color rhs) =>
-            (lhs.r - rhs.r) * (lhs.r - rhs.r) + (lhs.g - rhs.g) * (lhs.g - rhs.g) + (lhs.b - rhs.b) * (lhs.b - rhs.b) + (lhs.a - rhs.a) * (lhs.a - rhs.a) < 1e-5f * 1e-5f;
-        public static bool operator !=(Color lhs, Color rhs) => !(lhs == rhs);
 
         public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
 
-        public bool Equals(Color other) => r == other.r && g == other.g && b == other.b && a == other.a;
-        public override bool Equals(object other) => other is Color c && Equals(c);
-        public override int GetHashCode() => r.GetHashCode() ^ (g.GetHashCode() << 2) ^ (b.GetHashCode() >> 2) ^ (a.GetHashCode() >> 1);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
@@ -603,19 +573,18 @@ namespace UnityEngine
         public static implicit operator Color32(Color c) => new Color32(
             (byte)Math.Round(Mathf.Clamp01(c.r) * 255f), (byte)Math.Round(Mathf.Clamp01(c.g) * 255f),
             (byte)Math.Round(Mathf.Clamp01(c.b) * 255f), (byte)Math.Round(Mathf.Clamp01(c.a) * 255f));
-        public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
     }
 
-    public struct Bounds : IEquatable<Bounds>
+    public struct Bounds
     {
         Vector3 m_Center, m_Extents;
         public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
 
         public Vector3 center { get => m_Center; set => m_Center = value; }
         public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
-        public Vector3 extents { get => m_Extents; set => m_Extents = value; }
-        public Vector3 min { get => m_Center - m_Extents; set => SetMinMax(value, max); }
-        public Vector3 max { get => m_Center + m_Extents; set => SetMinMax(min, value); }
+        public Vector3 extents => m_Extents;
+        public Vector3 min => m_Center - m_Extents;
+        public Vector3 max => m_Center + m_Extents;
 
         public void SetMinMax(Vector3 min, Vector3 max) { m_Extents = (max - min) * 0.5f; m_Center = min + m_Extents; }
 
@@ -626,7 +595,6 @@ namespace UnityEngine
                       new Vector3(Math.Max(hi.x, point.x), Math.Max(hi.y, point.y), Math.Max(hi.z, point.z)));
         }
         public void Encapsulate(Bounds bounds) { Encapsulate(bounds.center - bounds.extents); Encapsulate(bounds.center + bounds.extents); }
-        public void Expand(float amount) { m_Extents += new Vector3(amount, amount, amount) * 0.5f; }
         public void Expand(Vector3 amount) { m_Extents += amount * 0.5f; }
 
         public bool Contains(Vector3 point)
@@ -639,16 +607,9 @@ namespace UnityEngine
             Vector3 lo = min, hi = max;
             return new Vector3(Mathf.Clamp(point.x, lo.x, hi.x), Mathf.Clamp(point.y, lo.y, hi.y), Mathf.Clamp(point.z, lo.z, hi.z));
         }
-
-        public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
-        public static bool operator !=(Bounds a, Bounds b) => !(a == b);
-        public bool Equals(Bounds other) => m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents);
-        public override bool Equals(object other) => other is Bounds b && Equals(b);
-        public override int GetHashCode() => m_Center.GetHashCode() ^ (m_Extents.GetHashCode() << 2);
-        public override string ToString() => "Center: " + m_Center + ", Extents: " + m_Extents;
     }
 
-    public struct Rect : IEquatable<Rect>
+    public struct Rect
     {
         float m_XMin, m_YMin, m_Width, m_Height;
         public Rect(float x, float y, float width, float height) { m_XMin = x; m_YMin = y; m_Width = width; m_Height = height; }
@@ -660,13 +621,6 @@ namespace UnityEngine
         public float xMax { get => m_Width + m_XMin; set => m_Width = value - m_XMin; }
         public Vector2 center => new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f);
         public bool Contains(Vector2 point) => point.x >= m_XMin && point.x < m_XMin + m_Width && point.y >= m_YMin && point.y < m_YMin + m_Height;
-
-        public static bool operator ==(Rect a, Rect b) => a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;
-        public static bool operator !=(Rect a, Rect b) => !(a == b);
-        public bool Equals(Rect other) => this == other;
-        public override bool Equals(object other) => other is Rect r && Equals(r);
-        public override int GetHashCode() => x.GetHashCode() ^ (width.GetHashCode() << 2) ^ (y.GetHashCode() >> 2) ^ (height.GetHashCode() >> 1);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
     }
 
     [Serializable]
@@ -675,8 +629,6 @@ namespace UnityEngine
         public int left, right, top, bottom;
         public RectOffset() { }
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
     }
 
     public struct Ray
@@ -685,13 +637,14 @@ namespace UnityEngine
         public Ray(Vector3 origin, Vector3 direction) { m_Origin = origin; m_Direction = direction.normalized; }
         public Vector3 origin { get => m_Origin; set => m_Origin = value; }
         public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
-        public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
     }
 
     public struct LayerMask
     {
-        // Layer names from the project's settings (Tags and Layers); the host fills it before the game starts.
-        public static readonly string[] Names = new string[32];
+        // Layer names from the project's settings (Tags and Layers): Unity's built-in ones; the host fills in the project's.
+        public static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null,
+            null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null,
+            null, null, null, null, null, null, null, null };
 
         int m_Mask;
         public int value { get => m_Mask; set => m_Mask = value; }
@@ -730,10 +683,10 @@ namespace UnityEngine
         }
     }
 
-    public struct Hash128 : IEquatable<Hash128>
+    public struct Hash128
     {
         ulong u64_0, u64_1;
-        public Hash128(ulong u64_0, ulong u64_1) { this.u64_0 = u64_0; this.u64_1 = u64_1; }
+        Hash128(ulong u64_0, ulong u64_1) { this.u64_0 = u64_0; this.u64_1 = u64_1; }
 
         // Deterministic 128-bit hash of the UTF-8 text (two FNV-1a-style 64-bit lanes with different seeds, then mixed).
         public static Hash128 Compute(string data)
@@ -761,19 +714,12 @@ namespace UnityEngine
             for (int i = 0; i < 8; i++) text.Append(((byte)(u64_1 >> (8 * i))).ToString("x2"));
             return text.ToString();
         }
-        public bool Equals(Hash128 other) => u64_0 == other.u64_0 && u64_1 == other.u64_1;
-        public override bool Equals(object other) => other is Hash128 h && Equals(h);
-        public override int GetHashCode() => (u64_0 ^ u64_1).GetHashCode();
-        public static bool operator ==(Hash128 a, Hash128 b) => a.Equals(b);
-        public static bool operator !=(Hash128 a, Hash128 b) => !a.Equals(b);
     }
 
     public struct Keyframe
     {
         public float time, value, inTangent, outTangent;
         public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = 0f; outTangent = 0f; }
-        public Keyframe(float time, float value, float inTangent, float outTangent)
-        { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
     }
 
     [Serializable]
@@ -786,15 +732,8 @@ namespace UnityEngine
             Array.Sort(m_Keys, (p, q) => p.time.CompareTo(q.time));
         }
 
-        public Keyframe[] keys
-        {
-            get => (Keyframe[])m_Keys.Clone();
-            set { m_Keys = (Keyframe[])(value ?? Array.Empty<Keyframe>()).Clone(); Array.Sort(m_Keys, (p, q) => p.time.CompareTo(q.time)); }
-        }
-        public int length => m_Keys.Length;
-
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) =>
-            new AnimationCurve(new Keyframe(timeStart, value, 0f, 0f), new Keyframe(timeEnd, value, 0f, 0f));
+            new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
 
         // Cubic Hermite between neighbouring keys, clamped outside the key range (Unity's default wrap mode).
         public float Evaluate(float time)

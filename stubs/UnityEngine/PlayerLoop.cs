@@ -101,7 +101,7 @@ namespace UnityEngine
             var found = new List<Component>();
             void Walk(Transform node)
             {
-                if (!node.gameObject.activeSelf) return;
+                if (node != root.transform && !node.gameObject.activeSelf) return;
                 found.AddRange(node.gameObject.components.Where(c => c is not Transform));
                 foreach (var child in node.children.ToArray()) Walk(child);
             }
