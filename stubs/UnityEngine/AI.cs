@@ -111,9 +111,7 @@ namespace UnityEngine.AI
 
         public bool isOnNavMesh => isActiveAndEnabled && Placed && NavMesh.HasData(agentTypeID);
         public bool isStopped { get => stopped; set => stopped = value; }
-        public bool hasPath => pathSet && isOnNavMesh;
         public Vector3 destination => pathSet ? target : NavPosition;
-        public float remainingDistance => hasPath ? Vector3.Distance(NavPosition, target) : 0f;
         public Vector3 velocity { get => currentVelocity; set => currentVelocity = value; }
 
         Vector3 NavPosition => transform.position - Vector3.up * baseOffset;

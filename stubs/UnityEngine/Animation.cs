@@ -38,19 +38,6 @@ namespace UnityEngine
         // the first is the default state. And its parameters by name. Both empty: any state or parameter is accepted.
         public readonly OrderedDictionary<string, AnimationClip> States = new();
         public readonly Dictionary<string, AnimatorControllerParameterType> Parameters = new();
-
-        public AnimationClip[] animationClips => States.Values.Where(c => c != null).Distinct().ToArray();
-    }
-
-    public struct AnimatorStateInfo
-    {
-        internal AnimatorStateInfo(int fullPathHash, int shortNameHash, float normalizedTime, float length)
-        { this.fullPathHash = fullPathHash; this.shortNameHash = shortNameHash; this.normalizedTime = normalizedTime; this.length = length; }
-        public int fullPathHash { get; }
-        public int shortNameHash { get; }
-        public float normalizedTime { get; }
-        public float length { get; }
-        public bool IsName(string name) { int h = Animator.StringToHash(name); return h == fullPathHash || h == shortNameHash; }
     }
 
     public class Animator : Behaviour
@@ -109,13 +96,10 @@ namespace UnityEngine
             float current = GetFloat(id);
             SetFloat(id, dampTime > 0f ? current + (value - current) * (1f - Mathf.Exp(-deltaTime / dampTime)) : value);
         }
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
-        public float GetFloat(int id) => floats != null && floats.TryGetValue(id, out float v) ? v : 0f;
+        float GetFloat(int id) => floats != null && floats.TryGetValue(id, out float v) ? v : 0f;
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value, name);
         public void SetBool(int id, bool value) => SetBool(id, value, null);
         void SetBool(int id, bool value, string name) { if (ParameterExists(id, name)) (bools ??= new())[id] = value; }
-        public bool GetBool(string name) => GetBool(StringToHash(name));
-        public bool GetBool(int id) => bools != null && bools.TryGetValue(id, out bool v) && v;
 
         static string ShortName(string path) => path.Substring(path.LastIndexOf('.') + 1);
 
@@ -169,12 +153,6 @@ namespace UnityEngine
             if (!Resolve(stateHashName, null, out int full, out int shortName, out float length)) return;
             GoTo(full, shortName, length, 0f);
             playedFrame = Time.frameCount;
-        }
-
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
-        {
-            EnsureState();
-            return new AnimatorStateInfo(fullHash, shortHash, normalized, stateLength);
         }
 
         public void Update(float deltaTime) => Advance(deltaTime);

@@ -32,7 +32,6 @@ namespace UnityEngine.InputSystem.Controls
         internal ButtonControl(string key) { this.key = key; }
         public bool isPressed => Input.IsDown(key);
         public bool wasPressedThisFrame => Input.IsDown(key) && !Input.WasDown(key);
-        public bool wasReleasedThisFrame => !Input.IsDown(key) && Input.WasDown(key);
     }
     public sealed class KeyControl : ButtonControl { internal KeyControl(string key) : base(key) { } }
     public sealed class Vector2Control

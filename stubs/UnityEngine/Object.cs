@@ -38,7 +38,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
 
         public static void Destroy(Object obj, float t = 0f) { if (Alive(obj)) PlayerLoop.Destroy(obj, t); }
-        public static void DestroyImmediate(Object obj) { if (Alive(obj)) PlayerLoop.DestroyNow(obj); }
 
         public static T Instantiate<T>(T original) where T : Object => (T)PlayerLoop.Instantiate(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)PlayerLoop.Instantiate(original, parent, false, null, null);

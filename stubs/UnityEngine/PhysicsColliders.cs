@@ -122,7 +122,6 @@ namespace UnityEngine
         public float height { get => heightValue; set { heightValue = value; Changed(); } }
         public float stepOffset { get; set; } = .3f;
         public float slopeLimit { get; set; } = 45f;
-        public float skinWidth { get; set; } = .08f;
         [NonSerialized] bool grounded;
         public bool isGrounded => grounded;
 

@@ -258,8 +258,6 @@ namespace UnityEngine
         public void Clear() => values.Clear();
         public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
         public void SetColor(int nameID, Color value) => values[nameID] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => values.TryGetValue(nameID, out var v) && v is Color c ? c : default;
         public void SetMatrix(int nameID, Matrix4x4 value) => values[nameID] = value;
         internal void CopyFrom(MaterialPropertyBlock other) { foreach (var pair in other.values) values[pair.Key] = pair.Value; }
     }
@@ -305,7 +303,6 @@ namespace UnityEngine
             return y * width + x;
         }
         public void SetPixel(int x, int y, Color color) => pixels[Index(x, y)] = color;
-        public Color GetPixel(int x, int y) => pixels[Index(x, y)];
         public void SetPixels(Color[] colors)
         {
             if (colors == null || colors.Length != pixels.Length) throw new ArgumentException("Array size must be at least width*height");
@@ -368,7 +365,6 @@ namespace UnityEngine
             if (index < 0 || index >= m_Positions.Count) throw new ArgumentOutOfRangeException(nameof(index), "LineRenderer.SetPosition index out of bounds!");
             m_Positions[index] = position;
         }
-        public Vector3 GetPosition(int index) => m_Positions[index];
 
         public override Bounds localBounds
         {
