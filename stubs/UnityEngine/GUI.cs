@@ -143,8 +143,7 @@ namespace UnityEngine
         {
             text ??= "";
             Record("Button", text, position);
-            if (!enabled || !PendingClicks.Remove(text)) return false;
-            return true;
+            return enabled && PendingClicks.Remove(text);
         }
 
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => Slider(position, value, leftValue, rightValue);

@@ -19,7 +19,6 @@ namespace UnityEngine
             Delta = PendingDelta; Scroll = PendingScroll;
             PendingDelta = PendingScroll = Vector2.zero;
         }
-        internal static void EndFrame() { }
         internal static void Reset() { Held.Clear(); previous.Clear(); current.Clear(); PendingDelta = PendingScroll = Delta = Scroll = Vector2.zero; }
     }
 }

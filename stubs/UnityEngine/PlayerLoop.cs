@@ -8,7 +8,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace UnityEngine
 {
@@ -295,13 +294,6 @@ namespace UnityEngine
 
         internal static void InstallContext() => SynchronizationContext.SetSynchronizationContext(context);
 
-        internal static Task NextFrame()
-        {
-            var done = new TaskCompletionSource();
-            context.Post(_ => done.SetResult(), null);
-            return done.Task;
-        }
-
         static void RunStarts()
         {
             while (pendingStart.Count > 0)
@@ -353,7 +345,6 @@ namespace UnityEngine
             destroyQueue.RemoveAll(d => d.at <= Time.time);
             foreach (var (target, _) in due) DestroyNow(target);
             SceneManagement.SceneManager.LoadPending();
-            Input.EndFrame();
         }
 
         sealed class LoopContext : SynchronizationContext
