@@ -17,7 +17,7 @@ static class Program
         }
         var settings = new HostSettings
         {
-            CloudProjectId = Option("--cloud-project", Environment.GetEnvironmentVariable("DEVOLUTION_CLOUD_PROJECT") ?? ""),
+            CloudProjectId = Option("--cloud-project", ""),
             PlayerPrefsPath = Option("--prefs", Path.Combine(Environment.CurrentDirectory, "playerprefs.txt")),
         };
         Host.Start(Devolution.Content.GameContent.Create(), "SampleScene", settings);
