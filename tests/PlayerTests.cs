@@ -18,6 +18,16 @@ namespace Devolution.Tests
             Click("Back to game");
         }
 
+        // Starts in game, walks up to the gondola and takes a milk with E.
+        WorldSync.Item StartHoldingStoreMilk()
+        {
+            StartInGame();
+            var milk = Stock(ProductKind.Milk, false);
+            SprintTo(milk.Object.transform.position, 1.6f);
+            TakeWithE(milk);
+            return milk;
+        }
+
         static int Cash => WorldSync.Instance.SharedCash;
         static WorldSync.Item Held(int slot) => WorldSync.Instance.InventoryItem(Me.OwnerClientId, slot);
 
@@ -143,10 +153,7 @@ namespace Devolution.Tests
         [Fact]
         public void NumberKeysAndTheWheelSelectASlotAndTheHeldItemFollows()
         {
-            StartInGame();
-            var milk = Stock(ProductKind.Milk, false);
-            SprintTo(milk.Object.transform.position, 1.6f);
-            TakeWithE(milk);
+            var milk = StartHoldingStoreMilk();
             Host.Tap("2");
             var soda = Stock(ProductKind.Soda, false);
             TakeWithE(soda);
@@ -168,10 +175,7 @@ namespace Devolution.Tests
         [Fact]
         public void QDropsTheHeldItemInFrontWhereItFallsAndRestsOnTheGround()
         {
-            StartInGame();
-            var milk = Stock(ProductKind.Milk, false);
-            SprintTo(milk.Object.transform.position, 1.6f);
-            TakeWithE(milk);
+            var milk = StartHoldingStoreMilk();
             Face(Me.EyePosition + new Vector3(0, 0, -1));
             Tap("q");
             Assert.Null(Held(0));
@@ -185,10 +189,7 @@ namespace Devolution.Tests
         [Fact]
         public void EStocksTheFacingSideOfAShelfAndAFullSideSaysSo()
         {
-            StartInGame();
-            var milk = Stock(ProductKind.Milk, false);
-            SprintTo(milk.Object.transform.position, 1.6f);
-            TakeWithE(milk);
+            var milk = StartHoldingStoreMilk();
             var gondola = GameObject.Find("Store_EmptyShelves_CenterGondola").GetComponent<Renderer>();
             Face(new Vector3(gondola.bounds.max.x, 1.2f, gondola.bounds.center.z));
             Tap("e");

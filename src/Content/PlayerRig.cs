@@ -95,19 +95,12 @@ namespace Devolution.Content
             controller.Parameters["Speed"] = AnimatorControllerParameterType.Float;
             controller.Parameters["Crouching"] = AnimatorControllerParameterType.Bool;
             var avatar = new UnityEngine.Avatar { name = "Player avatar" };
-            avatar.HumanBones[HumanBodyBones.Hips] = "hips";
-            avatar.HumanBones[HumanBodyBones.Spine] = "spine";
-            avatar.HumanBones[HumanBodyBones.Chest] = "chest";
-            avatar.HumanBones[HumanBodyBones.Neck] = "neck";
-            avatar.HumanBones[HumanBodyBones.Head] = "head";
-            avatar.HumanBones[HumanBodyBones.RightShoulder] = "shoulder.R";
-            avatar.HumanBones[HumanBodyBones.RightUpperArm] = "upper_arm.R";
-            avatar.HumanBones[HumanBodyBones.RightLowerArm] = "forearm.R";
-            avatar.HumanBones[HumanBodyBones.RightHand] = "hand.R";
-            avatar.HumanBones[HumanBodyBones.LeftShoulder] = "shoulder.L";
-            avatar.HumanBones[HumanBodyBones.LeftUpperArm] = "upper_arm.L";
-            avatar.HumanBones[HumanBodyBones.LeftLowerArm] = "forearm.L";
-            avatar.HumanBones[HumanBodyBones.LeftHand] = "hand.L";
+            foreach (var (bone, boneName) in new[] {
+                (HumanBodyBones.Hips, "hips"), (HumanBodyBones.Spine, "spine"), (HumanBodyBones.Chest, "chest"), (HumanBodyBones.Neck, "neck"),
+                (HumanBodyBones.Head, "head"), (HumanBodyBones.RightShoulder, "shoulder.R"), (HumanBodyBones.RightUpperArm, "upper_arm.R"),
+                (HumanBodyBones.RightLowerArm, "forearm.R"), (HumanBodyBones.RightHand, "hand.R"), (HumanBodyBones.LeftShoulder, "shoulder.L"),
+                (HumanBodyBones.LeftUpperArm, "upper_arm.L"), (HumanBodyBones.LeftLowerArm, "forearm.L"), (HumanBodyBones.LeftHand, "hand.L") })
+                avatar.HumanBones[bone] = boneName;
             var animator = avatarRoot.AddComponent<Animator>();
             animator.runtimeAnimatorController = controller;
             animator.avatar = avatar;
