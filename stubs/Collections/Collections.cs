@@ -30,14 +30,10 @@ namespace Unity.Collections
         const int Capacity = 61;
         readonly string text;
         public FixedString64Bytes(string source) { text = FixedUtf8.Fit(source, Capacity); }
-        public int Length => Encoding.UTF8.GetByteCount(text ?? "");
-        public static implicit operator FixedString64Bytes(string source) => new(source);
         public override string ToString() => text ?? "";
         public bool Equals(FixedString64Bytes other) => ToString() == other.ToString();
         public override bool Equals(object other) => other is FixedString64Bytes f && Equals(f);
         public override int GetHashCode() => ToString().GetHashCode();
-        public static bool operator ==(FixedString64Bytes a, FixedString64Bytes b) => a.Equals(b);
-        public static bool operator !=(FixedString64Bytes a, FixedString64Bytes b) => !a.Equals(b);
     }
 
     public struct FixedString128Bytes : IEquatable<FixedString128Bytes>
@@ -45,13 +41,9 @@ namespace Unity.Collections
         const int Capacity = 125;
         readonly string text;
         public FixedString128Bytes(string source) { text = FixedUtf8.Fit(source, Capacity); }
-        public int Length => Encoding.UTF8.GetByteCount(text ?? "");
-        public static implicit operator FixedString128Bytes(string source) => new(source);
         public override string ToString() => text ?? "";
         public bool Equals(FixedString128Bytes other) => ToString() == other.ToString();
         public override bool Equals(object other) => other is FixedString128Bytes f && Equals(f);
         public override int GetHashCode() => ToString().GetHashCode();
-        public static bool operator ==(FixedString128Bytes a, FixedString128Bytes b) => a.Equals(b);
-        public static bool operator !=(FixedString128Bytes a, FixedString128Bytes b) => !a.Equals(b);
     }
 }
