@@ -8,7 +8,7 @@ namespace Devolution.Content
     /// stock, a warehouse down the road with stock for sale, and the scene's own player standing at the store spawn,
     /// whose pose becomes every network player's spawn.
     /// </summary>
-    internal static class SampleScene
+    internal static partial class SampleScene
     {
         internal static readonly Vector3 SpawnPosition = new(0, 0, -3);
         static readonly Quaternion FacingLeft = Quaternion.Euler(0, -90, 0), FacingRight = Quaternion.Euler(0, 90, 0), FacingStore = Quaternion.identity;
@@ -18,6 +18,8 @@ namespace Devolution.Content
             Box("Ground", null, new Vector3(0, -.5f, 0), new Vector3(600, 1, 600));
             Store();
             Warehouse();
+            Highway();
+            Customers();
             var player = PlayerRig.Build("Player", false);
             player.transform.SetPositionAndRotation(SpawnPosition, Quaternion.identity);
         }
