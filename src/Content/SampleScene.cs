@@ -20,6 +20,7 @@ namespace Devolution.Content
             Warehouse();
             Highway();
             Customers();
+            Worlds();
             var player = PlayerRig.Build("Player", false);
             player.transform.SetPositionAndRotation(SpawnPosition, Quaternion.identity);
         }
