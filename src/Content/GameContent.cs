@@ -37,6 +37,7 @@ namespace Devolution.Content
                 clips.engine = Clip("Engine"); clips.horn = Clip("Horn"); clips.city = Clip("City"); clips.forest = Clip("Forest"); clips.doorbell = Clip("Doorbell");
                 return clips;
             };
+            resources["QuotaCollector/Assets"] = QuotaCollector.Assets;
             foreach (var product in ProductEconomy.AllProducts.Concat(ProductEconomy.Weapons))
                 resources["ProductIcons/" + product.Kind] = () => Blank<Texture2D>(product.Kind.ToString());
             return content;

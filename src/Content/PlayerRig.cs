@@ -55,8 +55,9 @@ namespace Devolution.Content
             return root;
         }
 
-        // A plain humanoid skeleton with the bones the controllers look up, and a body renderer on it.
-        static Animator Avatar(Transform parent, AnimationClip dance)
+        // A plain humanoid skeleton with the bones the controllers and ragdolls look up, and a body renderer on it; the
+        // player's rig dances, the quota collector's does not.
+        internal static Animator Avatar(Transform parent, AnimationClip dance = null)
         {
             var avatarRoot = new GameObject("Avatar");
             avatarRoot.transform.SetParent(parent, false);
@@ -82,6 +83,11 @@ namespace Devolution.Content
             var leftUpperArm = Bone("upper_arm.L", leftShoulder, new Vector3(-.12f, 0, 0));
             var leftForearm = Bone("forearm.L", leftUpperArm, new Vector3(-.28f, 0, 0));
             Bone("hand.L", leftForearm, new Vector3(-.25f, 0, 0));
+            foreach (var side in new[] { "L", "R" })
+            {
+                var thigh = Bone("upper_leg." + side, hips, new Vector3(side == "L" ? -.1f : .1f, -.05f, 0));
+                Bone("foot." + side, Bone("lower_leg." + side, thigh, new Vector3(0, -.42f, 0)), new Vector3(0, -.42f, 0));
+            }
 
             var body = new GameObject("Body");
             body.transform.SetParent(avatarRoot.transform, false);
@@ -91,7 +97,7 @@ namespace Devolution.Content
             var controller = new RuntimeAnimatorController { name = "Player" };
             controller.States["Base Layer.Idle"] = null;
             controller.States["Base Layer.Walk"] = null;
-            controller.States["Base Layer.Macarena"] = dance;
+            if (dance != null) controller.States["Base Layer.Macarena"] = dance;
             controller.Parameters["Speed"] = AnimatorControllerParameterType.Float;
             controller.Parameters["Crouching"] = AnimatorControllerParameterType.Bool;
             var avatar = new UnityEngine.Avatar { name = "Player avatar" };
@@ -99,7 +105,9 @@ namespace Devolution.Content
                 (HumanBodyBones.Hips, "hips"), (HumanBodyBones.Spine, "spine"), (HumanBodyBones.Chest, "chest"), (HumanBodyBones.Neck, "neck"),
                 (HumanBodyBones.Head, "head"), (HumanBodyBones.RightShoulder, "shoulder.R"), (HumanBodyBones.RightUpperArm, "upper_arm.R"),
                 (HumanBodyBones.RightLowerArm, "forearm.R"), (HumanBodyBones.RightHand, "hand.R"), (HumanBodyBones.LeftShoulder, "shoulder.L"),
-                (HumanBodyBones.LeftUpperArm, "upper_arm.L"), (HumanBodyBones.LeftLowerArm, "forearm.L"), (HumanBodyBones.LeftHand, "hand.L") })
+                (HumanBodyBones.LeftUpperArm, "upper_arm.L"), (HumanBodyBones.LeftLowerArm, "forearm.L"), (HumanBodyBones.LeftHand, "hand.L"),
+                (HumanBodyBones.LeftUpperLeg, "upper_leg.L"), (HumanBodyBones.LeftLowerLeg, "lower_leg.L"), (HumanBodyBones.LeftFoot, "foot.L"),
+                (HumanBodyBones.RightUpperLeg, "upper_leg.R"), (HumanBodyBones.RightLowerLeg, "lower_leg.R"), (HumanBodyBones.RightFoot, "foot.R") })
                 avatar.HumanBones[bone] = boneName;
             var animator = avatarRoot.AddComponent<Animator>();
             animator.runtimeAnimatorController = controller;
