@@ -17,6 +17,8 @@ namespace Devolution.Content
         {
             Box("Ground", null, new Vector3(0, -.5f, 0), new Vector3(600, 1, 600));
             Store();
+            WallClock();
+            Roulette();
             Warehouse();
             Highway();
             Customers();
