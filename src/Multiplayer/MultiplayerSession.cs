@@ -1175,6 +1175,7 @@ namespace Devolution.Multiplayer
             if (host)
             {
                 if (GUI.Button(TitleControl(top, 605), "Create game", formButton)) _ = StartOnline(true);
+                if (GUI.Button(TitleControl(top, 730), AdminModeSelected ? "Admin mode: on" : "Admin mode: off", formButton)) AdminModeSelected = !AdminModeSelected;
             }
             else
             {
