@@ -211,7 +211,7 @@ namespace Devolution.Tests
         public void WarehouseStockHasPriceTagsAndIsHiddenFartherThan35MetresUntilBought()
         {
             StartInGame();
-            var tags = Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None).Select(t => t.text).OrderBy(t => t).ToArray();
+            var tags = Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None).Where(t => t.name == "Price").Select(t => t.text).OrderBy(t => t).ToArray();
             Assert.Equal(new[] { "$2", "$2", "$2", "$2", "$3" }, tags);
             var stock = WorldSync.Instance.Items.Where(i => i.Object.RequiresPurchase).ToArray();
             Assert.All(stock, i => Assert.True(i.Object.GetComponent<Renderer>().forceRenderingOff));
