@@ -29,14 +29,43 @@ namespace Devolution.Tests
         }
 
         // Hosts a game from the title screen, as a player does, and waits until the player is in game.
-        protected static void HostGame(string name = "Ann")
+        protected static void HostGame(string name = "Ann", bool admin = false)
         {
             Click("Host game");
+            if (admin) Click("Admin mode: off");
             Type("Title player name", name);
             Click("Create game");
             Until(() => MultiplayerSession.Instance.InGame);
             Host.Frame();
         }
+
+        protected void StartInGame()
+        {
+            Start();
+            HostGame();
+            Click("Back to game");
+        }
+
+        // Plays the tutorial: buys a tomato and a water in the warehouse and hands them to the first customer at the
+        // window, then buys the pair again and walks back into the store.
+        protected static void FinishTutorial()
+        {
+            for (int trip = 0; trip < 2; trip++)
+            {
+                SprintTo(new Vector3(0, 1, -50.5f), 2f);
+                TakeWithE(Stock(Player.ProductKind.Tomato, true));
+                TakeWithE(Stock(Player.ProductKind.WaterBottle, true));
+                SprintTo(new Vector3(0, 0, -3.9f), 0);
+                if (trip > 0) break;
+                Face(WorldSync.Instance.Arrival.DriverPosition);
+                Tap("e");
+                Tap("2");
+                Tap("e");
+            }
+            Until(() => !WorldSync.Instance.Tutorial.Active, 1f);
+        }
+
+        protected static int Cash => WorldSync.Instance.SharedCash;
 
         // The scene's player turns 0.12 degrees per point of mouse movement at sensitivity 1.
         const float DegreesPerPoint = .12f;
@@ -65,7 +94,7 @@ namespace Devolution.Tests
         }
 
         protected static WorldSync.Item Stock(Player.ProductKind kind, bool forSale) =>
-            WorldSync.Instance.Items.First(i => i.Object.Kind == kind && i.Object.RequiresPurchase == forSale && i.Paid != forSale && i.Owner == WorldSync.Nobody && i.WeaponSource < 0);
+            WorldSync.Instance.Items.First(i => i.Object.Kind == kind && i.Object.RequiresPurchase == forSale && i.Paid != forSale && i.Owner == WorldSync.Nobody && i.WeaponSource < 0 && i.RouletteSlot < 0);
 
         // Looks at an item and presses E, then waits out the 0.08 s interaction cooldown.
         protected static void TakeWithE(WorldSync.Item item)

@@ -11,13 +11,6 @@ namespace Devolution.Tests
     {
         static readonly Vector3 WarehouseRack = new(0, 1, -50.5f);
 
-        void StartInGame()
-        {
-            Start();
-            HostGame();
-            Click("Back to game");
-        }
-
         // Starts in game, walks up to the gondola and takes a milk with E.
         WorldSync.Item StartHoldingStoreMilk()
         {
@@ -28,7 +21,6 @@ namespace Devolution.Tests
             return milk;
         }
 
-        static int Cash => WorldSync.Instance.SharedCash;
         static WorldSync.Item Held(int slot) => WorldSync.Instance.InventoryItem(Me.OwnerClientId, slot);
 
         [Fact]
