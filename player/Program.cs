@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using StandIn;
+using UnityEngine;
 
 static class Program
 {
@@ -41,15 +42,22 @@ static class Program
                     done = equals > 0 && Host.Type(rest[..equals], rest[(equals + 1)..]);
                     break;
                 case "slide": done = Host.Slide((int)Number(0, 0), Number(1, 0)); break;
-                case "press": Host.Hold(words[0], Number(1, Host.FrameTime)); break;
+                case "press":
+                    // Keys joined with '+' are held together: press leftShift+w 2.
+                    var keys = words[0].Split('+');
+                    foreach (var key in keys) Host.Press(key);
+                    Host.Run(Number(1, Host.FrameTime));
+                    foreach (var key in keys) Host.Release(key);
+                    break;
                 case "tap": Host.Tap(words[0]); break;
                 case "mouse": Host.MoveMouse(Number(0, 0), Number(1, 0)); break;
                 case "scroll": Host.Scroll(Number(0, 0)); break;
                 case "wait": Host.Run(Number(0, 1)); break;
                 case "screen": PrintScreen(); continue;
+                case "world": PrintWorld(); continue;
                 case "log": foreach (var entry in Host.Log) Console.WriteLine(entry); continue;
                 case "quit": Host.Stop(); return 0;
-                default: Console.WriteLine($"? unknown input '{verb}': click, type, slide, press, tap, mouse, scroll, wait, screen, log, quit"); continue;
+                default: Console.WriteLine($"? unknown input '{verb}': click, type, slide, press, tap, mouse, scroll, wait, screen, world, log, quit"); continue;
             }
             if (!done) Console.WriteLine($"? nothing on screen takes '{line}'");
             Host.Frame();
@@ -63,7 +71,8 @@ static class Program
     {
         Console.WriteLine("--- screen ---");
         string letters = "";
-        foreach (var control in Host.Screen.Where(c => c.Kind != "Texture" && c.Text.Length > 0))
+        // A drawn texture prints by its name; unnamed ones and the engine's plain white fill are left out.
+        foreach (var control in Host.Screen.Where(c => c.Text.Length > 0 && !(c.Kind == "Texture" && c.Text == Texture2D.whiteTexture.name)))
         {
             // Text drawn a letter at a time (the wordmark) prints as one line.
             if (control.Kind == "Label" && control.Text.Length == 1) { letters += control.Text; continue; }
@@ -71,5 +80,18 @@ static class Program
             Console.WriteLine($"[{control.Kind}{(control.Enabled ? "" : ", disabled")}{(control.Name.Length > 0 ? " " + control.Name : "")}] {control.Text.Replace("\n", " / ")}");
         }
         if (letters.Length > 0) Console.WriteLine("[Label] " + letters);
+    }
+
+    // What a player reads in the world: the rendered TextMesh texts within 10 m of the camera, nearest first.
+    static void PrintWorld()
+    {
+        Console.WriteLine("--- world ---");
+        var camera = Camera.main;
+        if (camera == null) return;
+        var eye = camera.transform.position;
+        foreach (var text in UnityEngine.Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None)
+            .Where(t => t.GetComponent<Renderer>() is { enabled: true, forceRenderingOff: false } && Vector3.Distance(t.transform.position, eye) <= 10f)
+            .OrderBy(t => Vector3.Distance(t.transform.position, eye)))
+            Console.WriteLine("[Text] " + text.text.Replace("\n", " / "));
     }
 }

@@ -38,6 +38,13 @@ namespace Devolution.Tests
             Host.Frame();
         }
 
+        protected void StartInGame()
+        {
+            Start();
+            HostGame();
+            Click("Back to game");
+        }
+
         // The scene's player turns 0.12 degrees per point of mouse movement at sensitivity 1.
         const float DegreesPerPoint = .12f;
         protected static NetworkPlayer Me => NetworkPlayer.Local;
@@ -62,6 +69,50 @@ namespace Devolution.Tests
             Host.Hold("w", distance / 5.4f);
             Host.Release("leftShift");
             Host.Frames(5);
+        }
+
+        // Sprints through the waypoints in turn.
+        protected static void Walk(params Vector3[] points)
+        {
+            foreach (var point in points) SprintTo(point, 0);
+        }
+
+        // Out of the store past the parked customer car, and along the warehouse rack to the given x.
+        protected static void GoToWarehouse(float x) => Walk(new Vector3(0, 0, -12), new Vector3(x, 0, -49.2f));
+        // Back into the store and up to the drive-through window, clear of the parked car.
+        protected static void GoToWindow() => Walk(new Vector3(0, 0, -12), new Vector3(0, 0, -4.3f), new Vector3(-3.1f, 0, -4.4f));
+
+        protected static WorldSync.Item Buy(Player.ProductKind kind)
+        {
+            var item = Stock(kind, true);
+            GoToWarehouse(item.Object.transform.position.x);
+            TakeWithE(item);
+            return item;
+        }
+
+        // Selects the slot that holds the item, faces the driver at the window and presses E.
+        protected static void Give(WorldSync.Item item)
+        {
+            int slot = Enumerable.Range(0, 6).First(s => WorldSync.Instance.InventoryItem(Me.OwnerClientId, s) == item);
+            Tap((slot + 1).ToString());
+            Face(WorldSync.Instance.Arrival.DriverPosition);
+            Tap("e");
+        }
+
+        // The tutorial as a new player plays it: buy a tomato and water, serve the first customer, restock both, return.
+        protected static void FinishTutorial()
+        {
+            var tomato = Buy(Player.ProductKind.Tomato);
+            var water = Buy(Player.ProductKind.WaterBottle);
+            GoToWindow();
+            Give(tomato);
+            Give(water);
+            var car = WorldSync.Instance.Arrival;
+            Until(() => car.HasRejoinedHighway);
+            Buy(Player.ProductKind.Tomato);
+            Buy(Player.ProductKind.WaterBottle);
+            Walk(new Vector3(0, 0, -12), new Vector3(0, 0, -2));
+            Until(() => !WorldSync.Instance.Tutorial.Active, 2f);
         }
 
         protected static WorldSync.Item Stock(Player.ProductKind kind, bool forSale) =>

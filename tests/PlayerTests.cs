@@ -11,13 +11,6 @@ namespace Devolution.Tests
     {
         static readonly Vector3 WarehouseRack = new(0, 1, -50.5f);
 
-        void StartInGame()
-        {
-            Start();
-            HostGame();
-            Click("Back to game");
-        }
-
         // Starts in game, walks up to the gondola and takes a milk with E.
         WorldSync.Item StartHoldingStoreMilk()
         {
@@ -211,9 +204,10 @@ namespace Devolution.Tests
         public void WarehouseStockHasPriceTagsAndIsHiddenFartherThan35MetresUntilBought()
         {
             StartInGame();
-            var tags = Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None).Select(t => t.text).OrderBy(t => t).ToArray();
-            Assert.Equal(new[] { "$2", "$2", "$2", "$2", "$3" }, tags);
             var stock = WorldSync.Instance.Items.Where(i => i.Object.RequiresPurchase).ToArray();
+            var tags = Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None).Where(t => t.name == "Price").Select(t => t.text).OrderBy(t => t);
+            Assert.Equal(stock.Where(i => !Combat.WeaponCombat.IsWeapon(i.Object.Kind)).Select(i => "$" + i.Object.BuyPrice).OrderBy(t => t), tags);
+            Assert.Contains("$3", tags);
             Assert.All(stock, i => Assert.True(i.Object.GetComponent<Renderer>().forceRenderingOff));
             Assert.All(WorldSync.Instance.Items.Where(i => !i.Object.RequiresPurchase), i => Assert.False(i.Object.GetComponent<Renderer>().forceRenderingOff));
             SprintTo(WarehouseRack, 2f);

@@ -10,7 +10,7 @@ namespace Devolution.Content
     {
         internal const float FirstLaneX = 14f;
         // The customer car parks at the window heading +x, its driver's side toward the store.
-        internal static readonly Vector3 StopPosition = new(-3f, 0, -6.5f);
+        internal static readonly Vector3 StopPosition = new(-3.5f, 0, -6.5f);
         internal static readonly Quaternion ParkedRotation = Quaternion.Euler(0, 90, 0);
 
         // From lane 0 north of the store, right along its back, left down its west side, left again to the window.

@@ -1,3 +1,4 @@
+using System.Linq;
 using Devolution.Player;
 using UnityEngine;
 
@@ -49,15 +50,19 @@ namespace Devolution.Content
             Item(stock, ProductKind.Apple, new Vector3(-1.3f, 1.22f, 2.5f), FacingRight, false);
         }
 
-        // A warehouse 50 m behind the store: a rack of stock for sale facing the road to the store.
+        // A warehouse 50 m in front of the store: a rack of stock for sale facing the road to the store, and beside it a
+        // groceries rack with one of every other product a customer may order.
         static void Warehouse()
         {
             var map = new GameObject("Corrected City Map").transform;
-            Box("WH_Floor", map, new Vector3(0, -.05f, -52), new Vector3(14, .1f, 8));
-            Box("WH_Wall_Back", map, new Vector3(0, 2, -56), new Vector3(14, 4, .2f));
+            Box("WH_Floor", map, new Vector3(-6.5f, -.05f, -52), new Vector3(27, .1f, 8));
+            Box("WH_Wall_Back", map, new Vector3(-6.5f, 2, -56), new Vector3(27, 4, .2f));
             Box("WH_Rack", map, new Vector3(0, .45f, -50.5f), new Vector3(6, .9f, 1));
             var kinds = new[] { ProductKind.Tomato, ProductKind.Tomato, ProductKind.WaterBottle, ProductKind.WaterBottle, ProductKind.Bread, ProductKind.Pistol, ProductKind.SMG };
             for (int i = 0; i < kinds.Length; i++) Item(map, kinds[i], new Vector3(-2.4f + i * .8f, .9f, -50.5f), FacingStore, true);
+            Box("WH_Rack_Groceries", map, new Vector3(-11, .45f, -50.5f), new Vector3(13, .9f, 1));
+            var groceries = ProductEconomy.AllProducts.Select(p => p.Kind).Except(kinds).ToArray();
+            for (int i = 0; i < groceries.Length; i++) Item(map, groceries[i], new Vector3(-17.2f + i * .5f, .9f, -50.5f), FacingStore, true);
         }
 
         // A shelf unit along z: its renderer spans the whole unit; a back panel and two tier boards (tops at 0.52 and
