@@ -139,7 +139,7 @@ namespace Devolution.Tests
             Host.Frame();
             Assert.True(Me.KnockedDown.Value);
             Assert.Equal(WorldSync.Nobody, milk.Owner);
-            Assert.NotNull(GameObject.Find("Local crash ragdoll"));
+            Assert.True(Me.Movement.TrafficCrash.Active && Me.Movement.TrafficCrash.BodyCount > 0);
             Until(() => !Me.KnockedDown.Value, 5);
             Assert.True(Vector3.Distance(MultiplayerSession.Instance.StoreSpawnPosition, Me.transform.position) < .01f);
             Assert.Equal(100, Me.Health.Value);
