@@ -15,13 +15,6 @@ namespace Devolution.Tests
         static HighwayTraffic.Car[] Cars => WorldSync.Instance.Traffic.Cars;
         static Vector3 Driver(HighwayTraffic.Car car) => car.Transform.Find("Driver damage anchor").position;
 
-        void StartInGame()
-        {
-            Start();
-            HostGame();
-            Click("Back to game");
-        }
-
         // Starts in game and buys the weapons at the warehouse rack with added cash.
         void StartArmed(params ProductKind[] weapons)
         {
