@@ -46,25 +46,6 @@ namespace Devolution.Tests
             Click("Back to game");
         }
 
-        // Plays the tutorial: buys a tomato and a water in the warehouse and hands them to the first customer at the
-        // window, then buys the pair again and walks back into the store.
-        protected static void FinishTutorial()
-        {
-            for (int trip = 0; trip < 2; trip++)
-            {
-                SprintTo(new Vector3(0, 1, -50.5f), 2f);
-                TakeWithE(Stock(Player.ProductKind.Tomato, true));
-                TakeWithE(Stock(Player.ProductKind.WaterBottle, true));
-                SprintTo(new Vector3(0, 0, -3.9f), 0);
-                if (trip > 0) break;
-                Face(WorldSync.Instance.Arrival.DriverPosition);
-                Tap("e");
-                Tap("2");
-                Tap("e");
-            }
-            Until(() => !WorldSync.Instance.Tutorial.Active, 1f);
-        }
-
         protected static int Cash => WorldSync.Instance.SharedCash;
 
         // The scene's player turns 0.12 degrees per point of mouse movement at sensitivity 1.
@@ -91,6 +72,50 @@ namespace Devolution.Tests
             Host.Hold("w", distance / 5.4f);
             Host.Release("leftShift");
             Host.Frames(5);
+        }
+
+        // Sprints through the waypoints in turn.
+        protected static void Walk(params Vector3[] points)
+        {
+            foreach (var point in points) SprintTo(point, 0);
+        }
+
+        // Out of the store past the parked customer car, and along the warehouse rack to the given x.
+        protected static void GoToWarehouse(float x) => Walk(new Vector3(0, 0, -12), new Vector3(x, 0, -49.2f));
+        // Back into the store and up to the drive-through window, clear of the parked car.
+        protected static void GoToWindow() => Walk(new Vector3(0, 0, -12), new Vector3(0, 0, -4.3f), new Vector3(-3.1f, 0, -4.4f));
+
+        protected static WorldSync.Item Buy(Player.ProductKind kind)
+        {
+            var item = Stock(kind, true);
+            GoToWarehouse(item.Object.transform.position.x);
+            TakeWithE(item);
+            return item;
+        }
+
+        // Selects the slot that holds the item, faces the driver at the window and presses E.
+        protected static void Give(WorldSync.Item item)
+        {
+            int slot = Enumerable.Range(0, 6).First(s => WorldSync.Instance.InventoryItem(Me.OwnerClientId, s) == item);
+            Tap((slot + 1).ToString());
+            Face(WorldSync.Instance.Arrival.DriverPosition);
+            Tap("e");
+        }
+
+        // The tutorial as a new player plays it: buy a tomato and water, serve the first customer, restock both, return.
+        protected static void FinishTutorial()
+        {
+            var tomato = Buy(Player.ProductKind.Tomato);
+            var water = Buy(Player.ProductKind.WaterBottle);
+            GoToWindow();
+            Give(tomato);
+            Give(water);
+            var car = WorldSync.Instance.Arrival;
+            Until(() => car.HasRejoinedHighway);
+            Buy(Player.ProductKind.Tomato);
+            Buy(Player.ProductKind.WaterBottle);
+            Walk(new Vector3(0, 0, -12), new Vector3(0, 0, -2));
+            Until(() => !WorldSync.Instance.Tutorial.Active, 2f);
         }
 
         protected static WorldSync.Item Stock(Player.ProductKind kind, bool forSale) =>

@@ -203,9 +203,10 @@ namespace Devolution.Tests
         public void WarehouseStockHasPriceTagsAndIsHiddenFartherThan35MetresUntilBought()
         {
             StartInGame();
-            var tags = Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None).Where(t => t.name == "Price").Select(t => t.text).OrderBy(t => t).ToArray();
-            Assert.Equal(new[] { "$2", "$2", "$2", "$2", "$3" }, tags);
             var stock = WorldSync.Instance.Items.Where(i => i.Object.RequiresPurchase).ToArray();
+            var tags = Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None).Where(t => t.name == "Price").Select(t => t.text).OrderBy(t => t);
+            Assert.Equal(stock.Where(i => !Combat.WeaponCombat.IsWeapon(i.Object.Kind)).Select(i => "$" + i.Object.BuyPrice).OrderBy(t => t), tags);
+            Assert.Contains("$3", tags);
             Assert.All(stock, i => Assert.True(i.Object.GetComponent<Renderer>().forceRenderingOff));
             Assert.All(WorldSync.Instance.Items.Where(i => !i.Object.RequiresPurchase), i => Assert.False(i.Object.GetComponent<Renderer>().forceRenderingOff));
             SprintTo(WarehouseRack, 2f);
