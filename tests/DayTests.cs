@@ -20,9 +20,8 @@ namespace Devolution.Tests
             FinishTutorial();
             Assert.Equal("08:00 AM", Day.ClockText);
             Assert.Equal(new[] { "AM", "DAY 01  /  8 AM - 1 PM", "QUOTA  $50" }, WallClock);
-            float opened = Time.time;
             Until(() => Day.ShowDayEnd, 190f);
-            Assert.InRange(Time.time - opened, 187.3f, 187.7f);
+            Assert.Equal(187.5, Day.ElapsedSeconds, 1);
             Assert.Equal("01:00 PM", Day.ClockText);
             Assert.Equal(new[] { "PM", "DAY 01  /  CLOSED", "QUOTA  $50" }, WallClock);
             Until(() => Shows("BIG BROTHER"), 12f);
