@@ -50,7 +50,6 @@ namespace Devolution.Content
             var label = new GameObject(name).AddComponent<TextMesh>();
             label.transform.SetParent(parent, false);
             label.transform.localPosition = position;
-            label.anchor = TextAnchor.MiddleCenter;
             return label;
         }
     }
