@@ -39,6 +39,7 @@ namespace Devolution.Content
             };
             foreach (var product in ProductEconomy.AllProducts.Concat(ProductEconomy.Weapons))
                 resources["ProductIcons/" + product.Kind] = () => Blank<Texture2D>(product.Kind.ToString());
+            Creatures.Register(content);
             return content;
         }
 

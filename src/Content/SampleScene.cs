@@ -24,18 +24,21 @@ namespace Devolution.Content
             player.transform.SetPositionAndRotation(SpawnPosition, Quaternion.identity);
         }
 
-        // The store spans x -6..6 and z -5..5 and opens to the road at -z. The employee door is in the left wall.
+        // The store spans x -6..6 and z -5..5 and faces the road at -z. Its front wall is open from x -4.2 to 1 (the
+        // drive-through window and the way out) and has the employee door at x 3.
         static void Store()
         {
             var store = new GameObject("Drive Through Store").transform;
             Box("Interior_Floor_Walkable", store, new Vector3(0, -.05f, 0), new Vector3(12, .1f, 10));
             Box("Store_Wall_Back", store, new Vector3(0, 1.5f, 5.1f), new Vector3(12.4f, 3, .2f));
             Box("Store_Wall_Right", store, new Vector3(6.1f, 1.5f, 0), new Vector3(.2f, 3, 10));
-            Box("Store_Wall_Left_Front", store, new Vector3(-6.1f, 1.5f, -3), new Vector3(.2f, 3, 4));
-            Box("Store_Wall_Left_Back", store, new Vector3(-6.1f, 1.5f, 3), new Vector3(.2f, 3, 4));
-            Box("EmployeeDoor_Frame_Left", store, new Vector3(-6.1f, 1.1f, -.95f), new Vector3(.2f, 2.2f, .1f));
-            Box("EmployeeDoor_Frame_Right", store, new Vector3(-6.1f, 1.1f, .95f), new Vector3(.2f, 2.2f, .1f));
-            Box("EmployeeDoor_Frame_Top", store, new Vector3(-6.1f, 2.6f, 0), new Vector3(.2f, .8f, 2));
+            Box("Store_Wall_Left", store, new Vector3(-6.1f, 1.5f, 0), new Vector3(.2f, 3, 10));
+            Box("Store_Wall_Front_Left", store, new Vector3(-5.2f, 1.5f, -5.1f), new Vector3(2, 3, .2f));
+            Box("Store_Wall_Front_Middle", store, new Vector3(1.5f, 1.5f, -5.1f), new Vector3(1, 3, .2f));
+            Box("Store_Wall_Front_Right", store, new Vector3(5.1f, 1.5f, -5.1f), new Vector3(2.2f, 3, .2f));
+            Box("EmployeeDoor_Frame_Left", store, new Vector3(2.05f, 1.1f, -5.1f), new Vector3(.1f, 2.2f, .2f));
+            Box("EmployeeDoor_Frame_Right", store, new Vector3(3.95f, 1.1f, -5.1f), new Vector3(.1f, 2.2f, .2f));
+            Box("EmployeeDoor_Frame_Top", store, new Vector3(3, 2.6f, -5.1f), new Vector3(2, .8f, .2f));
             // A low ceiling over the left front corner, which only a crouching player fits under.
             Box("Store_LowCeiling", store, new Vector3(-4, 1.4f, -3), new Vector3(2, .2f, 2));
             Shelf(store, "Store_EmptyShelves_Wall", new Vector3(5.5f, 0, -2), 4);
