@@ -29,9 +29,10 @@ namespace Devolution.Tests
         }
 
         // Hosts a game from the title screen, as a player does, and waits until the player is in game.
-        protected static void HostGame(string name = "Ann")
+        protected static void HostGame(string name = "Ann", bool admin = false)
         {
             Click("Host game");
+            if (admin) Click("Admin mode: off");
             Type("Title player name", name);
             Click("Create game");
             Until(() => MultiplayerSession.Instance.InGame);
