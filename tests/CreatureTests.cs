@@ -25,8 +25,8 @@ namespace Devolution.Tests
             return Customer;
         }
 
-        // Travels from the session menu (the menu closes, the crew lands at the store spawn); to the Forest again until its customer is
-        // the kind asked for, a coin flip each time.
+        // Travels from the session menu (the menu closes, the crew lands at the store spawn); to the Forest again until
+        // its customer is the kind asked for, a coin flip each time.
         static void Travel(string world, bool? monkey = null)
         {
             Tap("escape");
