@@ -46,6 +46,8 @@ namespace Devolution.Tests
             Click("Back to game");
         }
 
+        protected static int Cash => WorldSync.Instance.SharedCash;
+
         // The scene's player turns 0.12 degrees per point of mouse movement at sensitivity 1.
         const float DegreesPerPoint = .12f;
         protected static NetworkPlayer Me => NetworkPlayer.Local;
@@ -117,7 +119,7 @@ namespace Devolution.Tests
         }
 
         protected static WorldSync.Item Stock(Player.ProductKind kind, bool forSale) =>
-            WorldSync.Instance.Items.First(i => i.Object.Kind == kind && i.Object.RequiresPurchase == forSale && i.Paid != forSale && i.Owner == WorldSync.Nobody && i.WeaponSource < 0);
+            WorldSync.Instance.Items.First(i => i.Object.Kind == kind && i.Object.RequiresPurchase == forSale && i.Paid != forSale && i.Owner == WorldSync.Nobody && i.WeaponSource < 0 && i.RouletteSlot < 0);
 
         // Looks at an item and presses E, then waits out the 0.08 s interaction cooldown.
         protected static void TakeWithE(WorldSync.Item item)

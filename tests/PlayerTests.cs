@@ -21,7 +21,6 @@ namespace Devolution.Tests
             return milk;
         }
 
-        static int Cash => WorldSync.Instance.SharedCash;
         static WorldSync.Item Held(int slot) => WorldSync.Instance.InventoryItem(Me.OwnerClientId, slot);
 
         [Fact]
