@@ -40,6 +40,7 @@ namespace Devolution.Content
             resources["QuotaCollector/Assets"] = QuotaCollector.Assets;
             foreach (var product in ProductEconomy.AllProducts.Concat(ProductEconomy.Weapons))
                 resources["ProductIcons/" + product.Kind] = () => Blank<Texture2D>(product.Kind.ToString());
+            Creatures.Register(content);
             return content;
         }
 
