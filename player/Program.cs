@@ -71,12 +71,15 @@ static class Program
     {
         Console.WriteLine("--- screen ---");
         string letters = "";
+        var row = new Rect();
         // A drawn texture prints by its name; unnamed ones and the engine's plain white fill are left out.
         foreach (var control in Host.Screen.Where(c => c.Text.Length > 0 && !(c.Kind == "Texture" && c.Text == Texture2D.whiteTexture.name)))
         {
-            // Text drawn a letter at a time (the wordmark) prints as one line.
-            if (control.Kind == "Label" && control.Text.Length == 1) { letters += control.Text; continue; }
-            if (letters.Length > 0) { Console.WriteLine("[Label] " + letters); letters = ""; }
+            // Text drawn a letter at a time, each letter right after the last (the wordmark), prints as one line.
+            bool letter = control.Kind == "Label" && control.Text.Length == 1;
+            bool next = control.Rect.x > row.x && control.Rect.x <= row.xMax + 1 && Math.Abs(control.Rect.y - row.y) < row.height;
+            if (letters.Length > 0 && !(letter && next)) { Console.WriteLine("[Label] " + letters); letters = ""; }
+            if (letter) { letters += control.Text; row = control.Rect; continue; }
             Console.WriteLine($"[{control.Kind}{(control.Enabled ? "" : ", disabled")}{(control.Name.Length > 0 ? " " + control.Name : "")}] {control.Text.Replace("\n", " / ")}");
         }
         if (letters.Length > 0) Console.WriteLine("[Label] " + letters);
