@@ -11,7 +11,7 @@ namespace Devolution.Tests
 {
     public class CombatTests : Game
     {
-        static readonly Vector3 WarehouseRack = new(0, 1, -50.5f), Roadside = new(11.5f, 0, -45);
+        static readonly Vector3 Roadside = new(11.5f, 0, -45);
         static HighwayTraffic.Car[] Cars => WorldSync.Instance.Traffic.Cars;
         static Vector3 Driver(HighwayTraffic.Car car) => car.Transform.Find("Driver damage anchor").position;
 

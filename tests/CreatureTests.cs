@@ -12,8 +12,6 @@ namespace Devolution.Tests
 {
     public class CreatureTests : Game
     {
-        static CarMechanicArrivalVehicle Customer => WorldSync.Instance.Arrival;
-
         // Hosts in admin mode (unlimited money, world travel in the session menu) and waits for the first customer,
         // parked at the window.
         CarMechanicArrivalVehicle HostAsAdmin()

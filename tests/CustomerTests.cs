@@ -12,7 +12,6 @@ namespace Devolution.Tests
     {
         static WorldSync World => WorldSync.Instance;
         static HighwayTraffic Traffic => World.Traffic;
-        static CarMechanicArrivalVehicle Customer => World.Arrival;
 
         // Plays the tutorial through, then waits for the next customer to park and start its patience.
         CarMechanicArrivalVehicle StartWithALaterCustomerAtTheWindow()

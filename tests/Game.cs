@@ -47,6 +47,8 @@ namespace Devolution.Tests
         }
 
         protected static int Cash => WorldSync.Instance.SharedCash;
+        protected static readonly Vector3 WarehouseRack = new(0, 1, -50.5f);
+        protected static CarMechanic.CarMechanicArrivalVehicle Customer => WorldSync.Instance.Arrival;
 
         // The scene's player turns 0.12 degrees per point of mouse movement at sensitivity 1.
         const float DegreesPerPoint = .12f;

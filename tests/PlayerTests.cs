@@ -9,8 +9,6 @@ namespace Devolution.Tests
 {
     public class PlayerTests : Game
     {
-        static readonly Vector3 WarehouseRack = new(0, 1, -50.5f);
-
         // Starts in game, walks up to the gondola and takes a milk with E.
         WorldSync.Item StartHoldingStoreMilk()
         {

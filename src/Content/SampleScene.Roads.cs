@@ -50,8 +50,13 @@ namespace Devolution.Content
 
         static void Highway()
         {
+            // The car's template waits under an inactive holder, so only its copies drive.
+            var templates = new GameObject("Templates");
+            templates.SetActive(false);
+            var car = Car("Highway car");
+            car.transform.SetParent(templates.transform, false);
             var road = new GameObject("Highway");
-            road.AddComponent<HighwayTraffic>().Set("firstLaneX", FirstLaneX).Set("roadCenterZ", 0f).Set("roadLength", 600f).Set("carPrefab", Car("Highway car"));
+            road.AddComponent<HighwayTraffic>().Set("firstLaneX", FirstLaneX).Set("roadCenterZ", 0f).Set("roadLength", 600f).Set("carPrefab", car);
         }
 
         // The scheduler and its car: the scene car is slot 0, copied into the other seven slots beside it.
@@ -62,14 +67,13 @@ namespace Devolution.Content
             car.transform.SetParent(cars, false);
             car.transform.SetPositionAndRotation(StopPosition, ParkedRotation);
             var brakeLights = car.transform.Find("Brake lights").GetComponentsInChildren<Renderer>();
-            car.AddComponent<CarMechanicArrivalVehicle>().Set("startPosition", CustomerArrival()[0].start).Set("stopPosition", StopPosition)
+            car.AddComponent<CarMechanicArrivalVehicle>().Set("stopPosition", StopPosition)
                 .Set("parkedRotation", ParkedRotation).Set("route", CustomerArrival()).Set("departureRoute", CustomerDeparture())
                 .Set("brakeLights", brakeLights).Set("carRenderer", car.transform.Find("Normal Car").GetComponent<Renderer>());
             new GameObject("Customer arrivals").AddComponent<CarMechanicArrivalButton>().Set("vehicleAtKiosk", car);
         }
 
-        // A car: one solid box on the root, the body under "Normal Car" and two lamps under "Brake lights". The
-        // highway's template waits under an inactive holder, so only its copies drive.
+        // A car: one solid box on the root, the body under "Normal Car" and two lamps under "Brake lights".
         static GameObject Car(string name)
         {
             var size = new Vector3(2, 1.5f, 4.4f);
@@ -82,12 +86,6 @@ namespace Devolution.Content
             lights.SetParent(car.transform, false);
             for (int side = -1; side <= 1; side += 2)
                 Box("Brake light", lights, new Vector3(side * .7f, .9f, -2.2f), new Vector3(.3f, .15f, .05f), false);
-            if (name == "Highway car")
-            {
-                var templates = new GameObject("Templates");
-                templates.SetActive(false);
-                car.transform.SetParent(templates.transform, false);
-            }
             return car;
         }
     }
