@@ -119,11 +119,11 @@ namespace Devolution.CarMechanic
             VehicleAudio.Attach(gameObject, true, 0);
             vehicleCollider = GetComponent<BoxCollider>();
             lights = new MaterialPropertyBlock();
-            Order = GetComponent<CustomerOrder>() ?? gameObject.AddComponent<CustomerOrder>();
-            Raid = GetComponent<CavemanRaid>() ?? gameObject.AddComponent<CavemanRaid>();
-            Monkey = GetComponent<MonkeyAttack>() ?? gameObject.AddComponent<MonkeyAttack>();
-            Dinosaur = GetComponent<DinosaurAttack>() ?? gameObject.AddComponent<DinosaurAttack>();
-            forestPresentation = GetComponent<ForestVehiclePresentation>() ?? gameObject.AddComponent<ForestVehiclePresentation>();
+            Order = TryGetComponent(out CustomerOrder order) ? order : gameObject.AddComponent<CustomerOrder>();
+            Raid = TryGetComponent(out CavemanRaid raid) ? raid : gameObject.AddComponent<CavemanRaid>();
+            Monkey = TryGetComponent(out MonkeyAttack monkey) ? monkey : gameObject.AddComponent<MonkeyAttack>();
+            Dinosaur = TryGetComponent(out DinosaurAttack dinosaur) ? dinosaur : gameObject.AddComponent<DinosaurAttack>();
+            forestPresentation = TryGetComponent(out ForestVehiclePresentation forest) ? forest : gameObject.AddComponent<ForestVehiclePresentation>();
             traffic = UnityEngine.Object.FindAnyObjectByType<HighwayTraffic>();
             arrivals = UnityEngine.Object.FindAnyObjectByType<CarMechanicArrivalButton>();
             ApplyCustomerPresentation(Mathf.Max(0, visitIndex));
@@ -134,7 +134,7 @@ namespace Devolution.CarMechanic
         public void PrepareCustomer(int customerVisitIndex)
         {
             visitIndex = Mathf.Max(0, customerVisitIndex);
-            DriverHealth = IsDinosaur ? DinosaurCatalog.HealthFor(DinosaurSpecies) : 100; if (Order == null) Order = GetComponent<CustomerOrder>() ?? gameObject.AddComponent<CustomerOrder>(); if (Raid == null) Raid = GetComponent<CavemanRaid>() ?? gameObject.AddComponent<CavemanRaid>(); if (Monkey == null) Monkey = GetComponent<MonkeyAttack>() ?? gameObject.AddComponent<MonkeyAttack>(); if (Dinosaur == null) Dinosaur = GetComponent<DinosaurAttack>() ?? gameObject.AddComponent<DinosaurAttack>(); if (forestPresentation == null) forestPresentation = GetComponent<ForestVehiclePresentation>() ?? gameObject.AddComponent<ForestVehiclePresentation>(); Raid.ResetVisit(true); Monkey.ResetVisit(true); Dinosaur?.ResetVisit();
+            DriverHealth = IsDinosaur ? DinosaurCatalog.HealthFor(DinosaurSpecies) : 100; if (Order == null) Order = TryGetComponent(out CustomerOrder order) ? order : gameObject.AddComponent<CustomerOrder>(); if (Raid == null) Raid = TryGetComponent(out CavemanRaid raid) ? raid : gameObject.AddComponent<CavemanRaid>(); if (Monkey == null) Monkey = TryGetComponent(out MonkeyAttack monkey) ? monkey : gameObject.AddComponent<MonkeyAttack>(); if (Dinosaur == null) Dinosaur = TryGetComponent(out DinosaurAttack dinosaur) ? dinosaur : gameObject.AddComponent<DinosaurAttack>(); if (forestPresentation == null) forestPresentation = TryGetComponent(out ForestVehiclePresentation forest) ? forest : gameObject.AddComponent<ForestVehiclePresentation>(); Raid.ResetVisit(true); Monkey.ResetVisit(true); Dinosaur?.ResetVisit();
             IsMonkey = WorldSync.Instance != null && WorldSync.Instance.CurrentMap == 1 && UnityEngine.Random.value < BananaCustomerChance; Order.ConfigureForVisit(visitIndex); ApplyCustomerPresentation(visitIndex);
         }
 
@@ -462,7 +462,7 @@ namespace Devolution.CarMechanic
             else
             {
                 Order.StartPatience(); isTurningHead = driverHead != null; headTurnElapsed = 0f;
-                SetLights(rightIndicators, false, new Color(1f, .38f, .015f)); SetLights(brakeLights, true, Color.red);
+                SetLights(rightIndicators, false, new Color(1f, .38f, .015f)); SetLights(leftIndicators, false, new Color(1f, .38f, .015f)); SetLights(brakeLights, true, Color.red);
             }
         }
 
@@ -508,7 +508,7 @@ namespace Devolution.CarMechanic
                     if (customerCharacters[i] != null)
                         customerCharacters[i].SetActive(!forest && !IsDinosaur && i == style);
             CombatHitbox.AddVehicleSurfaces(transform);
-            dinosaurPresentation ??= GetComponent<DinosaurVehiclePresentation>() ?? gameObject.AddComponent<DinosaurVehiclePresentation>();
+            dinosaurPresentation ??= TryGetComponent(out DinosaurVehiclePresentation presentation) ? presentation : gameObject.AddComponent<DinosaurVehiclePresentation>();
             // The dinosaur look is cleared first so the earlier world's model does not linger
             // during the forest and light setup.
             dinosaurPresentation.SetDinosaur(false, 0, 0, null, null);

@@ -6,15 +6,15 @@ namespace Devolution.CarMechanic
 {
 public sealed class DinosaurNavigation:MonoBehaviour{
  NavMeshData small,large;NavMeshDataInstance smallInstance,largeInstance;
- public static DinosaurNavigation ForWorld(){var world=Devolution.Multiplayer.WorldSync.Instance;return world.GetComponent<DinosaurNavigation>()??world.gameObject.AddComponent<DinosaurNavigation>();}
+ public static DinosaurNavigation ForWorld(){var world=Devolution.Multiplayer.WorldSync.Instance;return world.TryGetComponent<DinosaurNavigation>(out var navigation)?navigation:world.gameObject.AddComponent<DinosaurNavigation>();}
  /// <summary>
  /// Throws if the project lacks the named agent type, so both agent-type names must exist in
  /// navigation settings.
  /// </summary>
  public int AgentType(int species){string name=species==4?"Small dinosaurs":"Large dinosaurs";for(int i=0;i<NavMesh.GetSettingsCount();i++){int id=NavMesh.GetSettingsByIndex(i).agentTypeID;if(NavMesh.GetSettingsNameFromID(id)==name)return id;}throw new System.InvalidOperationException("Missing navigation settings: "+name);}
  void EnsureReady(){
-  // Loads only while small is null; after Clear, the next Sample reloads and re-adds both meshes.
-  if(small!=null)return;small=Resources.Load<NavMeshData>("Dinosaurs/SmallNavigation");large=Resources.Load<NavMeshData>("Dinosaurs/LargeNavigation");
+  // Loads only while both are null; after Clear, the next Sample reloads and re-adds both meshes.
+  if(small!=null||large!=null)return;small=Resources.Load<NavMeshData>("Dinosaurs/SmallNavigation");large=Resources.Load<NavMeshData>("Dinosaurs/LargeNavigation");
   if(small!=null)smallInstance=NavMesh.AddNavMeshData(small);if(large!=null)largeInstance=NavMesh.AddNavMeshData(large);
  }
  public bool Sample(Vector3 point,int species,out Vector3 result,float distance=5F){

@@ -17,8 +17,7 @@ namespace Devolution.CarMechanic
         public static MonkeyNavigation ForWorld()
         {
             WorldSync world = WorldSync.Instance;
-            // Unity's fake-null is not seen by ??, so a destroyed component is not replaced here.
-            return world.GetComponent<MonkeyNavigation>() ?? world.gameObject.AddComponent<MonkeyNavigation>();
+            return world.TryGetComponent(out MonkeyNavigation navigation) ? navigation : world.gameObject.AddComponent<MonkeyNavigation>();
         }
 
         /// <summary>

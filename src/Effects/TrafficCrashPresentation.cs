@@ -389,7 +389,7 @@ namespace Devolution.Effects
                 r.SetPropertyBlock(null);
                 r.sharedMaterials = materials;
             }
-            wreckBody = wreck.GetComponent<Rigidbody>() ?? wreck.AddComponent<Rigidbody>();
+            wreckBody = wreck.TryGetComponent(out Rigidbody body) ? body : wreck.AddComponent<Rigidbody>();
             wreckBody.isKinematic = true;
             wreckBody.useGravity = true;
             wreckBody.mass = 500;
@@ -487,7 +487,7 @@ namespace Devolution.Effects
             if (visual != null) { visual.SetActive(false); Destroy(visual); }
             if (wreck != null) { wreck.SetActive(false); Destroy(wreck); }
             if (wreckMaterial != null) Destroy(wreckMaterial);
-            bodies.Clear(); pelvis = null; ragdollHead = null; wreckBody = null;
+            bodies.Clear(); pelvis = null; ragdollHead = null; wreck = null; wreckBody = null;
         }
         private void OnDisable() => Finish();
     }

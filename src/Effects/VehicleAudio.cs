@@ -29,7 +29,7 @@ namespace Devolution.Effects
         /// </summary>
         public static void Attach(GameObject car, bool kioskCar, int voice = 0)
         {
-            var audio = car.GetComponent<VehicleAudio>() ?? car.AddComponent<VehicleAudio>();
+            var audio = car.TryGetComponent(out VehicleAudio existing) ? existing : car.AddComponent<VehicleAudio>();
             audio.kiosk = kioskCar;
             // voice % 9 gives 0..8 (for non-negative voice), so basePitch spans 0.96 to 1.04;
             // voice 13 gives 0.96 + 4 * 0.01 = 1.00.

@@ -164,13 +164,13 @@ namespace Devolution.Player
             // Layer 10 is always removed from the controller's collisions; CanStand also drops it
             // from its headroom mask, so that layer never blocks standing up.
             characterController.excludeLayers |= 1 << 10;
-            trafficCrash = GetComponent<TrafficCrashPresentation>()
-                           ?? gameObject.AddComponent<TrafficCrashPresentation>();
+            trafficCrash = TryGetComponent(out TrafficCrashPresentation crash) ? crash
+                           : gameObject.AddComponent<TrafficCrashPresentation>();
             respawnPosition = transform.position;
             respawnRotation = transform.rotation;
             pickupController = GetComponent<PlayerPickupController>();
-            playerCamera ??= GetComponentInChildren<Camera>(true);
-            animator ??= GetComponentInChildren<Animator>(true);
+            if (playerCamera == null) playerCamera = GetComponentInChildren<Camera>(true);
+            if (animator == null) animator = GetComponentInChildren<Animator>(true);
             if (animator != null)
                 baseAnimatorSpeed = animator.speed;
             if (playerCamera != null)

@@ -74,7 +74,7 @@ namespace Devolution.Player
             networkPlayer = GetComponent<NetworkPlayer>();
             localPresentation = networkPlayer == null;
             movementController = GetComponent<DevolutionFirstPersonController>();
-            if (playerCamera is null) playerCamera = GetComponentInChildren<Camera>(true);
+            if (playerCamera == null) playerCamera = GetComponentInChildren<Camera>(true);
             var staleRig = playerCamera != null ? playerCamera.transform.Find("First Person Hand Rig") : null;
             if (staleRig != null) Destroy(staleRig.gameObject);
             animator = GetComponentInChildren<Animator>(true);
@@ -172,7 +172,7 @@ namespace Devolution.Player
                 // from the same frame.
                 if (localPresentation) UpdateFirstPersonPresentation();
             }
-            else
+            else if (playerCamera != null)
             {
                 // Without arm bones the item is placed relative to the camera instead, so a rig
                 // missing any bone still shows the held item.
