@@ -106,7 +106,7 @@ void Update(){
  if(!Devolution.Multiplayer.MultiplayerSession.WorldAuthority||!Active)return;
  // Attacks run only on map 2 while the day is open; otherwise the visit is reset.
  if(Devolution.Multiplayer.WorldSync.Instance.CurrentMap!=2||!Devolution.Multiplayer.WorldSync.Instance.Day.IsOpen){ResetVisit();return;}
- if(Phase==AttackPhase.Dead){if(Clock-PhaseAt>motion.CorpseLifetime)vehicle.RetireDinosaur();return;}if(!OnNavMesh)return;
+ if(Phase==AttackPhase.Dead){if(Clock-PhaseAt>motion.CorpseLifetime&&vehicle!=null)vehicle.RetireDinosaur();return;}if(!OnNavMesh)return;
  if(Phase==AttackPhase.Returning){ReturnToCar();return;}
  ulong previous=TargetId;var target=Target();
  if(target==null){BeginReturn();return;}if(TargetId!=previous){strikePending=false;nextPath=0;SetPhase(AttackPhase.Chasing);}

@@ -86,7 +86,9 @@ namespace Devolution.CarMechanic
         private float accumulatedTime;
         private CarMechanicArrivalVehicle[] customerCars = Array.Empty<CarMechanicArrivalVehicle>();
         private MaterialPropertyBlock lightBlock;
-        private int configuredLanes;
+        // No lanes are configured before the first ConfigureLanes, so traffic that is already off at start
+        // still parks every car.
+        private int configuredLanes = -1;
         private int occupantMap = -1;
         private bool[] pausedCars;
         private int pausedLaneCount;

@@ -107,6 +107,7 @@ namespace Devolution.CarMechanic
             }
 
             Phase = AttackPhase.Chasing;
+            agent.stoppingDistance = .8f;
             Show();
             // The walker has to be active and placed before the agent is enabled and warped.
             // Otherwise Warp would act on an inactive or misplaced agent.

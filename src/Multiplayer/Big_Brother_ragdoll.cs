@@ -50,6 +50,9 @@ namespace Devolution.Multiplayer
             // The copy sits under an unscaled root, so the source's world scale is given as local
             // scale to keep the same size.
             body.transform.localScale = source.transform.lossyScale;
+            // Colliders copied from the source, such as a character controller, are switched off, so only the
+            // ragdoll's own capsules and the pavement collide.
+            foreach (Collider copied in body.GetComponentsInChildren<Collider>(true)) copied.enabled = false;
             Animator rig = body.GetComponentInChildren<Animator>();
             head = rig.GetBoneTransform(HumanBodyBones.Head);
             // The animator is turned off after the head bone is read; otherwise it would keep

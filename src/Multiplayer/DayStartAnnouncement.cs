@@ -48,9 +48,9 @@ namespace Devolution.Multiplayer
                 if (sound.isPlaying) sound.Stop();
                 return;
             }
-            // While the tutorial runs, the day is not observed. This keeps the card from being
-            // shown under tutorial UI.
-            if (world.Tutorial.Active) return;
+            // While the tutorial runs, the day is not observed and a running card is hidden. This
+            // keeps the card from being shown under tutorial UI.
+            if (world.Tutorial.Active) { age = -1f; return; }
             if (world.Day.DayNumber != observedDay)
             {
                 observedDay = world.Day.DayNumber;

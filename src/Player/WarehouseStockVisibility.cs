@@ -69,6 +69,15 @@ namespace Devolution.Player
             {
                 SetCamera(camera);
             }
+            // Bands change only with the distance to an item's start position, so a hidden item that a player
+            // has since touched is shown here.
+            for (int i = 0; i < stock.Length; i++)
+            {
+                if (hidden[i] && (stock[i].Paid || stock[i].Owner != ulong.MaxValue || stock[i].Dynamic))
+                {
+                    SetHidden(i, false);
+                }
+            }
         }
 
         private void SetCamera(Camera camera)
