@@ -132,8 +132,8 @@ namespace Devolution.Effects
                 engine.Play(); running = true;
             }
             // Kiosk volume rises with speed from 0.025 at rest to 0.045 at 12 m/s and above.
-            float target_volume = kiosk ? Mathf.Lerp(.025f, .045f, velocity.magnitude / 12f) : .12f;
-            engine.volume = Mathf.MoveTowards(engine.volume, target_volume, dt * .12f);
+            float targetVolume = kiosk ? Mathf.Lerp(.025f, .045f, velocity.magnitude / 12f) : .12f;
+            engine.volume = Mathf.MoveTowards(engine.volume, targetVolume, dt * .12f);
             if (!horn) return;
             horn.pitch = DopplerPitch;
             var ears = transform.InverseTransformPoint(earPoint);
