@@ -53,27 +53,27 @@ namespace Devolution.Effects
 
         AudioSource CreateSource(string label, AudioClip clip, bool loop, int priority)
         {
-            var source = new GameObject(label).transform;
-            source.SetParent(transform, false);
-            source.localPosition = new Vector3(0f, .75f, 1f);
-            var result = source.gameObject.AddComponent<AudioSource>();
-            result.clip = clip;
-            result.playOnAwake = false;
-            result.loop = loop;
-            result.spatialBlend = 1f;
+            var child = new GameObject(label).transform;
+            child.SetParent(transform, false);
+            child.localPosition = new Vector3(0f, .75f, 1f);
+            var source = child.gameObject.AddComponent<AudioSource>();
+            source.clip = clip;
+            source.playOnAwake = false;
+            source.loop = loop;
+            source.spatialBlend = 1f;
             // Built-in doppler is off because pitch shift is computed by hand in LateUpdate.
-            result.dopplerLevel = 0f;
-            result.minDistance = 2f;
-            result.maxDistance = 65f;
-            result.rolloffMode = AudioRolloffMode.Custom;
+            source.dopplerLevel = 0f;
+            source.minDistance = 2f;
+            source.maxDistance = 65f;
+            source.rolloffMode = AudioRolloffMode.Custom;
             // Curve keys are fractions of maxDistance 65: full volume to 2 m, 0.38 at 8 m, 0.10 at
             // 20 m, silent at 65 m.
-            result.SetCustomCurve(AudioSourceCurveType.CustomRolloff, new AnimationCurve(
+            source.SetCustomCurve(AudioSourceCurveType.CustomRolloff, new AnimationCurve(
                 new Keyframe(0f, 1f), new Keyframe(2f/65f, 1f), new Keyframe(8f/65f, .38f),
                 new Keyframe(20f/65f, .10f), new Keyframe(45f/65f, .018f), new Keyframe(1f, 0f)));
-            result.volume = 0f;
-            result.priority = priority;
-            return result;
+            source.volume = 0f;
+            source.priority = priority;
+            return source;
         }
 
         Transform FindListener()
