@@ -77,8 +77,7 @@ namespace Devolution.Effects
         {
             HighwayTraffic traffic = WorldSync.Instance != null ? WorldSync.Instance.Traffic : FindAnyObjectByType<HighwayTraffic>();
             HighwayTraffic.Car hit = traffic != null && carId >= 0 && carId < traffic.Cars.Length ? traffic.Cars[carId] : null;
-            Vector3 exact = Vector3.ProjectOnPlane(directionOverride.sqrMagnitude > .01f ? directionOverride : direction, Vector3.up);
-            Vector3 flat = exact.normalized;
+            Vector3 flat = Vector3.ProjectOnPlane(directionOverride.sqrMagnitude > .01f ? directionOverride : direction, Vector3.up).normalized;
             // A zero or vertical hit direction projects to nothing, so the player's facing is used
             // instead to keep the launch and LookRotation valid.
             if (flat.sqrMagnitude < .1f) flat = transform.forward;
@@ -137,8 +136,7 @@ namespace Devolution.Effects
             // stored so Finish restores exactly what was visible.
             for (int i = 0; i < originalRenderers.Length; i++) { rendererEnabled[i] = originalRenderers[i].enabled; originalRenderers[i].enabled = false; }
             BuildRagdoll(visibleAnimator);
-            Vector3 adjust = state.Position - transform.position;
-            visual.transform.position += adjust;
+            visual.transform.position += state.Position - transform.position;
             ApplyVelocity(state.InitialVelocity, state.Spin * .2f);
             CreateWreck();
             HighwayTraffic traffic = WorldSync.Instance != null ? WorldSync.Instance.Traffic : FindAnyObjectByType<HighwayTraffic>();
@@ -456,9 +454,8 @@ namespace Devolution.Effects
             float distance = wanted.magnitude;
             if (Physics.SphereCast(focus, .2f, wanted.normalized, out RaycastHit blocker, distance, GameplayMask, QueryTriggerInteraction.Ignore))
                 distance = Mathf.Max(.25f, blocker.distance - .12f);
-            Vector3 want = focus + wanted.normalized * distance;
             // An exponential factor makes the smoothing independent of frame rate.
-            view.transform.position = Vector3.Lerp(view.transform.position, want, 1 - Mathf.Exp(-Time.deltaTime * 12));
+            view.transform.position = Vector3.Lerp(view.transform.position, focus + wanted.normalized * distance, 1 - Mathf.Exp(-Time.deltaTime * 12));
             view.transform.rotation = Quaternion.LookRotation(focus - view.transform.position, Vector3.up);
             // The shake decays linearly to zero .25 s after launch, from a .07 m amplitude.
             float shake = launched ? Mathf.Max(0, 1 - (age - state.LaunchDelay) / .25f) * .07f : 0;
