@@ -114,7 +114,7 @@ namespace Devolution.CarMechanic
             OutOfPatience = true;
             WrongUntil = 0d;
             // The angry reply stays up for three seconds after the customer gives up.
-            FarewellUntil = Clock + 3d;
+            FarewellUntil = Clock + FarewellDuration;
             // If the vehicle cannot play its patience action, it leaves right away.
             if (!vehicle.TryBeginPatienceAction()) vehicle.BeginDeparture();
         }
