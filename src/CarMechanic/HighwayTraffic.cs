@@ -131,7 +131,7 @@ namespace Devolution.CarMechanic
                 waiting[lane] = new Queue<Car>();
                 // Every lane has its own entry schedule.
                 nextEntryTick[lane] = FirstEntryTicks[lane];
-                for (int i = 0; i < 12; i++)
+                for (int i = 0; i < CarsPerLane; i++)
                 {
                     float direction = lane % 2 == 0 ? -1f : 1f;
                     // Offsets are given for a 600 m road and scaled to roadLength; even lanes
@@ -158,7 +158,7 @@ namespace Devolution.CarMechanic
                     }
                     // Ids are lane*12+i, so they index both cars and hideCrashUntil, each of which
                     // holds 60 entries.
-                    int id = lane * 12 + i;
+                    int id = lane * CarsPerLane + i;
                     float cruise = ScheduledSpeed(lane, id, 0);
                     cars[id] = new Car
                     {
