@@ -117,7 +117,7 @@ void Update(){
  // Damage lands at 45% of the attack clip, and only if the target is still eligible and in reach.
  if(strikePending&&Clock-StrikeAt>=motion.attack.length*.45F){
   // Species 0 gives up and returns once its bite takes the target out.
-  strikePending=false;if(Eligible(target)&&InReach(target)){var hitPlayer=target;int damage=species==0?45:species==5?60:species==4?25:35;if(hitPlayer.TakeCombatDamage(damage,(target.transform.position-Position).normalized)){Hits++;if(species==0&&!Eligible(target)){BeginReturn();return;}}}
+  strikePending=false;if(Eligible(target)&&InReach(target)){int damage=species==0?45:species==5?60:species==4?25:35;if(target.TakeCombatDamage(damage,(target.transform.position-Position).normalized)){Hits++;if(species==0&&!Eligible(target)){BeginReturn();return;}}}
  }
  // The attack clip plays to the end before movement or a new strike.
  if(Phase==AttackPhase.Attacking&&Clock-StrikeAt<motion.attack.length)return;
