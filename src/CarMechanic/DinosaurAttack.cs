@@ -10,7 +10,7 @@ namespace Devolution.CarMechanic
 /// </summary>
 public sealed class DinosaurAttack:MonoBehaviour{public enum AttackPhase:byte{Seated,Chasing=2,Attacking,Dead,Returning}
 /// <summary>
-/// ulong.MaxValue means no target; Target() writes the same sentinel as unchecked((ulong)-1).
+/// ulong.MaxValue means no target.
 /// </summary>
 public ulong TargetId{get;private set;}=ulong.MaxValue;CarMechanicArrivalVehicle vehicle;Devolution.Combat.HighwayOccupant traffic;DinosaurVehiclePresentation presentation;
 GameObject actor;DinosaurMotion motion;NavMeshAgent agent;int species=-1;float nextPath,nextStrike;bool strikePending,attackFinished;
@@ -89,7 +89,7 @@ Devolution.Multiplayer.NetworkPlayer Target(){
  Devolution.Multiplayer.NetworkPlayer selected=null;float best=float.PositiveInfinity;
  // Ties on distance go to the lowest client id, which makes the choice deterministic.
  foreach(var player in Devolution.Multiplayer.NetworkPlayer.Players.Values)if(Eligible(player)){float d=(player.transform.position-Position).sqrMagnitude;if(d<best||(d==best&&(selected==null||player.OwnerClientId<selected.OwnerClientId))){best=d;selected=player;}}
- TargetId=selected!=null?selected.OwnerClientId:unchecked((ulong)-1);return selected;
+ TargetId=selected!=null?selected.OwnerClientId:ulong.MaxValue;return selected;
 }
 bool InReach(Devolution.Multiplayer.NetworkPlayer player){
  // The reach test is horizontal, and a height difference over 2 m is never in reach.
