@@ -194,11 +194,11 @@ namespace Devolution.CarMechanic
                 return;
             }
 
-            Vector3 flat = target.transform.position - Position;
-            Vector3 horizontal = Vector3.ProjectOnPlane(flat, Vector3.up);
+            Vector3 offset = target.transform.position - Position;
+            Vector3 horizontal = Vector3.ProjectOnPlane(offset, Vector3.up);
             // Close means within 1.25 horizontally, less than 1.5 of height difference, and a
             // clear line of sight. Standing next to a player through a wall does not count.
-            bool close = horizontal.magnitude <= 1.25f && Mathf.Abs(flat.y) < 1.5f && CanReach(target);
+            bool close = horizontal.magnitude <= 1.25f && Mathf.Abs(offset.y) < 1.5f && CanReach(target);
             agent.isStopped = close;
             Phase = close ? AttackPhase.Attacking : AttackPhase.Chasing;
             if (close)
