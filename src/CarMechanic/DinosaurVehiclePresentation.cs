@@ -180,7 +180,7 @@ namespace Devolution.CarMechanic
         /// Each signal keeps its original active state, so disabling the banana restores it instead
         /// of forcing every lamp on.
         /// </summary>
-        private readonly List<(GameObject b, bool was)> signals = new();
+        private readonly List<(GameObject signal, bool wasActive)> signals = new();
         private GameObject banana;
         private Renderer[] normal;
         private BoxCollider hull;
@@ -211,7 +211,7 @@ namespace Devolution.CarMechanic
             }
             IsBanana = enabled;
             // The Banana Car uses its own lights; park the shared signals.
-            foreach ((GameObject b, bool was) in signals) b.SetActive(!enabled && was);
+            foreach ((GameObject signal, bool wasActive) in signals) signal.SetActive(!enabled && wasActive);
             foreach (Renderer r in normal) r.enabled = !enabled;
             if (banana != null) banana.SetActive(enabled);
             if (hull != null) { hull.center = enabled ? new Vector3(0f, 0.65f, 0f) : originalCenter;
