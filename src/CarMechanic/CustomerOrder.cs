@@ -238,11 +238,11 @@ namespace Devolution.CarMechanic
             // 12-15, 15-20, 20-30.
             int floor = items == 1 ? MinimumPayout : items == 2 ? 15 : 20;
             int maximum = items == 1 ? 15 : items == 2 ? 20 : MaximumPayout;
-            float bossFloor = items == 1 ? 10 : items == 2 ? 18 : 26;
-            // Retail price is mapped from items*2 up to bossFloor onto the floor..maximum band for
+            float retailCeiling = items == 1 ? 10 : items == 2 ? 18 : 26;
+            // Retail price is mapped from items*2 up to retailCeiling onto the floor..maximum band for
             // that item count, and InverseLerp clamps outside it. Example: two items retailing 11
             // give t = (11-4)/(18-4) = 0.5, so the payout is 17.5, which rounds to 18.
-            return Mathf.RoundToInt(Mathf.Lerp(floor, maximum, Mathf.InverseLerp(items * 2, bossFloor, retail)));
+            return Mathf.RoundToInt(Mathf.Lerp(floor, maximum, Mathf.InverseLerp(items * 2, retailCeiling, retail)));
         }
 
         static string OrderLabel(ProductKind kind) => (kind == ProductKind.RoastedChicken ? "chicken" : ProductEconomy.DisplayName(kind)).ToLowerInvariant();
