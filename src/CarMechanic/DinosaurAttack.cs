@@ -172,9 +172,9 @@ public static bool CanOrder(int species,Devolution.Player.ProductKind product)=>
 public static void SelectProducts(int species,int visit,int seed,out Devolution.Player.ProductKind first,out Devolution.Player.ProductKind second,out Devolution.Player.ProductKind third){
  // Multiplying the visit by 397 varies the order per visit with a shared seed; 1 to 3 items are
  // ordered, and unused slots are None.
- var categories=(Devolution.Player.ProductKind[])(Carnivore(species)?Meat:Plants).Clone();var random=new System.Random(seed+visit*397);
- for(int i=categories.Length-1;i>0;i--){int select=random.Next(i+1);(categories[i],categories[select])=(categories[select],categories[i]);}
- int count=random.Next(1,4);first=categories[0];second=count>=2?categories[1]:Devolution.Player.ProductKind.None;third=count==3?categories[2]:Devolution.Player.ProductKind.None;
+ var products=(Devolution.Player.ProductKind[])(Carnivore(species)?Meat:Plants).Clone();var random=new System.Random(seed+visit*397);
+ for(int i=products.Length-1;i>0;i--){int select=random.Next(i+1);(products[i],products[select])=(products[select],products[i]);}
+ int count=random.Next(1,4);first=products[0];second=count>=2?products[1]:Devolution.Player.ProductKind.None;third=count==3?products[2]:Devolution.Player.ProductKind.None;
 }
 /// <summary>
 /// Successive visits step the hue by about 0.382, so neighbouring cars differ in colour.
