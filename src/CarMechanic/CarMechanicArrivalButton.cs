@@ -42,7 +42,7 @@ namespace Devolution.CarMechanic
         {
             // This object is only a source: it stays hidden and without collision.
             foreach (var renderer in GetComponentsInChildren<Renderer>(true)) renderer.enabled = false;
-            foreach (var body in GetComponentsInChildren<Collider>(true)) body.enabled = false;
+            foreach (var collider in GetComponentsInChildren<Collider>(true)) collider.enabled = false;
 
             // Without a kiosk vehicle the array stays null and every scheduler method does
             // nothing.
