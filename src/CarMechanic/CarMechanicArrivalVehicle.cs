@@ -18,7 +18,7 @@ namespace Devolution.CarMechanic
         [SerializeField, Min(0.5f)] private float arrivalDuration = 5f;
         public int DriverHealth { get; private set; } = 100;
         public const int PlayerBoundaryLayer = 11;
-        public const int ObstacleMask = ~(1 << 10 | 1 << PlayerBoundaryLayer);
+        public const int ObstacleMask = ~(1 << TrafficCrashPresentation.CosmeticLayer | 1 << PlayerBoundaryLayer);
         private const int SamplesPerSection = 80;
         private const float BananaCustomerChance = .5f;
         public const float DepartureStallTimeout = 15f;

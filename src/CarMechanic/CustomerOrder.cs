@@ -4,6 +4,7 @@ using Unity.Netcode;
 using UnityEngine;
 using Devolution.Multiplayer;
 using Devolution.Player;
+using Devolution.Effects;
 
 namespace Devolution.CarMechanic
 {
@@ -135,7 +136,7 @@ namespace Devolution.CarMechanic
             if (toDriver.magnitude > 3.5f || Vector3.Dot(look.normalized, toDriver.normalized) < 0.65f) return false;
             // Layer 10 is left out of the test; any other hit that is not part of this vehicle or
             // the player blocks the interaction.
-            foreach (RaycastHit hit in Physics.RaycastAll(eye, toDriver.normalized, toDriver.magnitude, ~(1 << 10), QueryTriggerInteraction.Ignore))
+            foreach (RaycastHit hit in Physics.RaycastAll(eye, toDriver.normalized, toDriver.magnitude, TrafficCrashPresentation.GameplayMask, QueryTriggerInteraction.Ignore))
                 if (!hit.transform.IsChildOf(transform) && (player == null || !hit.transform.IsChildOf(player))) return false;
             return true;
         }
@@ -260,7 +261,7 @@ namespace Devolution.CarMechanic
             Camera camera = player != null ? player.ViewCamera : Camera.main;
             if (camera == null || Vector3.Distance(camera.transform.position, vehicle.DriverPosition) > 3.5f) return;
             Vector3 toDriver = vehicle.DriverPosition - camera.transform.position;
-            foreach (RaycastHit hit in Physics.RaycastAll(camera.transform.position, toDriver.normalized, toDriver.magnitude, ~(1 << 10), QueryTriggerInteraction.Ignore))
+            foreach (RaycastHit hit in Physics.RaycastAll(camera.transform.position, toDriver.normalized, toDriver.magnitude, TrafficCrashPresentation.GameplayMask, QueryTriggerInteraction.Ignore))
                 if (!hit.transform.IsChildOf(transform) && (player == null || !hit.transform.IsChildOf(player.transform))) return;
             Vector3 screen = camera.WorldToScreenPoint(vehicle.DriverPosition);
             if (screen.z <= 0 || screen.x < 0 || screen.x > Screen.width || screen.y < 0 || screen.y > Screen.height) return;

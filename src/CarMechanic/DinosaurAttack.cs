@@ -97,7 +97,7 @@ bool InReach(Devolution.Multiplayer.NetworkPlayer player){
  Vector3 eye=Position+Vector3.up*(species==4?.6F:1.45F),target=player.EyePosition;
  // Layer 10 is excluded, and hits on the dinosaur's own car or the target player do not block the
  // bite.
- foreach(var hit in Physics.RaycastAll(eye,(target-eye).normalized,Vector3.Distance(eye,target),~(1<<10),QueryTriggerInteraction.Ignore))
+ foreach(var hit in Physics.RaycastAll(eye,(target-eye).normalized,Vector3.Distance(eye,target),Devolution.Effects.TrafficCrashPresentation.GameplayMask,QueryTriggerInteraction.Ignore))
    if(!hit.transform.IsChildOf(transform)&&!hit.transform.IsChildOf(player.transform))return false;
  return true;
 }

@@ -479,7 +479,7 @@ namespace Devolution.CarMechanic
             var half = car.Collider.size * 0.5f;
             half.z += distance * 0.5f;
             int hit = Physics.OverlapBoxNonAlloc(center, half, impacts, car.Transform.rotation,
-                ~(1 << 10), QueryTriggerInteraction.Ignore);
+                TrafficCrashPresentation.GameplayMask, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < hit; i++)
             {
                 var collider = impacts[i];

@@ -1,4 +1,5 @@
 using Devolution.Combat;
+using Devolution.Effects;
 using Devolution.Multiplayer;
 using Unity.Netcode;
 using UnityEngine;
@@ -233,7 +234,7 @@ namespace Devolution.CarMechanic
             Vector3 to = target.transform.position + Vector3.up * .8f;
             // Layer 10 is excluded and triggers are ignored. Colliders belonging to the walker or
             // the target do not block.
-            foreach (RaycastHit hit in Physics.RaycastAll(from, (to - from).normalized, Vector3.Distance(from, to), ~(1 << 10), QueryTriggerInteraction.Ignore))
+            foreach (RaycastHit hit in Physics.RaycastAll(from, (to - from).normalized, Vector3.Distance(from, to), TrafficCrashPresentation.GameplayMask, QueryTriggerInteraction.Ignore))
             {
                 if (!hit.transform.IsChildOf(walker.transform) && !hit.transform.IsChildOf(target.transform))
                 {
