@@ -8,6 +8,6 @@ namespace Devolution.CarMechanic
         /// <summary>The City, where the tutorial customer and the full "boss" order come.</summary>
         public const int CarMechanicMap = 0;
         /// <summary>The Forest, whose caveman customers raid the shop when their patience runs out.</summary>
-        public const int ProhibitedMap = 1;
+        public const int ForestMap = 1;
     }
 }

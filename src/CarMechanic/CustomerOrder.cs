@@ -20,8 +20,8 @@ namespace Devolution.CarMechanic
         public const double CavemanPatienceDuration = 50d;
         public const double DinosaurPatienceDuration = 40d;
         public bool IsTutorialCustomer => vehicle != null && vehicle.VisitIndex == 0 && WorldSync.Instance != null && WorldSync.Instance.CurrentMap == CityDefinition.CarMechanicMap && WorldSync.Instance.Tutorial != null && WorldSync.Instance.Tutorial.Phase == ShopTutorial.Step.ServeCustomer;
-        public bool IsCaveman => WorldSync.Instance != null && WorldSync.Instance.CurrentMap == CityDefinition.ProhibitedMap && vehicle != null && !vehicle.IsMonkey;
-        public double VisitPatienceDuration => vehicle != null && vehicle.IsDinosaur ? DinosaurPatienceDuration : WorldSync.Instance != null && WorldSync.Instance.CurrentMap == CityDefinition.ProhibitedMap ? CavemanPatienceDuration : PatienceDuration;
+        public bool IsCaveman => WorldSync.Instance != null && WorldSync.Instance.CurrentMap == CityDefinition.ForestMap && vehicle != null && !vehicle.IsMonkey;
+        public double VisitPatienceDuration => vehicle != null && vehicle.IsDinosaur ? DinosaurPatienceDuration : WorldSync.Instance != null && WorldSync.Instance.CurrentMap == CityDefinition.ForestMap ? CavemanPatienceDuration : PatienceDuration;
         public ProductKind ThirdItem { get; private set; }
         public int ItemCount => 1 + (SecondItem != ProductKind.None ? 1 : 0) + (ThirdItem != ProductKind.None ? 1 : 0);
         public bool HasFirstItem { get; private set; }
