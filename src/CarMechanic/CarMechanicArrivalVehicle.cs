@@ -135,7 +135,7 @@ namespace Devolution.CarMechanic
         {
             visitIndex = Mathf.Max(0, customerVisitIndex);
             DriverHealth = IsDinosaur ? DinosaurCatalog.HealthFor(DinosaurSpecies) : 100; if (Order == null) Order = TryGetComponent(out CustomerOrder order) ? order : gameObject.AddComponent<CustomerOrder>(); if (Raid == null) Raid = TryGetComponent(out CavemanRaid raid) ? raid : gameObject.AddComponent<CavemanRaid>(); if (Monkey == null) Monkey = TryGetComponent(out MonkeyAttack monkey) ? monkey : gameObject.AddComponent<MonkeyAttack>(); if (Dinosaur == null) Dinosaur = TryGetComponent(out DinosaurAttack dinosaur) ? dinosaur : gameObject.AddComponent<DinosaurAttack>(); if (forestPresentation == null) forestPresentation = TryGetComponent(out ForestVehiclePresentation forest) ? forest : gameObject.AddComponent<ForestVehiclePresentation>(); Raid.ResetVisit(true); Monkey.ResetVisit(true); Dinosaur?.ResetVisit();
-            IsMonkey = WorldSync.Instance != null && WorldSync.Instance.CurrentMap == 1 && UnityEngine.Random.value < BananaCustomerChance; Order.ConfigureForVisit(visitIndex); ApplyCustomerPresentation(visitIndex);
+            IsMonkey = WorldSync.Instance != null && WorldSync.Instance.CurrentMap == CityDefinition.ForestMap && UnityEngine.Random.value < BananaCustomerChance; Order.ConfigureForVisit(visitIndex); ApplyCustomerPresentation(visitIndex);
         }
 
         /// <summary>Returns the pooled vehicle to its arrival route.</summary>
@@ -150,7 +150,7 @@ namespace Devolution.CarMechanic
             ReleaseJunction(); bool atWindow = IsAtWindow;
             // Only the authority rolls the banana customer, so peers never pick a different
             // customer than the shared one.
-            Raid?.ResetVisit(true); Monkey?.ResetVisit(true); Dinosaur?.ResetVisit(); DriverHealth = IsDinosaur ? DinosaurCatalog.HealthFor(DinosaurSpecies) : 100; if (MultiplayerSession.WorldAuthority) IsMonkey = WorldSync.Instance != null && WorldSync.Instance.CurrentMap == 1 && UnityEngine.Random.value < BananaCustomerChance;
+            Raid?.ResetVisit(true); Monkey?.ResetVisit(true); Dinosaur?.ResetVisit(); DriverHealth = IsDinosaur ? DinosaurCatalog.HealthFor(DinosaurSpecies) : 100; if (MultiplayerSession.WorldAuthority) IsMonkey = WorldSync.Instance != null && WorldSync.Instance.CurrentMap == CityDefinition.ForestMap && UnityEngine.Random.value < BananaCustomerChance;
             // Clearing displayedVisit forces the presentation to rebuild for the new world.
             displayedVisit = -1; ApplyCustomerPresentation(Mathf.Max(0, visitIndex));
             if (MultiplayerSession.WorldAuthority && Order != null) Order.ConfigureForVisit(Mathf.Max(0, visitIndex));
@@ -436,7 +436,7 @@ namespace Devolution.CarMechanic
         private float DrivingAcceleration => acceleration * Pace * Pace;
         private float DrivingBraking => braking * Pace * Pace;
         public float EntrySpeed => route.Length == 0 ? 0f : route[0].speedLimit * .7f * Pace;
-        public bool IsOpeningCustomer => visitIndex == 1 && WorldSync.Instance != null && WorldSync.Instance.CurrentMap == 0 && WorldSync.Instance.Day.DayNumber == 1;
+        public bool IsOpeningCustomer => visitIndex == 1 && WorldSync.Instance != null && WorldSync.Instance.CurrentMap == CityDefinition.CarMechanicMap && WorldSync.Instance.Day.DayNumber == 1;
 
         public float RouteLength => distances == null ? 0 : distances[distances.Length - 1];
         public float DistanceTravelled => travelled;
@@ -499,7 +499,7 @@ namespace Devolution.CarMechanic
 
         private void ApplyCustomerPresentation(int customerVisitIndex)
         {
-            int style = customerCharacters != null && customerCharacters.Length > 0 ? customerVisitIndex % customerCharacters.Length : -1; bool forest = WorldSync.Instance != null && WorldSync.Instance.CurrentMap == 1;
+            int style = customerCharacters != null && customerCharacters.Length > 0 ? customerVisitIndex % customerCharacters.Length : -1; bool forest = WorldSync.Instance != null && WorldSync.Instance.CurrentMap == CityDefinition.ForestMap;
             // Equal visit indices alone do not prove unchanged presentation; also require the presented map,
             // the banana state and the required child references.
             if (displayedVisit == customerVisitIndex && displayedMap == (IsDinosaur ? 2 : forest ? 1 : 0) && displayedMonkey == IsMonkey && (driverHead != null || IsDinosaur)) return;

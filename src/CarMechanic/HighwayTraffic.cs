@@ -99,7 +99,7 @@ namespace Devolution.CarMechanic
         public int LaneCount => WorldSync.Instance != null && WorldSync.Instance.Maps != null &&
             !WorldSync.Instance.Maps.TrafficEnabled ? 0
             : MultiplayerSession.Instance != null && MultiplayerSession.Instance.TitleTrafficPreview ||
-                (WorldSync.Instance != null && (WorldSync.Instance.CurrentMap == 1 || WorldSync.Instance.Day.DayNumber > 1)) ? 5 : 3;
+                (WorldSync.Instance != null && (WorldSync.Instance.CurrentMap == CityDefinition.ForestMap || WorldSync.Instance.Day.DayNumber > 1)) ? 5 : 3;
         public float MinimumZ => roadCenterZ - roadLength * 0.5f;
         public float MaximumZ => roadCenterZ + roadLength * 0.5f;
 

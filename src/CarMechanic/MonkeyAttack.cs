@@ -160,7 +160,7 @@ namespace Devolution.CarMechanic
             }
             // The attack only runs while the day is open on map 1. Leaving that state ends the
             // whole visit and clears its counters.
-            if (WorldSync.Instance == null || !WorldSync.Instance.Day.IsOpen || WorldSync.Instance.CurrentMap != 1)
+            if (WorldSync.Instance == null || !WorldSync.Instance.Day.IsOpen || WorldSync.Instance.CurrentMap != CityDefinition.ForestMap)
             {
                 ResetVisit();
                 return;

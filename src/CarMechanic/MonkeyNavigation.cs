@@ -34,7 +34,7 @@ namespace Devolution.CarMechanic
             Clear();
             map = current;
             data = Resources.Load<NavMeshData>("Monkeys/ForestNavigation");
-            if (current == 1 && data != null)
+            if (current == CityDefinition.ForestMap && data != null)
             {
                 instance = NavMesh.AddNavMeshData(data);
             }
