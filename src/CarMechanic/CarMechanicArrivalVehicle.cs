@@ -18,7 +18,7 @@ namespace Devolution.CarMechanic
         [SerializeField, Min(0.5f)] private float arrivalDuration = 5f;
         public int DriverHealth { get; private set; } = 100;
         public const int PlayerBoundaryLayer = 11;
-        public const int ObstacleMask = ~(1 << 10 | 1 << PlayerBoundaryLayer);
+        public const int ObstacleMask = ~(1 << TrafficCrashPresentation.CosmeticLayer | 1 << PlayerBoundaryLayer);
         private const int SamplesPerSection = 80;
         private const float BananaCustomerChance = .5f;
         public const float DepartureStallTimeout = 15f;
@@ -135,7 +135,7 @@ namespace Devolution.CarMechanic
         {
             visitIndex = Mathf.Max(0, customerVisitIndex);
             DriverHealth = IsDinosaur ? DinosaurCatalog.HealthFor(DinosaurSpecies) : 100; if (Order == null) Order = TryGetComponent(out CustomerOrder order) ? order : gameObject.AddComponent<CustomerOrder>(); if (Raid == null) Raid = TryGetComponent(out CavemanRaid raid) ? raid : gameObject.AddComponent<CavemanRaid>(); if (Monkey == null) Monkey = TryGetComponent(out MonkeyAttack monkey) ? monkey : gameObject.AddComponent<MonkeyAttack>(); if (Dinosaur == null) Dinosaur = TryGetComponent(out DinosaurAttack dinosaur) ? dinosaur : gameObject.AddComponent<DinosaurAttack>(); if (forestPresentation == null) forestPresentation = TryGetComponent(out ForestVehiclePresentation forest) ? forest : gameObject.AddComponent<ForestVehiclePresentation>(); Raid.ResetVisit(true); Monkey.ResetVisit(true); Dinosaur?.ResetVisit();
-            IsMonkey = WorldSync.Instance != null && WorldSync.Instance.CurrentMap == 1 && UnityEngine.Random.value < BananaCustomerChance; Order.ConfigureForVisit(visitIndex); ApplyCustomerPresentation(visitIndex);
+            IsMonkey = WorldSync.Instance != null && WorldSync.Instance.CurrentMap == CityDefinition.ForestMap && UnityEngine.Random.value < BananaCustomerChance; Order.ConfigureForVisit(visitIndex); ApplyCustomerPresentation(visitIndex);
         }
 
         /// <summary>Returns the pooled vehicle to its arrival route.</summary>
@@ -150,7 +150,7 @@ namespace Devolution.CarMechanic
             ReleaseJunction(); bool atWindow = IsAtWindow;
             // Only the authority rolls the banana customer, so peers never pick a different
             // customer than the shared one.
-            Raid?.ResetVisit(true); Monkey?.ResetVisit(true); Dinosaur?.ResetVisit(); DriverHealth = IsDinosaur ? DinosaurCatalog.HealthFor(DinosaurSpecies) : 100; if (MultiplayerSession.WorldAuthority) IsMonkey = WorldSync.Instance != null && WorldSync.Instance.CurrentMap == 1 && UnityEngine.Random.value < BananaCustomerChance;
+            Raid?.ResetVisit(true); Monkey?.ResetVisit(true); Dinosaur?.ResetVisit(); DriverHealth = IsDinosaur ? DinosaurCatalog.HealthFor(DinosaurSpecies) : 100; if (MultiplayerSession.WorldAuthority) IsMonkey = WorldSync.Instance != null && WorldSync.Instance.CurrentMap == CityDefinition.ForestMap && UnityEngine.Random.value < BananaCustomerChance;
             // Clearing displayedVisit forces the presentation to rebuild for the new world.
             displayedVisit = -1; ApplyCustomerPresentation(Mathf.Max(0, visitIndex));
             if (MultiplayerSession.WorldAuthority && Order != null) Order.ConfigureForVisit(Mathf.Max(0, visitIndex));
@@ -436,7 +436,7 @@ namespace Devolution.CarMechanic
         private float DrivingAcceleration => acceleration * Pace * Pace;
         private float DrivingBraking => braking * Pace * Pace;
         public float EntrySpeed => route.Length == 0 ? 0f : route[0].speedLimit * .7f * Pace;
-        public bool IsOpeningCustomer => visitIndex == 1 && WorldSync.Instance != null && WorldSync.Instance.CurrentMap == 0 && WorldSync.Instance.Day.DayNumber == 1;
+        public bool IsOpeningCustomer => visitIndex == 1 && WorldSync.Instance != null && WorldSync.Instance.CurrentMap == CityDefinition.CarMechanicMap && WorldSync.Instance.Day.DayNumber == 1;
 
         public float RouteLength => distances == null ? 0 : distances[distances.Length - 1];
         public float DistanceTravelled => travelled;
@@ -499,7 +499,7 @@ namespace Devolution.CarMechanic
 
         private void ApplyCustomerPresentation(int customerVisitIndex)
         {
-            int style = customerCharacters != null && customerCharacters.Length > 0 ? customerVisitIndex % customerCharacters.Length : -1; bool forest = WorldSync.Instance != null && WorldSync.Instance.CurrentMap == 1;
+            int style = customerCharacters != null && customerCharacters.Length > 0 ? customerVisitIndex % customerCharacters.Length : -1; bool forest = WorldSync.Instance != null && WorldSync.Instance.CurrentMap == CityDefinition.ForestMap;
             // Equal visit indices alone do not prove unchanged presentation; also require the presented map,
             // the banana state and the required child references.
             if (displayedVisit == customerVisitIndex && displayedMap == (IsDinosaur ? 2 : forest ? 1 : 0) && displayedMonkey == IsMonkey && (driverHead != null || IsDinosaur)) return;
@@ -641,8 +641,8 @@ namespace Devolution.CarMechanic
         {
             Position = transform.position, Rotation = transform.rotation, Active = gameObject.activeSelf,
             Speed = speed, Distance = travelled, Arriving = isArriving, Yielding = IsYielding, HeadTime = headTurnElapsed, Indicator = networkIndicator, LeftIndicator = networkLeftIndicator, Brake = networkBrake, Departing = isDeparting, Departed = departed, VisitIndex = visitIndex, DriverHealth = DriverHealth,
-            IsMonkey = IsMonkey, DinosaurPhase = (byte)(Dinosaur != null ? (int)Dinosaur.Phase : 0), DinosaurPosition = Dinosaur != null ? Dinosaur.Position : Vector3.zero, DinosaurRotation = Dinosaur != null ? Dinosaur.Rotation : Quaternion.identity, DinosaurPhaseAt = Dinosaur != null ? Dinosaur.PhaseAt : 0, DinosaurStrikeAt = Dinosaur != null ? Dinosaur.StrikeAt : 0, DinosaurTarget = Dinosaur != null ? (ulong)Dinosaur.TargetId : ulong.MaxValue, DinosaurHits = Dinosaur != null ? Dinosaur.Hits : 0, DinosaurJumpStart = Dinosaur != null ? Dinosaur.JumpStart : Vector3.zero, DinosaurJumpEnd = Dinosaur != null ? Dinosaur.JumpEnd : Vector3.zero,
-            MonkeyPhase = (byte)(Monkey != null ? (int)Monkey.Phase : 0), MonkeyPosition = Monkey != null ? Monkey.Position : Vector3.zero, MonkeyRotation = Monkey != null ? Monkey.Rotation : Quaternion.identity, MonkeyGoalComplete = Monkey != null && Monkey.GoalComplete, MonkeyTarget = Monkey != null ? (ulong)Monkey.TargetId : ulong.MaxValue, MonkeyHits = Monkey != null ? Monkey.Hits : 0, MonkeyPunchAt = Monkey != null ? Monkey.PunchAt : 0, FirstItem = Order != null ? Order.FirstItem : Player.ProductKind.RoastedChicken, SecondItem = Order != null ? Order.SecondItem : Player.ProductKind.Peanut, ThirdItem = Order != null ? Order.ThirdItem : Player.ProductKind.None, HasThirdItem = Order != null && Order.HasThirdItem, HasFirstItem = Order != null && Order.HasFirstItem, HasSecondItem = Order != null && Order.HasSecondItem, WrongUntil = Order != null ? Order.WrongUntil : 0, PatienceEndsAt = Order != null ? Order.PatienceEndsAt : 0, FarewellUntil = Order != null ? Order.FarewellUntil : 0, OutOfPatience = Order != null && Order.OutOfPatience,
+            IsMonkey = IsMonkey, DinosaurPhase = (byte)(Dinosaur != null ? (int)Dinosaur.Phase : 0), DinosaurPosition = Dinosaur != null ? Dinosaur.Position : Vector3.zero, DinosaurRotation = Dinosaur != null ? Dinosaur.Rotation : Quaternion.identity, DinosaurPhaseAt = Dinosaur != null ? Dinosaur.PhaseAt : 0, DinosaurStrikeAt = Dinosaur != null ? Dinosaur.StrikeAt : 0, DinosaurTarget = Dinosaur != null ? Dinosaur.TargetId : ulong.MaxValue, DinosaurHits = Dinosaur != null ? Dinosaur.Hits : 0, DinosaurJumpStart = Dinosaur != null ? Dinosaur.JumpStart : Vector3.zero, DinosaurJumpEnd = Dinosaur != null ? Dinosaur.JumpEnd : Vector3.zero,
+            MonkeyPhase = (byte)(Monkey != null ? (int)Monkey.Phase : 0), MonkeyPosition = Monkey != null ? Monkey.Position : Vector3.zero, MonkeyRotation = Monkey != null ? Monkey.Rotation : Quaternion.identity, MonkeyGoalComplete = Monkey != null && Monkey.GoalComplete, MonkeyTarget = Monkey != null ? Monkey.TargetId : ulong.MaxValue, MonkeyHits = Monkey != null ? Monkey.Hits : 0, MonkeyPunchAt = Monkey != null ? Monkey.PunchAt : 0, FirstItem = Order != null ? Order.FirstItem : Player.ProductKind.RoastedChicken, SecondItem = Order != null ? Order.SecondItem : Player.ProductKind.Peanut, ThirdItem = Order != null ? Order.ThirdItem : Player.ProductKind.None, HasThirdItem = Order != null && Order.HasThirdItem, HasFirstItem = Order != null && Order.HasFirstItem, HasSecondItem = Order != null && Order.HasSecondItem, WrongUntil = Order != null ? Order.WrongUntil : 0, PatienceEndsAt = Order != null ? Order.PatienceEndsAt : 0, FarewellUntil = Order != null ? Order.FarewellUntil : 0, OutOfPatience = Order != null && Order.OutOfPatience,
             RaidPhase = (byte)(Raid != null ? (int)Raid.Phase : 0), RaiderPosition = Raid != null ? Raid.Position : Vector3.zero,
             RaiderRotation = Raid != null ? Raid.Rotation : Quaternion.identity, StolenFirst = Raid != null ? Raid.StolenFirst : -1,
             StolenSecond = Raid != null ? Raid.StolenSecond : -1, StolenThird = Raid != null ? Raid.StolenThird : -1

@@ -4,6 +4,7 @@ using Unity.Netcode;
 using UnityEngine;
 using Devolution.Multiplayer;
 using Devolution.Player;
+using Devolution.Effects;
 
 namespace Devolution.CarMechanic
 {
@@ -19,8 +20,8 @@ namespace Devolution.CarMechanic
         public const double CavemanPatienceDuration = 50d;
         public const double DinosaurPatienceDuration = 40d;
         public bool IsTutorialCustomer => vehicle != null && vehicle.VisitIndex == 0 && WorldSync.Instance != null && WorldSync.Instance.CurrentMap == CityDefinition.CarMechanicMap && WorldSync.Instance.Tutorial != null && WorldSync.Instance.Tutorial.Phase == ShopTutorial.Step.ServeCustomer;
-        public bool IsCaveman => WorldSync.Instance != null && WorldSync.Instance.CurrentMap == CityDefinition.ProhibitedMap && vehicle != null && !vehicle.IsMonkey;
-        public double VisitPatienceDuration => vehicle != null && vehicle.IsDinosaur ? DinosaurPatienceDuration : WorldSync.Instance != null && WorldSync.Instance.CurrentMap == CityDefinition.ProhibitedMap ? CavemanPatienceDuration : PatienceDuration;
+        public bool IsCaveman => WorldSync.Instance != null && WorldSync.Instance.CurrentMap == CityDefinition.ForestMap && vehicle != null && !vehicle.IsMonkey;
+        public double VisitPatienceDuration => vehicle != null && vehicle.IsDinosaur ? DinosaurPatienceDuration : WorldSync.Instance != null && WorldSync.Instance.CurrentMap == CityDefinition.ForestMap ? CavemanPatienceDuration : PatienceDuration;
         public ProductKind ThirdItem { get; private set; }
         public int ItemCount => 1 + (SecondItem != ProductKind.None ? 1 : 0) + (ThirdItem != ProductKind.None ? 1 : 0);
         public bool HasFirstItem { get; private set; }
@@ -114,7 +115,7 @@ namespace Devolution.CarMechanic
             OutOfPatience = true;
             WrongUntil = 0d;
             // The angry reply stays up for three seconds after the customer gives up.
-            FarewellUntil = Clock + 3d;
+            FarewellUntil = Clock + FarewellDuration;
             // If the vehicle cannot play its patience action, it leaves right away.
             if (!vehicle.TryBeginPatienceAction()) vehicle.BeginDeparture();
         }
@@ -135,7 +136,7 @@ namespace Devolution.CarMechanic
             if (toDriver.magnitude > 3.5f || Vector3.Dot(look.normalized, toDriver.normalized) < 0.65f) return false;
             // Layer 10 is left out of the test; any other hit that is not part of this vehicle or
             // the player blocks the interaction.
-            foreach (RaycastHit hit in Physics.RaycastAll(eye, toDriver.normalized, toDriver.magnitude, ~(1 << 10), QueryTriggerInteraction.Ignore))
+            foreach (RaycastHit hit in Physics.RaycastAll(eye, toDriver.normalized, toDriver.magnitude, TrafficCrashPresentation.GameplayMask, QueryTriggerInteraction.Ignore))
                 if (!hit.transform.IsChildOf(transform) && (player == null || !hit.transform.IsChildOf(player))) return false;
             return true;
         }
@@ -238,11 +239,11 @@ namespace Devolution.CarMechanic
             // 12-15, 15-20, 20-30.
             int floor = items == 1 ? MinimumPayout : items == 2 ? 15 : 20;
             int maximum = items == 1 ? 15 : items == 2 ? 20 : MaximumPayout;
-            float bossFloor = items == 1 ? 10 : items == 2 ? 18 : 26;
-            // Retail price is mapped from items*2 up to bossFloor onto the floor..maximum band for
+            float retailCeiling = items == 1 ? 10 : items == 2 ? 18 : 26;
+            // Retail price is mapped from items*2 up to retailCeiling onto the floor..maximum band for
             // that item count, and InverseLerp clamps outside it. Example: two items retailing 11
             // give t = (11-4)/(18-4) = 0.5, so the payout is 17.5, which rounds to 18.
-            return Mathf.RoundToInt(Mathf.Lerp(floor, maximum, Mathf.InverseLerp(items * 2, bossFloor, retail)));
+            return Mathf.RoundToInt(Mathf.Lerp(floor, maximum, Mathf.InverseLerp(items * 2, retailCeiling, retail)));
         }
 
         static string OrderLabel(ProductKind kind) => (kind == ProductKind.RoastedChicken ? "chicken" : ProductEconomy.DisplayName(kind)).ToLowerInvariant();
@@ -260,7 +261,7 @@ namespace Devolution.CarMechanic
             Camera camera = player != null ? player.ViewCamera : Camera.main;
             if (camera == null || Vector3.Distance(camera.transform.position, vehicle.DriverPosition) > 3.5f) return;
             Vector3 toDriver = vehicle.DriverPosition - camera.transform.position;
-            foreach (RaycastHit hit in Physics.RaycastAll(camera.transform.position, toDriver.normalized, toDriver.magnitude, ~(1 << 10), QueryTriggerInteraction.Ignore))
+            foreach (RaycastHit hit in Physics.RaycastAll(camera.transform.position, toDriver.normalized, toDriver.magnitude, TrafficCrashPresentation.GameplayMask, QueryTriggerInteraction.Ignore))
                 if (!hit.transform.IsChildOf(transform) && (player == null || !hit.transform.IsChildOf(player.transform))) return;
             Vector3 screen = camera.WorldToScreenPoint(vehicle.DriverPosition);
             if (screen.z <= 0 || screen.x < 0 || screen.x > Screen.width || screen.y < 0 || screen.y > Screen.height) return;

@@ -10,7 +10,7 @@ namespace Devolution.CarMechanic
 /// </summary>
 public sealed class DinosaurAttack:MonoBehaviour{public enum AttackPhase:byte{Seated,Chasing=2,Attacking,Dead,Returning}
 /// <summary>
-/// ulong.MaxValue means no target; Target() writes the same sentinel as unchecked((ulong)-1).
+/// ulong.MaxValue means no target.
 /// </summary>
 public ulong TargetId{get;private set;}=ulong.MaxValue;CarMechanicArrivalVehicle vehicle;Devolution.Combat.HighwayOccupant traffic;DinosaurVehiclePresentation presentation;
 GameObject actor;DinosaurMotion motion;NavMeshAgent agent;int species=-1;float nextPath,nextStrike;bool strikePending,attackFinished;
@@ -89,7 +89,7 @@ Devolution.Multiplayer.NetworkPlayer Target(){
  Devolution.Multiplayer.NetworkPlayer selected=null;float best=float.PositiveInfinity;
  // Ties on distance go to the lowest client id, which makes the choice deterministic.
  foreach(var player in Devolution.Multiplayer.NetworkPlayer.Players.Values)if(Eligible(player)){float d=(player.transform.position-Position).sqrMagnitude;if(d<best||(d==best&&(selected==null||player.OwnerClientId<selected.OwnerClientId))){best=d;selected=player;}}
- TargetId=selected!=null?selected.OwnerClientId:unchecked((ulong)-1);return selected;
+ TargetId=selected!=null?selected.OwnerClientId:ulong.MaxValue;return selected;
 }
 bool InReach(Devolution.Multiplayer.NetworkPlayer player){
  // The reach test is horizontal, and a height difference over 2 m is never in reach.
@@ -97,7 +97,7 @@ bool InReach(Devolution.Multiplayer.NetworkPlayer player){
  Vector3 eye=Position+Vector3.up*(species==4?.6F:1.45F),target=player.EyePosition;
  // Layer 10 is excluded, and hits on the dinosaur's own car or the target player do not block the
  // bite.
- foreach(var hit in Physics.RaycastAll(eye,(target-eye).normalized,Vector3.Distance(eye,target),~(1<<10),QueryTriggerInteraction.Ignore))
+ foreach(var hit in Physics.RaycastAll(eye,(target-eye).normalized,Vector3.Distance(eye,target),Devolution.Effects.TrafficCrashPresentation.GameplayMask,QueryTriggerInteraction.Ignore))
    if(!hit.transform.IsChildOf(transform)&&!hit.transform.IsChildOf(player.transform))return false;
  return true;
 }
@@ -117,7 +117,7 @@ void Update(){
  // Damage lands at 45% of the attack clip, and only if the target is still eligible and in reach.
  if(strikePending&&Clock-StrikeAt>=motion.attack.length*.45F){
   // Species 0 gives up and returns once its bite takes the target out.
-  strikePending=false;if(Eligible(target)&&InReach(target)){var hitPlayer=target;int damage=species==0?45:species==5?60:species==4?25:35;if(hitPlayer.TakeCombatDamage(damage,(target.transform.position-Position).normalized)){Hits++;if(species==0&&!Eligible(target)){BeginReturn();return;}}}
+  strikePending=false;if(Eligible(target)&&InReach(target)){int damage=species==0?45:species==5?60:species==4?25:35;if(target.TakeCombatDamage(damage,(target.transform.position-Position).normalized)){Hits++;if(species==0&&!Eligible(target)){BeginReturn();return;}}}
  }
  // The attack clip plays to the end before movement or a new strike.
  if(Phase==AttackPhase.Attacking&&Clock-StrikeAt<motion.attack.length)return;
@@ -172,9 +172,9 @@ public static bool CanOrder(int species,Devolution.Player.ProductKind product)=>
 public static void SelectProducts(int species,int visit,int seed,out Devolution.Player.ProductKind first,out Devolution.Player.ProductKind second,out Devolution.Player.ProductKind third){
  // Multiplying the visit by 397 varies the order per visit with a shared seed; 1 to 3 items are
  // ordered, and unused slots are None.
- var categories=(Devolution.Player.ProductKind[])(Carnivore(species)?Meat:Plants).Clone();var random=new System.Random(seed+visit*397);
- for(int i=categories.Length-1;i>0;i--){int select=random.Next(i+1);(categories[i],categories[select])=(categories[select],categories[i]);}
- int count=random.Next(1,4);first=categories[0];second=count>=2?categories[1]:Devolution.Player.ProductKind.None;third=count==3?categories[2]:Devolution.Player.ProductKind.None;
+ var products=(Devolution.Player.ProductKind[])(Carnivore(species)?Meat:Plants).Clone();var random=new System.Random(seed+visit*397);
+ for(int i=products.Length-1;i>0;i--){int select=random.Next(i+1);(products[i],products[select])=(products[select],products[i]);}
+ int count=random.Next(1,4);first=products[0];second=count>=2?products[1]:Devolution.Player.ProductKind.None;third=count==3?products[2]:Devolution.Player.ProductKind.None;
 }
 /// <summary>
 /// Successive visits step the hue by about 0.382, so neighbouring cars differ in colour.

@@ -99,7 +99,7 @@ namespace Devolution.CarMechanic
         public int LaneCount => WorldSync.Instance != null && WorldSync.Instance.Maps != null &&
             !WorldSync.Instance.Maps.TrafficEnabled ? 0
             : MultiplayerSession.Instance != null && MultiplayerSession.Instance.TitleTrafficPreview ||
-                (WorldSync.Instance != null && (WorldSync.Instance.CurrentMap == 1 || WorldSync.Instance.Day.DayNumber > 1)) ? 5 : 3;
+                (WorldSync.Instance != null && (WorldSync.Instance.CurrentMap == CityDefinition.ForestMap || WorldSync.Instance.Day.DayNumber > 1)) ? 5 : 3;
         public float MinimumZ => roadCenterZ - roadLength * 0.5f;
         public float MaximumZ => roadCenterZ + roadLength * 0.5f;
 
@@ -131,7 +131,7 @@ namespace Devolution.CarMechanic
                 waiting[lane] = new Queue<Car>();
                 // Every lane has its own entry schedule.
                 nextEntryTick[lane] = FirstEntryTicks[lane];
-                for (int i = 0; i < 12; i++)
+                for (int i = 0; i < CarsPerLane; i++)
                 {
                     float direction = lane % 2 == 0 ? -1f : 1f;
                     // Offsets are given for a 600 m road and scaled to roadLength; even lanes
@@ -158,7 +158,7 @@ namespace Devolution.CarMechanic
                     }
                     // Ids are lane*12+i, so they index both cars and hideCrashUntil, each of which
                     // holds 60 entries.
-                    int id = lane * 12 + i;
+                    int id = lane * CarsPerLane + i;
                     float cruise = ScheduledSpeed(lane, id, 0);
                     cars[id] = new Car
                     {
@@ -479,7 +479,7 @@ namespace Devolution.CarMechanic
             var half = car.Collider.size * 0.5f;
             half.z += distance * 0.5f;
             int hit = Physics.OverlapBoxNonAlloc(center, half, impacts, car.Transform.rotation,
-                ~(1 << 10), QueryTriggerInteraction.Ignore);
+                TrafficCrashPresentation.GameplayMask, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < hit; i++)
             {
                 var collider = impacts[i];

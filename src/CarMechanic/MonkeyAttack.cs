@@ -1,4 +1,5 @@
 using Devolution.Combat;
+using Devolution.Effects;
 using Devolution.Multiplayer;
 using Unity.Netcode;
 using UnityEngine;
@@ -159,7 +160,7 @@ namespace Devolution.CarMechanic
             }
             // The attack only runs while the day is open on map 1. Leaving that state ends the
             // whole visit and clears its counters.
-            if (WorldSync.Instance == null || !WorldSync.Instance.Day.IsOpen || WorldSync.Instance.CurrentMap != 1)
+            if (WorldSync.Instance == null || !WorldSync.Instance.Day.IsOpen || WorldSync.Instance.CurrentMap != CityDefinition.ForestMap)
             {
                 ResetVisit();
                 return;
@@ -194,11 +195,11 @@ namespace Devolution.CarMechanic
                 return;
             }
 
-            Vector3 flat = target.transform.position - Position;
-            Vector3 horizontal = Vector3.ProjectOnPlane(flat, Vector3.up);
+            Vector3 offset = target.transform.position - Position;
+            Vector3 horizontal = Vector3.ProjectOnPlane(offset, Vector3.up);
             // Close means within 1.25 horizontally, less than 1.5 of height difference, and a
             // clear line of sight. Standing next to a player through a wall does not count.
-            bool close = horizontal.magnitude <= 1.25f && Mathf.Abs(flat.y) < 1.5f && CanReach(target);
+            bool close = horizontal.magnitude <= 1.25f && Mathf.Abs(offset.y) < 1.5f && CanReach(target);
             agent.isStopped = close;
             Phase = close ? AttackPhase.Attacking : AttackPhase.Chasing;
             if (close)
@@ -233,7 +234,7 @@ namespace Devolution.CarMechanic
             Vector3 to = target.transform.position + Vector3.up * .8f;
             // Layer 10 is excluded and triggers are ignored. Colliders belonging to the walker or
             // the target do not block.
-            foreach (RaycastHit hit in Physics.RaycastAll(from, (to - from).normalized, Vector3.Distance(from, to), ~(1 << 10), QueryTriggerInteraction.Ignore))
+            foreach (RaycastHit hit in Physics.RaycastAll(from, (to - from).normalized, Vector3.Distance(from, to), TrafficCrashPresentation.GameplayMask, QueryTriggerInteraction.Ignore))
             {
                 if (!hit.transform.IsChildOf(walker.transform) && !hit.transform.IsChildOf(target.transform))
                 {
