@@ -106,11 +106,11 @@ namespace Devolution.Player
                 SelectSlot((selectedSlot + (Mouse.current.scroll.ReadValue().y > 0 ? -1 : 1) + InventoryCapacity) % InventoryCapacity);
             // The customer order is read fresh each frame because the arrival can appear or leave
             // at any time.
-            var wrenchOrder = WorldSync.Instance != null && WorldSync.Instance.Arrival != null ? WorldSync.Instance.Arrival.Order : null;
+            var customerOrder = WorldSync.Instance != null && WorldSync.Instance.Arrival != null ? WorldSync.Instance.Arrival.Order : null;
             // E is resolved in a fixed priority: customer, then roulette, then shelf, then a loose
             // item. Only one action fires per press, so reordering these branches changes what a
             // press does when targets overlap.
-            if (Keyboard.current.eKey.wasPressedThisFrame && networkPlayer != null && wrenchOrder != null && wrenchOrder.CanInteract(networkPlayer.EyePosition, networkPlayer.LookDirection, transform))
+            if (Keyboard.current.eKey.wasPressedThisFrame && networkPlayer != null && customerOrder != null && customerOrder.CanInteract(networkPlayer.EyePosition, networkPlayer.LookDirection, transform))
                 networkPlayer.GiveCustomerRpc();
             else if (Keyboard.current.eKey.wasPressedThisFrame && hoveredRoulette)
                 networkPlayer.RouletteRpc(rouletteAction, WorldSync.Instance.RouletteState.Round);
@@ -193,11 +193,11 @@ namespace Devolution.Player
                 : Mathf.SmoothStep(1f, 0f, (progress - .35f) / .65f);
             if (rightUpperArm != null && rightLowerArm != null && rightHand != null)
             {
-                var look = networkPlayer.EyePosition;
+                var eye = networkPlayer.EyePosition;
                 var direction = Quaternion.LookRotation(networkPlayer.LookDirection);
                 // The fist moves from 0.28 to 0.8 m ahead of the eyes and slides inward toward the
                 // centre line as the strike peaks.
-                var target = look + direction * new Vector3(
+                var target = eye + direction * new Vector3(
                     Mathf.Lerp(.25f, .05f, strike),
                     -.16f,
                     Mathf.Lerp(.28f, .8f, strike));
@@ -436,8 +436,8 @@ namespace Devolution.Player
 
         private void RestoreWorldHeldItemVisibility()
         {
-            foreach (var item in heldWorldItemLayers)
-                if (item.Key != null) item.Key.layer = item.Value;
+            foreach (var original in heldWorldItemLayers)
+                if (original.Key != null) original.Key.layer = original.Value;
             heldWorldItemLayers.Clear();
         }
 
@@ -704,8 +704,8 @@ namespace Devolution.Player
             if (hoveredItem == null && !hoveredShelf && !hoveredRoulette) return;
             // Customer-specific word dominates within reach; the hovered box
             // never changes order prices or deal state.
-            var wrenchOrder = WorldSync.Instance != null && WorldSync.Instance.Arrival != null ? WorldSync.Instance.Arrival.Order : null;
-            if (networkPlayer != null && wrenchOrder != null && wrenchOrder.CanInteract(networkPlayer.EyePosition, networkPlayer.LookDirection, transform)) return;
+            var customerOrder = WorldSync.Instance != null && WorldSync.Instance.Arrival != null ? WorldSync.Instance.Arrival.Order : null;
+            if (networkPlayer != null && customerOrder != null && customerOrder.CanInteract(networkPlayer.EyePosition, networkPlayer.LookDirection, transform)) return;
             // No prompt shows for a full shelf or during a roulette spin.
             if (!shelfFull && (!hoveredRoulette || !WorldSync.Instance.RouletteState.Spinning)) InteractionPrompt.Draw();
         }
