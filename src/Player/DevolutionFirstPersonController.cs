@@ -163,7 +163,7 @@ namespace Devolution.Player
             standingStepOffset = characterController.stepOffset;
             // Layer 10 is always removed from the controller's collisions; CanStand also drops it
             // from its headroom mask, so that layer never blocks standing up.
-            characterController.excludeLayers |= 1 << 10;
+            characterController.excludeLayers |= 1 << TrafficCrashPresentation.CosmeticLayer;
             trafficCrash = TryGetComponent(out TrafficCrashPresentation crash) ? crash
                            : gameObject.AddComponent<TrafficCrashPresentation>();
             respawnPosition = transform.position;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Devolution.CarMechanic;
 using Devolution.Combat;
+using Devolution.Effects;
 using Devolution.Multiplayer;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -188,7 +189,7 @@ namespace Devolution.Player
             // A punch runs for 0.4 s. The strike rises over the first 35 % and eases back over the
             // remaining 65 %. For example, an age of 0.07 s gives progress 0.175, which is halfway
             // up the rise.
-            var progress = Mathf.Clamp01(networkPlayer.PunchAge / .4f);
+            var progress = Mathf.Clamp01(networkPlayer.PunchAge / WeaponCombat.PunchDuration);
             var strike = progress < .35f ? Mathf.SmoothStep(0f, 1f, progress / .35f)
                 : Mathf.SmoothStep(1f, 0f, (progress - .35f) / .65f);
             if (rightUpperArm != null && rightLowerArm != null && rightHand != null)
@@ -273,7 +274,7 @@ namespace Devolution.Player
             var ray = new Ray(playerCamera.transform.position, playerCamera.transform.forward);
             // Layer 10 is always excluded from the ray on top of interactionLayers. Trigger
             // colliders are ignored.
-            if (Physics.Raycast(ray, out var hit, interactionDistance, interactionLayers & ~(1 << 10), QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(ray, out var hit, interactionDistance, interactionLayers & TrafficCrashPresentation.GameplayMask, QueryTriggerInteraction.Ignore))
                 hoveredItem = hit.collider.GetComponentInParent<PickupItem>();
             // Merchandise belongs to a finished batch while it spins. Keep the
             // hit visible so physics and the idle bobble work, but do not offer
@@ -717,7 +718,7 @@ namespace Devolution.Player
             var x = (Screen.width - width) * .5f;
             var y = Screen.height - Size - 14f;
             var worldSync = WorldSync.Instance;
-            var localOwnerId = networkPlayer != null ? networkPlayer.OwnerClientId : ulong.MaxValue;
+            var localOwnerId = networkPlayer != null ? networkPlayer.OwnerClientId : WorldSync.Nobody;
             for (var slot = 0; slot < InventoryCapacity; slot++)
             {
                 var rect = new Rect(x + slot * (Size + Gap), y, Size, Size);

@@ -1,4 +1,5 @@
 using System.Linq;
+using Devolution.Effects;
 using Devolution.Multiplayer;
 using UnityEngine;
 
@@ -49,7 +50,7 @@ public sealed class RouletteTable : MonoBehaviour
         Physics.SyncTransforms();
         // Layer 10 is excluded and the player's own colliders are filtered out before the nearest
         // hit is taken.
-        var hit = Physics.RaycastAll(player.EyePosition, player.LookDirection, 3.25f, ~(1 << 10), QueryTriggerInteraction.Ignore)
+        var hit = Physics.RaycastAll(player.EyePosition, player.LookDirection, 3.25f, TrafficCrashPresentation.GameplayMask, QueryTriggerInteraction.Ignore)
             .Where(h => !h.transform.IsChildOf(player.transform)).OrderBy(h => h.distance).FirstOrDefault();
         if (hit.collider == null) return false;
         var target = hit.collider.GetComponentInParent<RouletteTarget>();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Devolution.Multiplayer;
+using Devolution.Effects;
 
 namespace Devolution.Player
 {
@@ -139,7 +140,7 @@ namespace Devolution.Player
             Physics.SyncTransforms();
             // Layer 10 is skipped, hits on the player's own hierarchy are dropped, and reach is
             // limited to 3.25 units.
-            RaycastHit hit = Physics.RaycastAll(player.EyePosition, player.LookDirection, 3.25f, ~(1 << 10), QueryTriggerInteraction.Ignore)
+            RaycastHit hit = Physics.RaycastAll(player.EyePosition, player.LookDirection, 3.25f, TrafficCrashPresentation.GameplayMask, QueryTriggerInteraction.Ignore)
                 .Where(h => !h.transform.IsChildOf(player.transform)).OrderBy(h => h.distance).FirstOrDefault();
             if (hit.collider == null)
             {
@@ -188,7 +189,7 @@ namespace Devolution.Player
                 Slot candidate = Slots[i];
                 // A slot counts as taken while an unconsumed item with no owner (Owner equal to
                 // ulong.MaxValue) sits in it.
-                if (!faceSlots.Contains(candidate) || world.Items.Any(item => item.ShelfSlot == i && !item.Consumed && item.Owner == ulong.MaxValue))
+                if (!faceSlots.Contains(candidate) || world.Items.Any(item => item.ShelfSlot == i && !item.Consumed && item.Owner == WorldSync.Nobody))
                 {
                     continue;
                 }

@@ -73,7 +73,7 @@ namespace Devolution.Player
             // has since touched is shown here.
             for (int i = 0; i < stock.Length; i++)
             {
-                if (hidden[i] && (stock[i].Paid || stock[i].Owner != ulong.MaxValue || stock[i].Dynamic))
+                if (hidden[i] && (stock[i].Paid || stock[i].Owner != WorldSync.Nobody || stock[i].Dynamic))
                 {
                     SetHidden(i, false);
                 }
@@ -92,7 +92,7 @@ namespace Devolution.Player
             WorldSync.Item item = stock[change.index];
             // Only far items that are unpaid, unowned and not dynamic are hidden, so anything a
             // player has touched stays visible.
-            bool value = change.currentDistance > 0 && !item.Paid && item.Owner == ulong.MaxValue && !item.Dynamic;
+            bool value = change.currentDistance > 0 && !item.Paid && item.Owner == WorldSync.Nobody && !item.Dynamic;
             SetHidden(change.index, value);
         }
 
