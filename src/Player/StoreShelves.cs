@@ -49,7 +49,7 @@ namespace Devolution.Player
             }
             // The interior keeps the shelves' combined footprint but uses a fixed height of 5
             // units.
-            interior = new Bounds(new Vector3(source.center.x, source.center.y, source.center.z), new Vector3(source.size.x, 5.0f, source.size.z));
+            interior = new Bounds(source.center, new Vector3(source.size.x, 5.0f, source.size.z));
             List<Slot> slots = new List<Slot>();
             WorldSync.Item[] stock = world.Items.Where(i => !i.Object.RequiresPurchase && i.Object.transform.root.name == "Interactive Product Stock").ToArray();
             foreach (WorldSync.Item item in stock)
@@ -60,12 +60,11 @@ namespace Devolution.Player
             }
             foreach (Renderer shelf in shelves)
             {
-                Renderer target = shelf;
                 // Each item belongs to the shelf whose bounds lie closest to its visual center,
                 // and items are grouped per tier by their bottom height rounded to centimetres.
                 // For example, bottoms at 1.004 and 0.996 both key to 100.
                 foreach (IGrouping<int, WorldSync.Item> shelfGroup in stock
-                    .Where(i => shelves.OrderBy(r => Vector3.SqrMagnitude(r.bounds.ClosestPoint(VisualBounds(i.Object).center) - VisualBounds(i.Object).center)).First() == target)
+                    .Where(i => shelves.OrderBy(r => Vector3.SqrMagnitude(r.bounds.ClosestPoint(VisualBounds(i.Object).center) - VisualBounds(i.Object).center)).First() == shelf)
                     .GroupBy(i => Mathf.RoundToInt(VisualBounds(i.Object).min.y * 100)).OrderBy(g => g.Key))
                 {
                     WorldSync.Item item = shelfGroup.First();
@@ -75,9 +74,8 @@ namespace Devolution.Player
                         // Each tier gets three slots spread along the shelf's z depth at offsets
                         // of -1/3, 0 and +1/3 of its size, with x and height taken from the tier's
                         // first item.
-                        Slot slot = new Slot { Shelf = shelf, Surface = new Vector3(visual.center.x, visual.min.y, shelf.bounds.center.z + (column - 1) * shelf.bounds.size.z / 3f),
-                            Rotation = item.Object.transform.rotation };
-                        slots.Add(slot);
+                        slots.Add(new Slot { Shelf = shelf, Surface = new Vector3(visual.center.x, visual.min.y, shelf.bounds.center.z + (column - 1) * shelf.bounds.size.z / 3f),
+                            Rotation = item.Object.transform.rotation });
                     }
                 }
             }
@@ -151,10 +149,10 @@ namespace Devolution.Player
             // Aiming at a shelved item targets the shelf that holds that item.
             if (current != null)
             {
-                int owner = world.IdOf(current);
-                if (owner >= 0 && world.Items[owner].ShelfSlot >= 0)
+                int itemId = world.IdOf(current);
+                if (itemId >= 0 && world.Items[itemId].ShelfSlot >= 0)
                 {
-                    target = Slots[world.Items[owner].ShelfSlot].Shelf;
+                    target = Slots[world.Items[itemId].ShelfSlot].Shelf;
                 }
             }
             if (target == null)
@@ -225,10 +223,10 @@ namespace Devolution.Player
             }
             if (productScales.TryGetValue(item.Object.Kind, out Vector3 targetScale))
             {
-                Vector3 parent = transform.parent == null ? Vector3.one : transform.parent.lossyScale;
+                Vector3 parentScale = transform.parent == null ? Vector3.one : transform.parent.lossyScale;
                 // Dividing by the parent's lossy scale gives the item the stored world scale under
                 // any parent.
-                transform.localScale = new Vector3(targetScale.x / parent.x, targetScale.y / parent.y, targetScale.z / parent.z);
+                transform.localScale = new Vector3(targetScale.x / parentScale.x, targetScale.y / parentScale.y, targetScale.z / parentScale.z);
             }
             transform.rotation = slot.Rotation;
             item.Object.gameObject.SetActive(true);
