@@ -69,15 +69,15 @@ public sealed class RouletteTable : MonoBehaviour
         item.Object.gameObject.SetActive(true);
         pickup.localScale = item.OriginalScale;
         pickup.rotation = transform.rotation * Quaternion.Euler(0, 25, 0);
-        var b = StoreShelves.VisualBounds(item.Object);
+        var bounds = StoreShelves.VisualBounds(item.Object);
         // Shrinks the item to fit 0.48 wide and 0.38 tall but never enlarges it.
-        float s = Mathf.Min(1f, .48f / Mathf.Max(b.size.x, b.size.z), .38f / b.size.y);
-        pickup.localScale *= s; b = StoreShelves.VisualBounds(item.Object);
+        float scale = Mathf.Min(1f, .48f / Mathf.Max(bounds.size.x, bounds.size.z), .38f / bounds.size.y);
+        pickup.localScale *= scale; bounds = StoreShelves.VisualBounds(item.Object);
         // Slots form a 2x3 grid: even slots go on the left, odd on the right, with rows at -0.43,
         // 0 and +0.43. Slot 5 is right, back row.
         Vector3 target = Tray.TransformPoint(new Vector3(((slot % 2) - .5f) * .55f, .02f, ((slot / 2) - 1) * .43f));
         // Sits the item's visual bottom centre on the slot point.
-        pickup.position += target - new Vector3(b.center.x, b.min.y, b.center.z);
+        pickup.position += target - new Vector3(bounds.center.x, bounds.min.y, bounds.center.z);
         // The rigidbody is moved too, so physics does not snap the item back to where it was.
         if (item.Body != null) { item.Body.position = pickup.position; item.Body.rotation = pickup.rotation; }
     }
@@ -88,9 +88,9 @@ public sealed class RouletteTable : MonoBehaviour
         var state = sync.RouletteState;
         // Progress runs from 0 to 1 over SpinSeconds of shared server time, so every client shows
         // the same frame. Round 0 means no spin has happened yet.
-        float elapsed = state.Round == 0 ? 0 : Mathf.Clamp01((float)((Unity.Netcode.NetworkManager.Singleton.ServerTime.Time - state.StartedAt) / SpinSeconds));
+        float progress = state.Round == 0 ? 0 : Mathf.Clamp01((float)((Unity.Netcode.NetworkManager.Singleton.ServerTime.Time - state.StartedAt) / SpinSeconds));
         // Cubic ease-out; at halfway progress the wheel is already 87.5% of the way round.
-        float eased = 1f - Mathf.Pow(1f - elapsed, 3);
+        float eased = 1f - Mathf.Pow(1f - progress, 3);
         float wheelAngle = state.Round == 0 ? 0 : (360f * 3 + 24) * eased;
         // 360/35 ≈ 10.2857 degrees per pocket, offset 24 to match the wheel's final turn, so
         // pocket 3 sits at 24 + 30.86 ≈ 54.86 degrees.
@@ -99,9 +99,9 @@ public sealed class RouletteTable : MonoBehaviour
         float ballAngle = state.Round == 0 ? 0 : (-360f * 6 + pocketAngle) * eased;
         Wheel.localRotation = Quaternion.Euler(0, wheelAngle, 0);
         // A ball starts at the rim and slowly settles into its numbered channel.
-        float orbit = Mathf.Lerp(.69f, .54f, Mathf.SmoothStep(0, 1, Mathf.InverseLerp(.58f, 1f, elapsed)));
+        float orbit = Mathf.Lerp(.69f, .54f, Mathf.SmoothStep(0, 1, Mathf.InverseLerp(.58f, 1f, progress)));
         float t = ballAngle * Mathf.Deg2Rad;
-        Ball.localPosition = Wheel.localPosition + new Vector3(Mathf.Sin(t) * orbit, Mathf.Lerp(.055f, .03f, Mathf.SmoothStep(0, 1, elapsed)), Mathf.Cos(t) * orbit);
+        Ball.localPosition = Wheel.localPosition + new Vector3(Mathf.Sin(t) * orbit, Mathf.Lerp(.055f, .03f, Mathf.SmoothStep(0, 1, progress)), Mathf.Cos(t) * orbit);
         // A click plays each time the ball crosses a pocket relative to the wheel.
         int tickStep = Mathf.FloorToInt((ballAngle - wheelAngle) / 10.285714f);
         if (state.Spinning && tickStep != previousTick && audioSource != null) audioSource.PlayOneShot(tick, .6f);
