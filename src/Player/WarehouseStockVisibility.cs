@@ -92,8 +92,8 @@ namespace Devolution.Player
             WorldSync.Item item = stock[change.index];
             // Only far items that are unpaid, unowned and not dynamic are hidden, so anything a
             // player has touched stays visible.
-            bool value = change.currentDistance > 0 && !item.Paid && item.Owner == WorldSync.Nobody && !item.Dynamic;
-            SetHidden(change.index, value);
+            bool hide = change.currentDistance > 0 && !item.Paid && item.Owner == WorldSync.Nobody && !item.Dynamic;
+            SetHidden(change.index, hide);
         }
 
         private void SetHidden(int index, bool value)
