@@ -103,7 +103,7 @@ namespace Devolution.Combat
             Physics.SyncTransforms();
             // If nothing stops the ray the tracer ends at full 150 unit range.
             Vector3 origin = shooter.EyePosition, end = origin + direction * Range;
-            bool hit = false, killedByExplosion = false;
+            bool hit = false, explosion = false;
             Vector3 blast = Vector3.zero;
             // Stays "Miss" unless some collider actually stops the shot.
             shooter.LastShotSurface = "Miss";
@@ -113,13 +113,13 @@ namespace Devolution.Combat
             {
                 if (shot.transform.IsChildOf(shooter.transform)) continue;
 
-                CombatHitbox lemsBody = shot.collider.GetComponent<CombatHitbox>();
+                CombatHitbox hitbox = shot.collider.GetComponent<CombatHitbox>();
                 // Vehicle and traffic colliders without a hitbox let the shot pass through to what
                 // lies behind.
-                if (lemsBody == null && shot.collider.GetComponent<HighwayOccupant>() != null) continue;
-                if (lemsBody == null && shot.collider.GetComponent<Devolution.CarMechanic.CarMechanicArrivalVehicle>() != null) continue;
+                if (hitbox == null && shot.collider.GetComponent<HighwayOccupant>() != null) continue;
+                if (hitbox == null && shot.collider.GetComponent<Devolution.CarMechanic.CarMechanicArrivalVehicle>() != null) continue;
                 // Triggers stop the shot only if they are hitboxes or marked bullet surfaces.
-                if (shot.collider.isTrigger && lemsBody == null && shot.collider.GetComponent<BulletSurface>() == null) continue;
+                if (shot.collider.isTrigger && hitbox == null && shot.collider.GetComponent<BulletSurface>() == null) continue;
 
                 end = shot.point;
                 shooter.LastShotSurface = $"{shot.collider.name} at {shot.point.ToString()} from {origin.ToString()}";
@@ -131,47 +131,47 @@ namespace Devolution.Combat
                     break;
                 }
                 // Any other solid collider stops the shot with no damage.
-                if (lemsBody == null) break;
+                if (hitbox == null) break;
 
-                Devolution.CarMechanic.CarMechanicArrivalVehicle customer = lemsBody.Customer;
-                HighwayOccupant traffic = lemsBody.Traffic;
+                Devolution.CarMechanic.CarMechanicArrivalVehicle customer = hitbox.Customer;
+                HighwayOccupant traffic = hitbox.Traffic;
                 // These kill checks are made before Damage is applied, because afterwards health
                 // and positions may already have changed; a driver with 1..8 health dies from this
                 // 8 damage shot.
-                bool lemWasHit = customer != null && !customer.IsDinosaur && customer.DriverHealth > 0 && customer.DriverHealth <= Damage
-                                 && (customer.DriverOutside || customer.IsMonkey || customer.Order.IsCaveman);
-                bool fleeingLemWasHit = traffic != null && traffic.Health > 0 && traffic.Health <= Damage
-                                        && traffic.Style >= 4 && traffic.Style < 6;
-                bool burningCarWasHit = traffic != null && traffic.Style >= 6 && traffic.Health > 0 && traffic.Health <= Damage;
+                bool customerDriverKilled = customer != null && !customer.IsDinosaur && customer.DriverHealth > 0 && customer.DriverHealth <= Damage
+                                            && (customer.DriverOutside || customer.IsMonkey || customer.Order.IsCaveman);
+                bool trafficDriverKilled = traffic != null && traffic.Health > 0 && traffic.Health <= Damage
+                                           && traffic.Style >= 4 && traffic.Style < 6;
+                bool dinosaurKilled = traffic != null && traffic.Style >= 6 && traffic.Health > 0 && traffic.Health <= Damage;
                 bool monkeyDriver = (customer != null ? customer.IsMonkey : traffic != null && traffic.IsMonkey);
-                bool monkeyDroppedOutside = customer != null && customer.DriverOutside;
-                Vector3 corpsePosition = lemWasHit
-                    ? monkeyDroppedOutside ? (monkeyDriver ? customer.Monkey.Position : customer.Raid.Position)
+                bool driverOutside = customer != null && customer.DriverOutside;
+                Vector3 corpsePosition = customerDriverKilled
+                    ? driverOutside ? (monkeyDriver ? customer.Monkey.Position : customer.Raid.Position)
                         : customer.DriverPosition - Vector3.up * (monkeyDriver ? 1.1f : 1.35f)
-                    : fleeingLemWasHit ? traffic.HeadPosition - Vector3.up * (monkeyDriver ? 1.1f : 1.35f) : Vector3.zero;
-                Quaternion corpseRotation = lemWasHit
-                    ? monkeyDroppedOutside ? (monkeyDriver ? customer.Monkey.Rotation : customer.Raid.Rotation)
+                    : trafficDriverKilled ? traffic.HeadPosition - Vector3.up * (monkeyDriver ? 1.1f : 1.35f) : Vector3.zero;
+                Quaternion corpseRotation = customerDriverKilled
+                    ? driverOutside ? (monkeyDriver ? customer.Monkey.Rotation : customer.Raid.Rotation)
                         : customer.transform.rotation
-                    : fleeingLemWasHit ? traffic.transform.rotation : Quaternion.identity;
-                Vector3 burningCarPosition = burningCarWasHit && traffic.DriverOutside ? traffic.Dinosaur.Position
+                    : trafficDriverKilled ? traffic.transform.rotation : Quaternion.identity;
+                Vector3 dinosaurPosition = dinosaurKilled && traffic.DriverOutside ? traffic.Dinosaur.Position
                     : traffic != null ? traffic.transform.position : Vector3.zero;
-                Quaternion burningCarRotation = burningCarWasHit && traffic.DriverOutside ? traffic.Dinosaur.Rotation
+                Quaternion dinosaurRotation = dinosaurKilled && traffic.DriverOutside ? traffic.Dinosaur.Rotation
                     : traffic != null ? traffic.transform.rotation : Quaternion.identity;
                 // Damage reports whether the hit counted and whether it set off an explosion and
                 // where.
-                hit = lemsBody.Damage(Damage, out killedByExplosion, out blast, shooter);
-                if (hit && burningCarWasHit)
-                    shooter.DinosaurDeathEffectRpc(burningCarPosition, burningCarRotation, traffic.Style - 6,
+                hit = hitbox.Damage(Damage, out explosion, out blast, shooter);
+                if (hit && dinosaurKilled)
+                    shooter.DinosaurDeathEffectRpc(dinosaurPosition, dinosaurRotation, traffic.Style - 6,
                         MultiplayerSession.Instance.Manager.ServerTime.Time);
-                if (!hit || !(lemWasHit || fleeingLemWasHit)) break;
+                if (!hit || !(customerDriverKilled || trafficDriverKilled)) break;
                 shooter.CavemanDeathEffectRpc(corpsePosition, corpseRotation,
                     monkeyDriver,
-                    direction * (monkeyDroppedOutside ? 2.5f : 4f) + Vector3.up * (monkeyDroppedOutside ? 1f : 3f));
+                    direction * (driverOutside ? 2.5f : 4f) + Vector3.up * (driverOutside ? 1f : 3f));
                 break;
             }
 
             shooter.ShotEffectRpc(origin, end, hit);
-            if (killedByExplosion)
+            if (explosion)
             {
                 shooter.ExplosionEffectRpc(blast);
                 // A copy of the player list is iterated because damage may change the dictionary;
