@@ -13,7 +13,7 @@ namespace Devolution.Combat
     {
         private static AudioClip gunshotSound;
         private static ShotPresentation instance;
-        private readonly List<(GameObject flash, float expiry, PlayerPickupController killWithHolder)> flashes = new List<(GameObject flash, float expiry, PlayerPickupController killWithHolder)>();
+        private readonly List<(GameObject flash, float expiry, PlayerPickupController holder)> flashes = new List<(GameObject flash, float expiry, PlayerPickupController holder)>();
         private readonly List<Number> numbers = new List<Number>();
         private int rewardsShown;
         private static Material lineMaterial;
@@ -143,11 +143,11 @@ namespace Devolution.Combat
         // Unity's late script order gives the viewmodel's final bone placement; this catches the gun's last sway/recoil pose before rendering.
         private void LateUpdate()
         {
-            foreach (var (flash, _, killWithHolder) in flashes)
+            foreach (var (flash, _, holder) in flashes)
             {
                 // Remote shooters' flashes and already-destroyed ones stay where they were placed.
-                if (flash == null || killWithHolder == null) continue;
-                if (!killWithHolder.TryGetFirstPersonMuzzle(out Vector3 muzzle)) continue;
+                if (flash == null || holder == null) continue;
+                if (!holder.TryGetFirstPersonMuzzle(out Vector3 muzzle)) continue;
                 flash.transform.position = muzzle;
                 flash.GetComponent<LineRenderer>().SetPosition(0, muzzle);
             }
