@@ -16,9 +16,9 @@ namespace Devolution.Combat {
         public int Style { get; private set; } = -1;
         int displayedPass = -1;
         Transform damageAnchor;
-        DinosaurVehiclePresentation dinosaur;
+        DinosaurVehiclePresentation dinosaurPresentation;
         public Vector3 HeadPosition => DriverOutside && Dinosaur.Motion != null ? Dinosaur.Motion.head.position
-            : dinosaur != null && dinosaur.Passenger != null && dinosaur.Passenger.gameObject.activeSelf ? dinosaur.Passenger.head.position
+            : dinosaurPresentation != null && dinosaurPresentation.Passenger != null && dinosaurPresentation.Passenger.gameObject.activeSelf ? dinosaurPresentation.Passenger.head.position
             : transform.TransformPoint(Style == 5 ? ForestVehiclePresentation.MonkeyHead : new Vector3(-.48f, 1.53f, .34f));
         public bool IsMonkey => Style == 5;
         public DinosaurAttack Dinosaur { get; private set; }
@@ -55,13 +55,13 @@ namespace Devolution.Combat {
             // person object, so it counts as built.
             if (Style == nextStyle && displayedPass == pass && (person != null || ashWorld)) return;
             displayedPass = pass;
-            if (dinosaur == null) dinosaur = gameObject.AddComponent<DinosaurVehiclePresentation>();
-            dinosaur.SetDinosaur(false, 0, 0, null, null);
+            if (dinosaurPresentation == null) dinosaurPresentation = gameObject.AddComponent<DinosaurVehiclePresentation>();
+            dinosaurPresentation.SetDinosaur(false, 0, 0, null, null);
             Style = nextStyle;
             if (ashWorld && Dinosaur == null) Dinosaur = gameObject.AddComponent<DinosaurAttack>();
             Dinosaur?.ResetVisit();
             presentation.SetBanana(nextStyle == 5);
-            dinosaur.SetDinosaur(ashWorld, ashWorld ? nextStyle - 6 : 0, id + pass * 67, null, this);
+            dinosaurPresentation.SetDinosaur(ashWorld, ashWorld ? nextStyle - 6 : 0, id + pass * 67, null, this);
             // Ash world dinosaurs take no damage through the driver anchor.
             damageAnchor.gameObject.SetActive(!ashWorld);
             damageAnchor.localPosition = nextStyle == 5
