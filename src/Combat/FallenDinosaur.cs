@@ -13,7 +13,7 @@ namespace Devolution.Combat {
         int map;
         public static void Spawn(Vector3 position, Quaternion rotation, int species, double at) {
             // Species outside 0..5 is ignored.
-            if (species < 0 || species >= 6) return;
+            if (species < 0 || species >= DinosaurCatalog.Count) return;
             var copy = Object.Instantiate(Resources.Load<GameObject>("Dinosaurs/Walking/" + DinosaurCatalog.Names[species]), position, rotation);
             copy.name = "Fallen dinosaur";
             foreach (var collider in copy.GetComponentsInChildren<Collider>()) collider.enabled = false;

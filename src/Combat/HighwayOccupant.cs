@@ -41,11 +41,11 @@ namespace Devolution.Combat {
             // Hash of car id and pass, so every client picks the same style for the same car
             // without syncing it.
             uint slot = (uint)(id * 73856093 ^ pass * 19349663); slot ^= slot >> 16; slot *= 0x7feb352d; slot ^= slot >> 15;
-            bool monkeyWorld = WorldSync.Instance != null && WorldSync.Instance.CurrentMap == 1;
+            bool monkeyWorld = WorldSync.Instance != null && WorldSync.Instance.CurrentMap == CityDefinition.ProhibitedMap;
             bool ashWorld = WorldSync.Instance != null && WorldSync.Instance.CurrentMap == 2;
             // Ash world: dinosaur styles 6..11. Monkey world: style 5 (a quarter of the time) or
             // 4. Other worlds: styles 0..3.
-            int nextStyle = ashWorld ? 6 + (int)(slot % 6) : monkeyWorld ? (slot % 4 == 0 ? 5 : 4) : (int)(slot % 4);
+            int nextStyle = ashWorld ? 6 + (int)(slot % DinosaurCatalog.Count) : monkeyWorld ? (slot % 4 == 0 ? 5 : 4) : (int)(slot % 4);
             bool changed = Style != nextStyle || displayedPass != pass;
             int maxHealth = ashWorld ? DinosaurCatalog.HealthFor(nextStyle - 6) : 100;
             // The world authority resets to full health on a new style or pass; other clients take
