@@ -137,11 +137,10 @@ namespace Devolution.Combat {
             // Ragdoll pieces are on layer 10 and do not collide with one another or with other
             // ragdolls.
             Physics.IgnoreLayerCollision(10, 10);
-            int layer = 10;
             // Scans every collider in the scene once at spawn; colliders created later are not
             // covered.
             foreach (var collider in Object.FindObjectsByType<Collider>(UnityEngine.FindObjectsInactive.Include)) {
-                if (collider.gameObject.layer == layer) continue;
+                if (collider.gameObject.layer == 10) continue;
                 // Only moving entities are ignored.
                 if (collider.attachedRigidbody == null && !(collider is CharacterController)) continue;
                 foreach (var mine in shapes) Physics.IgnoreCollision(mine, collider);
