@@ -41,7 +41,7 @@ namespace Devolution.Combat {
             // Hash of car id and pass, so every client picks the same style for the same car
             // without syncing it.
             uint slot = (uint)(id * 73856093 ^ pass * 19349663); slot ^= slot >> 16; slot *= 0x7feb352d; slot ^= slot >> 15;
-            bool monkeyWorld = WorldSync.Instance != null && WorldSync.Instance.CurrentMap == CityDefinition.ProhibitedMap;
+            bool monkeyWorld = WorldSync.Instance != null && WorldSync.Instance.CurrentMap == CityDefinition.ForestMap;
             bool ashWorld = WorldSync.Instance != null && WorldSync.Instance.CurrentMap == 2;
             // Ash world: dinosaur styles 6..11. Monkey world: style 5 (a quarter of the time) or
             // 4. Other worlds: styles 0..3.
