@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Devolution.Effects;
 using UnityEngine;
 
 namespace Devolution.Combat {
@@ -48,7 +49,7 @@ namespace Devolution.Combat {
             foreach (var animator in model.GetComponentsInChildren<Animator>()) animator.enabled = false;
             foreach (var collider in model.GetComponentsInChildren<Collider>()) collider.enabled = false;
             // Keep the whole skin shell on a dedicated layer.
-            foreach (var child in model.GetComponentsInChildren<Transform>()) child.gameObject.layer = 10;
+            foreach (var child in model.GetComponentsInChildren<Transform>()) child.gameObject.layer = TrafficCrashPresentation.CosmeticLayer;
             // Bones move under physics without the animator, so bounds computed from the bind pose
             // would cull the mesh while limbs are still on screen.
             foreach (var renderer in model.GetComponentsInChildren<SkinnedMeshRenderer>()) renderer.updateWhenOffscreen = true;
@@ -134,13 +135,13 @@ namespace Devolution.Combat {
                 joint.enablePreprocessing = false;
                 joints.Add(joint);
             }
-            // Ragdoll pieces are on layer 10 and do not collide with one another or with other
+            // Ragdoll pieces are on the cosmetic layer and do not collide with one another or with other
             // ragdolls.
-            Physics.IgnoreLayerCollision(10, 10);
+            Physics.IgnoreLayerCollision(TrafficCrashPresentation.CosmeticLayer, TrafficCrashPresentation.CosmeticLayer);
             // Scans every collider in the scene once at spawn; colliders created later are not
             // covered.
             foreach (var collider in Object.FindObjectsByType<Collider>(UnityEngine.FindObjectsInactive.Include)) {
-                if (collider.gameObject.layer == 10) continue;
+                if (collider.gameObject.layer == TrafficCrashPresentation.CosmeticLayer) continue;
                 // Only moving entities are ignored.
                 if (collider.attachedRigidbody == null && !(collider is CharacterController)) continue;
                 foreach (var mine in shapes) Physics.IgnoreCollision(mine, collider);

@@ -1,4 +1,5 @@
 using System.Linq;
+using Devolution.Effects;
 using Devolution.Multiplayer;
 using Devolution.Player;
 using Unity.Netcode;
@@ -109,7 +110,7 @@ namespace Devolution.Combat
             shooter.LastShotSurface = "Miss";
 
             // The shooter's own colliders never stop the shot.
-            foreach (RaycastHit shot in Physics.RaycastAll(origin, direction, Range, ~(1 << 10), QueryTriggerInteraction.Collide).OrderBy(h => h.distance))
+            foreach (RaycastHit shot in Physics.RaycastAll(origin, direction, Range, TrafficCrashPresentation.GameplayMask, QueryTriggerInteraction.Collide).OrderBy(h => h.distance))
             {
                 if (shot.transform.IsChildOf(shooter.transform)) continue;
 
@@ -188,7 +189,7 @@ namespace Devolution.Combat
             Physics.SyncTransforms();
             // Only the nearest qualifying collider within 2 units counts; nothing past it is
             // struck.
-            foreach (RaycastHit punched in Physics.RaycastAll(attacker.EyePosition, direction, PunchRange, ~(1 << 10), QueryTriggerInteraction.Collide).OrderBy(h => h.distance))
+            foreach (RaycastHit punched in Physics.RaycastAll(attacker.EyePosition, direction, PunchRange, TrafficCrashPresentation.GameplayMask, QueryTriggerInteraction.Collide).OrderBy(h => h.distance))
             {
                 if (punched.transform.IsChildOf(attacker.transform)) continue;
                 NetworkPlayer victim = punched.collider.GetComponentInParent<NetworkPlayer>();
