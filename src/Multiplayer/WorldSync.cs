@@ -583,15 +583,14 @@ public sealed class WorldSync:MonoBehaviour
             // Sends when the timer expires. Movement also pulls a pending 0.2 s resting deadline
             // forward. For example, if a drop starts motion 0.15 s before a resting send is due,
             // the send goes out now instead.
-            if(Time.unscaledTime>=nextItems||(moving&&nextItems>Time.unscaledTime+0.05f))
+            if(Time.unscaledTime>=nextItems||(moving&&nextItems>Time.unscaledTime+MovingItemSendInterval))
             {
-                nextItems=Time.unscaledTime+(moving?0.05f:0.2f);
+                nextItems=Time.unscaledTime+(moving?MovingItemSendInterval:RestingItemSendInterval);
                 SendItems(false);
             }
             return;
         }
-        // The literal 0.1 matches WorldInterpolationDelay.
-        double renderTime=manager.ServerTime.Time-0.1;
+        double renderTime=manager.ServerTime.Time-WorldInterpolationDelay;
         RenderItems(renderTime);
         RenderTraffic(renderTime);
         RenderArrival(renderTime);
@@ -736,7 +735,7 @@ public sealed class WorldSync:MonoBehaviour
             amount=Mathf.Clamp01((float)((renderTime-first.Time)/span));to=second.State;
         }
         else if(renderTime>first.Time)
-            extrapolation=(float)Math.Min(renderTime-first.Time,0.1);
+            extrapolation=(float)Math.Min(renderTime-first.Time,WorldExtrapolationLimit);
     }
     private static Quaternion IntegrateRotation(Quaternion rotation,Vector3 angularVelocity,float seconds)
     {
@@ -966,7 +965,7 @@ public sealed class WorldSync:MonoBehaviour
         RefreshInventoryPresentation();
         SendItemChunks([id/8*8],true);
         // Pulls the next item send forward to 0.05 s so the drop motion reaches clients quickly.
-        nextItems=Time.unscaledTime+0.05f;
+        nextItems=Time.unscaledTime+MovingItemSendInterval;
     }
 
     public void DropFor(NetworkPlayer player)
@@ -988,7 +987,7 @@ public sealed class WorldSync:MonoBehaviour
         }
         RefreshInventoryPresentation();
         SendItemChunks(chunks,true);
-        nextItems=Time.unscaledTime+0.05f;
+        nextItems=Time.unscaledTime+MovingItemSendInterval;
     }
     private void DropItem(NetworkPlayer player,Item item,Vector3 scatter)
     {
@@ -1179,7 +1178,7 @@ public sealed class WorldSync:MonoBehaviour
             if(owner==Nobody&&dynamic&&!sleeping)
             {
                 item.Snapshots.Add(new TimedSnapshot<MotionState> {Time=time,State=new MotionState{Position=position,Rotation=rotation,LinearVelocity=linear,AngularVelocity=angular}});
-                if(item.Snapshots.Count>6)
+                if(item.Snapshots.Count>MaxWorldSnapshots)
                     item.Snapshots.RemoveAt(0);
             }
             // Dynamic and Sleeping are updated before ApplyItemPhysics uses them. AssignInventory
@@ -1263,7 +1262,7 @@ public sealed class WorldSync:MonoBehaviour
             {
                 // Velocity is derived from heading and speed, for extrapolation.
                 carSnapshots[id].Add(new TimedSnapshot<TrafficState>{Time=time,State=new TrafficState{Position=position,Rotation=rotation,LinearVelocity=rotation*Vector3.forward*speed,Speed=speed,Braking=braking,Dinosaur=dinosaur}});
-                if(carSnapshots[id].Count>6)carSnapshots[id].RemoveAt(0);
+                if(carSnapshots[id].Count>MaxWorldSnapshots)carSnapshots[id].RemoveAt(0);
             }
             carReceived[id]=true;carSequences[id]=sequence;
             car.Pass=pass;car.Occupant.Apply(health,pass);
@@ -1341,7 +1340,7 @@ public sealed class WorldSync:MonoBehaviour
             // Active and identity transitions are discrete; retain them only at the sampled time they belong to.
             if(hardLocalState)snapshots.Clear();
             snapshots.Add(new TimedSnapshot<ArrivalState>{Time=time,State=state});
-            if(snapshots.Count>6)snapshots.RemoveAt(0);
+            if(snapshots.Count>MaxWorldSnapshots)snapshots.RemoveAt(0);
             // After a discontinuity, snap straight to the freshly received authoritative state.
             if(hardLocalState)vehicle.ApplyNetworkState(state,1f);
         }
