@@ -462,7 +462,7 @@ public sealed class WorldSync:MonoBehaviour
         gameObject.AddComponent<WarehouseStockVisibility>();
         if(!RenderingRegression.Skip("prices"))gameObject.AddComponent<WarehousePriceTags>();
         Day=gameObject.AddComponent<ShopDay>();
-        ((DayStartAnnouncement)gameObject.AddComponent<DayStartAnnouncement>()).enabled=!RenderingRegression.Skip("day");
+        gameObject.AddComponent<DayStartAnnouncement>().enabled=!RenderingRegression.Skip("day");
         gameObject.AddComponent<QuotaCollectorCutscene>();
         manager.OnServerStarted+=Register;
         manager.OnClientStarted+=Register;
