@@ -1029,8 +1029,8 @@ public sealed class WorldSync:MonoBehaviour
         if(Day!=null&&!Day.IsOpen)return false;
         if(!manager.IsServer||player.KnockedDown.Value||Arrival==null||Arrival.Order==null||!Arrival.Order.CanInteract(player.EyePosition,player.LookDirection,player.transform))
             return false;
-        int id=player.SelectedInventorySlot.Value;
-        Item item=InventoryItem(player.OwnerClientId,id);
+        int slot=player.SelectedInventorySlot.Value;
+        Item item=InventoryItem(player.OwnerClientId,slot);
         if(item==null)
         {
             player.NoticeRpc(new FixedString128Bytes("Pick up an item, then press E to give it to the customer."));
