@@ -231,14 +231,14 @@ namespace Devolution.Multiplayer
                 var original=renderer.sharedMaterials; var replacement=new Material[original.Length];
                 for(int i=0;i<original.Length;i++)
                 {
-                    var source_material=original[i]; if(source_material==null)continue;
-                    if(!materials.TryGetValue(source_material,out var copy))
+                    var sourceMaterial=original[i]; if(sourceMaterial==null)continue;
+                    if(!materials.TryGetValue(sourceMaterial,out var copy))
                     {
                         copy=new Material(shader){hideFlags=HideFlags.HideAndDontSave};
-                        copy.SetColor("_BaseColor",source_material.HasProperty("_BaseColor")?source_material.GetColor("_BaseColor"):source_material.color);
-                        string mapName=source_material.HasProperty("_BaseMap")?"_BaseMap":"_MainTex";
-                        if(source_material.HasProperty(mapName)){ copy.SetTexture("_BaseMap",source_material.GetTexture(mapName)); copy.SetTextureScale("_BaseMap",source_material.GetTextureScale(mapName)); copy.SetTextureOffset("_BaseMap",source_material.GetTextureOffset(mapName)); }
-                        materials.Add(source_material,copy);
+                        copy.SetColor("_BaseColor",sourceMaterial.HasProperty("_BaseColor")?sourceMaterial.GetColor("_BaseColor"):sourceMaterial.color);
+                        string mapName=sourceMaterial.HasProperty("_BaseMap")?"_BaseMap":"_MainTex";
+                        if(sourceMaterial.HasProperty(mapName)){ copy.SetTexture("_BaseMap",sourceMaterial.GetTexture(mapName)); copy.SetTextureScale("_BaseMap",sourceMaterial.GetTextureScale(mapName)); copy.SetTextureOffset("_BaseMap",sourceMaterial.GetTextureOffset(mapName)); }
+                        materials.Add(sourceMaterial,copy);
                     }
                     replacement[i]=copy;
                 }
