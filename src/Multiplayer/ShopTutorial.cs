@@ -154,7 +154,7 @@ namespace Devolution.Multiplayer
             if (!shopping && current == null) return;
             // The warehouse asks for the tomato until bit 1 is set; at the counter the order's
             // missing first item decides.
-            ProductKind current_kind = shopping
+            ProductKind currentKind = shopping
                 ? ((Purchased & 1) == 0 ? ProductKind.Tomato : ProductKind.WaterBottle)
                 : (!current.HasFirstItem ? ProductKind.Tomato : ProductKind.WaterBottle);
             // An item of the needed kind already held by a player means that product is on its way
@@ -162,16 +162,16 @@ namespace Devolution.Multiplayer
             bool trayPending = false;
             if (!shopping)
                 foreach (var item in world.Items)
-                    if (!item.Consumed && item.Object.Kind == current_kind && item.Owner != ulong.MaxValue) { trayPending = true; break; }
+                    if (!item.Consumed && item.Object.Kind == currentKind && item.Owner != ulong.MaxValue) { trayPending = true; break; }
             // If the tomato is held and the water is still missing, guide to the water instead.
-            if (trayPending && current_kind == ProductKind.Tomato && !current.HasSecondItem)
-                current_kind = ProductKind.WaterBottle; // A two-product order may already carry the first item.
+            if (trayPending && currentKind == ProductKind.Tomato && !current.HasSecondItem)
+                currentKind = ProductKind.WaterBottle; // A two-product order may already carry the first item.
             else if (trayPending)
                 return;                                  // Do not guide the player to a duplicate.
             float distance = float.MaxValue;
             foreach (var item in world.Items)
             {
-                if (!item.Consumed && item.Object.Kind == current_kind && item.Object.gameObject.activeInHierarchy &&
+                if (!item.Consumed && item.Object.Kind == currentKind && item.Object.gameObject.activeInHierarchy &&
                     item.Owner == ulong.MaxValue && (!shopping || !item.Paid && item.Object.RequiresPurchase))
                 {
                     // Unpaid items get a 10000 penalty so any paid item wins over an unpaid one up
