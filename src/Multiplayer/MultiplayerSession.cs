@@ -639,9 +639,9 @@ namespace Devolution.Multiplayer
             {
                 Fill(new Rect(0, 0, width, height), new Color(.04f, .04f, .04f, .98f));
                 GUI.Label(new Rect(width / 2 - 260, 80, 520, 60), "Account notification", codeStyle);
-                float height2 = body.CalcHeight(new GUIContent(accountNotice), 480);
-                noticeScroll = GUI.BeginScrollView(new Rect(width / 2 - 260, 160, 520, height - 290), noticeScroll, new Rect(0, 0, 480, height2));
-                GUI.Label(new Rect(0, 0, 480, height2), accountNotice, body);
+                float noticeHeight = body.CalcHeight(new GUIContent(accountNotice), 480);
+                noticeScroll = GUI.BeginScrollView(new Rect(width / 2 - 260, 160, 520, height - 290), noticeScroll, new Rect(0, 0, 480, noticeHeight));
+                GUI.Label(new Rect(0, 0, 480, noticeHeight), accountNotice, body);
                 GUI.EndScrollView();
                 if (ActionButton(new Rect(width / 2 - 260, height - 100, 520, 48), "Continue", true))
                 {
