@@ -164,12 +164,12 @@ namespace Devolution.Multiplayer
             using (var writer = new FastBufferWriter(48, Allocator.Temp))
             {
                 // Field order must match Receive exactly; the message carries no tags.
-                int day = DayNumber; writer.WriteValueSafe(day);
-                byte phase = (byte)Phase; writer.WriteValueSafe(phase);
-                double start = StartedAt; writer.WriteValueSafe(start);
-                int cash = ClosingCash; writer.WriteValueSafe(cash);
-                double due = CollectorStartedAt; writer.WriteValueSafe(due);
-                double decided = DecisionAt; writer.WriteValueSafe(decided);
+                writer.WriteValueSafe(DayNumber);
+                writer.WriteValueSafe((byte)Phase);
+                writer.WriteValueSafe(StartedAt);
+                writer.WriteValueSafe(ClosingCash);
+                writer.WriteValueSafe(CollectorStartedAt);
+                writer.WriteValueSafe(DecisionAt);
                 writer.WriteValueSafe(pausedClock);
                 manager.CustomMessagingManager.SendNamedMessage("world.day", id, writer, NetworkDelivery.ReliableSequenced);
             }
