@@ -237,7 +237,7 @@ namespace Devolution.Multiplayer
             // Three bytes: phase, served, purchased, in that order; Receive reads them the same
             // way.
             using (FastBufferWriter writer = new FastBufferWriter(3, Allocator.Temp))
-            { byte phase = (byte)Phase; writer.WriteValueSafe(phase); byte served = Served; writer.WriteValueSafe(served); byte purchased = Purchased; writer.WriteValueSafe(purchased); manager.CustomMessagingManager.SendNamedMessage("world.tutorial", id, writer, NetworkDelivery.ReliableFragmentedSequenced); }
+            { writer.WriteValueSafe((byte)Phase); writer.WriteValueSafe(Served); writer.WriteValueSafe(Purchased); manager.CustomMessagingManager.SendNamedMessage("world.tutorial", id, writer, NetworkDelivery.ReliableFragmentedSequenced); }
         }
         private void Receive(ulong sender, FastBufferReader reader)
         {
