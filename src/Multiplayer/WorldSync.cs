@@ -94,7 +94,7 @@ public sealed class WorldSync:MonoBehaviour
         using var writer=new FastBufferWriter(sizeof(int)+1+3*sizeof(float),Allocator.Temp);
         // The position is always written, as zero when absent, so the packet layout is fixed. The
         // flag tells the receiver whether to use it.
-        writer.WriteValueSafe(amount);bool hasPosition=rewardPosition.HasValue;writer.WriteValueSafe(hasPosition);writer.WriteValueSafe(rewardPosition.GetValueOrDefault());
+        writer.WriteValueSafe(amount);writer.WriteValueSafe(rewardPosition.HasValue);writer.WriteValueSafe(rewardPosition.GetValueOrDefault());
         Broadcast("world.cash-reward",writer,NetworkDelivery.ReliableSequenced);return true;
     }
 
@@ -167,7 +167,7 @@ public sealed class WorldSync:MonoBehaviour
         using var writer=new FastBufferWriter(sizeof(int)+sizeof(bool),Allocator.Temp);
         // The unlimited-cash flag travels with the amount, so clients mirror admin mode as well as
         // the balance.
-        int amount=SharedCash;writer.WriteValueSafe(amount);bool enabled=UnlimitedCash;writer.WriteValueSafe(enabled);
+        writer.WriteValueSafe(SharedCash);writer.WriteValueSafe(UnlimitedCash);
         Broadcast("world.cash",writer,NetworkDelivery.ReliableSequenced);
     }
 
@@ -178,7 +178,7 @@ public sealed class WorldSync:MonoBehaviour
         if(!manager.IsServer||clientId==NetworkManager.ServerClientId)
             return;
         using var writer=new FastBufferWriter(sizeof(int)+sizeof(bool),Allocator.Temp);
-        int amount=SharedCash;writer.WriteValueSafe(amount);bool enabled=UnlimitedCash;writer.WriteValueSafe(enabled);
+        writer.WriteValueSafe(SharedCash);writer.WriteValueSafe(UnlimitedCash);
         manager.CustomMessagingManager.SendNamedMessage("world.cash",clientId,writer,NetworkDelivery.ReliableSequenced);
     }
 
@@ -342,8 +342,7 @@ public sealed class WorldSync:MonoBehaviour
         if(!manager.IsServer)
             return;
         using var writer=new FastBufferWriter(64,Allocator.Temp);
-        RouletteState state=RouletteState;
-        writer.WriteValueSafe(state);
+        writer.WriteValueSafe(RouletteState);
         if(recipient.HasValue)
             manager.CustomMessagingManager.SendNamedMessage("world.roulette",recipient.Value,writer,NetworkDelivery.ReliableSequenced);
         else
@@ -518,8 +517,7 @@ public sealed class WorldSync:MonoBehaviour
     private void SendMap(ulong client)
     {
         using var writer=new FastBufferWriter(sizeof(int)*2,Allocator.Temp);
-        int world=CurrentMap;
-        writer.WriteValueSafe(world);writer.WriteValueSafe(mapRevision);
+        writer.WriteValueSafe(CurrentMap);writer.WriteValueSafe(mapRevision);
         manager.CustomMessagingManager.SendNamedMessage("world.map",client,writer,NetworkDelivery.ReliableSequenced);
     }
 
@@ -1216,16 +1214,16 @@ public sealed class WorldSync:MonoBehaviour
             {
                 var car=Traffic.Cars[id];
                 writer.WriteValueSafe(car.Active);
-                Vector3 position=car.Transform.position;writer.WriteValueSafe(position);
-                Quaternion rotation=car.Transform.rotation;writer.WriteValueSafe(rotation);
+                writer.WriteValueSafe(car.Transform.position);
+                writer.WriteValueSafe(car.Transform.rotation);
                 writer.WriteValueSafe(car.Speed);writer.WriteValueSafe(car.Braking);
-                int health=car.Occupant.Health;writer.WriteValueSafe(health);writer.WriteValueSafe(car.Pass);
+                writer.WriteValueSafe(car.Occupant.Health);writer.WriteValueSafe(car.Pass);
                 bool driverOutside=car.Occupant.DriverOutside;writer.WriteValueSafe(driverOutside);
                 // The attacker state is written only when the driver is outside, and the receiver
                 // reads it under the same flag.
                 if(driverOutside)
                 {
-                    var occupantState=car.Occupant.Dinosaur.CaptureNetwork();writer.WriteValueSafe(occupantState);
+                    writer.WriteValueSafe(car.Occupant.Dinosaur.CaptureNetwork());
                 }
             }
             Broadcast("world.traffic",writer,NetworkDelivery.UnreliableSequenced);
@@ -1290,14 +1288,12 @@ public sealed class WorldSync:MonoBehaviour
             using var writer=new FastBufferWriter(40+count*stateSize,Allocator.Temp);
             writer.WriteValueSafe(mapRevision);
             writer.WriteValueSafe(sequence);
-            double time=manager.ServerTime.Time;writer.WriteValueSafe(time);
-            bool activated=Button.HasActivated;writer.WriteValueSafe(activated);
-            int identity=Button.CurrentSlot;
-            writer.WriteValueSafe(identity);writer.WriteValueSafe(start);writer.WriteValueSafe(count);
+            writer.WriteValueSafe(manager.ServerTime.Time);
+            writer.WriteValueSafe(Button.HasActivated);
+            writer.WriteValueSafe(Button.CurrentSlot);writer.WriteValueSafe(start);writer.WriteValueSafe(count);
             for(int slot=start;slot<start+count;slot++)
             {
-                ArrivalState state=Button.GetVehicle(slot).CaptureNetworkState();
-                writer.WriteValueSafe(state);
+                writer.WriteValueSafe(Button.GetVehicle(slot).CaptureNetworkState());
             }
             Broadcast("world.arrival",writer,NetworkDelivery.UnreliableSequenced);
         }
