@@ -27,10 +27,10 @@ namespace Devolution.Multiplayer
             // Outside play mode there is no day, so the fallbacks draw 8:00 AM on day 1 with a 1
             // PM close.
             ShopDay day = Application.isPlaying && WorldSync.Instance != null ? WorldSync.Instance.Day : null;
-            int minute = day != null ? day.MinuteOfDay : 480;
+            int minute = day != null ? day.MinuteOfDay : ShopDay.OpeningMinute;
             int number = day != null ? day.DisplayDayNumber : 1;
             int phase = day != null ? (byte)day.Phase : 0;
-            int closing = day != null ? day.CurrentClosingMinute : 780;
+            int closing = day != null ? day.CurrentClosingMinute : ShopDay.FirstDayClosingMinute;
             // Renderers and labels are only touched when something on display changes.
             if (minute == lastMinute && number == lastDay && phase == lastPhase) return;
             lastMinute = minute; lastDay = number; lastPhase = phase;
@@ -67,10 +67,10 @@ namespace Devolution.Multiplayer
             if (meridiem != null) { meridiem.text = minute < 720 ? "AM" : "PM"; meridiem.color = bright; }
 
             // Any closing minute other than 780 is shown as a 3 PM close.
-            string hours = closing == 780 ? "8 AM - 1 PM" : "8 AM - 3 PM";
+            string hours = closing == ShopDay.FirstDayClosingMinute ? "8 AM - 1 PM" : "8 AM - 3 PM";
             if (dayLabel != null) dayLabel.text = $"DAY {number:00}  /  {(minute >= closing ? "CLOSED" : hours)}";
             if (quotaLabel != null) quotaLabel.text = day != null && day.Phase == ShopDay.DayPhase.Paid
-                ? "QUOTA PAID" : $"QUOTA  ${(day?.Quota ?? 50)}";
+                ? "QUOTA PAID" : $"QUOTA  ${(day?.Quota ?? ShopDay.FirstDayQuota)}";
         }
     }
 }
