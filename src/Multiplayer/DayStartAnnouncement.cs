@@ -161,11 +161,10 @@ namespace Devolution.Multiplayer
 
         private static Texture2D Texture(string name,int width,int height)
         {
-            var texture = new Texture2D(width, height, TextureFormat.RGBA32, false)
+            return new Texture2D(width, height, TextureFormat.RGBA32, false)
             {
                 name = name, filterMode=FilterMode.Bilinear, wrapMode=TextureWrapMode.Clamp, hideFlags = HideFlags.HideAndDontSave
             };
-            return texture;
         }
 
         void OnDestroy()
