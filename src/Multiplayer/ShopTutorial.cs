@@ -247,7 +247,7 @@ namespace Devolution.Multiplayer
             reader.ReadValueSafe(out byte phase); reader.ReadValueSafe(out byte served); reader.ReadValueSafe(out byte purchased);
             // Out-of-range values are dropped whole, so a bad message never leaves a partly
             // applied state.
-            if (phase > 3 || served > 2 || purchased > 3) return;
+            if (phase > (byte)Step.Complete || served > 2 || purchased > 3) return;
             Phase = (Step)phase; Served = served; Purchased = purchased;
         }
         private void OnDestroy()
