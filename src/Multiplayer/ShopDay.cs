@@ -45,7 +45,7 @@ namespace Devolution.Multiplayer
         /// The closing scene plays for 11 seconds of clock time before the quota can be paid or
         /// refused.
         /// </summary>
-        public bool CollectorReady => Phase == DayPhase.QuotaDue && CollectorElapsed >= 11f;
+        public bool CollectorReady => Phase == DayPhase.QuotaDue && CollectorElapsed >= QuotaCollectorCutscene.ArrivalEnd;
         public bool CanAffordQuota => world.UnlimitedCash || world.SharedCash >= Quota;
 
         private Unity.Netcode.NetworkManager manager;
@@ -80,7 +80,7 @@ namespace Devolution.Multiplayer
             if (pausedClock < 0 && Phase == DayPhase.Open && !IsOpen) CloseDay();
             // Once the quota is paid on a map before the last, the next day starts 3 seconds later
             // without anyone acting; on the final map it stays Paid.
-            if (Phase == DayPhase.Paid && !IsFinalQuota && DecisionElapsed >= 3f) StartNextDay();
+            if (Phase == DayPhase.Paid && !IsFinalQuota && DecisionElapsed >= QuotaCollectorCutscene.PaymentEnd) StartNextDay();
             // A full state resend each second also corrects clients that missed an earlier update.
             if (Time.unscaledTime >= nextSync) { nextSync = Time.unscaledTime + 1f; Broadcast(); }
         }
@@ -143,7 +143,7 @@ namespace Devolution.Multiplayer
         public bool StartNextDay()
         {
             if (!manager.IsServer || !manager.IsListening || IsFinalQuota
-                || Phase != DayPhase.Paid || DecisionElapsed < 3f) return false;
+                || Phase != DayPhase.Paid || DecisionElapsed < QuotaCollectorCutscene.PaymentEnd) return false;
             // If travel fails the day number stays the same, so a retry gives the same result.
             if (world.CurrentMap < 2 && !world.TravelToMap(world.CurrentMap + 1)) return false;
             DayNumber++;
