@@ -189,7 +189,7 @@ namespace Devolution.Multiplayer
         public string Shot => Active ? FinalEnding
             ? day.DecisionElapsed < EndingBlackAt ? (Betraying ? day.DecisionElapsed < BetrayShotAt ? EyeOpenness < .99f ? "Player raises gun" : "Shocked" : "Fall" : "Final execution") : EndingText == "Credits" ? "Credits" : "Black"
             : day.Phase == ShopDay.DayPhase.Failed ? day.DecisionElapsed < BlackAt ? "Execution" : "Black"
-            : day.Phase == ShopDay.DayPhase.Paid ? "Paid" : day.CollectorElapsed < 4 ? "Limousine" : day.CollectorElapsed < 5 ? "Exit" : day.CollectorElapsed < ArrivalEnd ? "Walk" : "Decision" : "None";
+            : day.Phase == ShopDay.DayPhase.Paid ? "Paid" : day.CollectorElapsed < DriveEnd ? "Limousine" : day.CollectorElapsed < WalkStart ? "Exit" : day.CollectorElapsed < ArrivalEnd ? "Walk" : "Decision" : "None";
         void Begin()
         {
             // Disabling the component stops LateUpdate from retrying Begin and logging every
@@ -291,7 +291,7 @@ namespace Devolution.Multiplayer
             // The shots in order: tracking the limousine, a fixed shot of the exit point, a low
             // close-up from 5 to 7 s, a side shot until 9.5 s, then a fixed view at Meeting that
             // narrows the field of view from 52 to 44 over 3 s after arrival.
-            if (t < 4f) { position = limo.transform.position + new Vector3(4.8f, 1.65f, -9f); target = limo.transform.position + Vector3.up * .75f; camera.fieldOfView = 48f; }
+            if (t < DriveEnd) { position = limo.transform.position + new Vector3(4.8f, 1.65f, -9f); target = limo.transform.position + Vector3.up * .75f; camera.fieldOfView = 48f; }
             else if (t < WalkStart) { position = Exit + new Vector3(-4.5f, 1.1f, -3.5f); target = Exit + Vector3.up * 1.05f; camera.fieldOfView = 48f; }
             else if (t < WalkCut) { position = collector.transform.position + new Vector3(-1.5f, 0.3f, -1.6f); target = collector.transform.position + Vector3.up * .3f; camera.fieldOfView = 45f; }
             else if (t < 9.5f) { position = collector.transform.position + new Vector3(-3.25f, 1.45f, 0); target = collector.transform.position + Vector3.up * 1.2f; camera.fieldOfView = 48f; }
