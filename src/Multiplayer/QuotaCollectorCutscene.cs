@@ -4,7 +4,6 @@ using System.Linq;
 using static Devolution.CarMechanic.HighwayTraffic;
 using Devolution.Effects;
 using UnityEngine;
-using Devolution.Multiplayer;
 
 namespace Devolution.Multiplayer
 {
