@@ -27,7 +27,7 @@ namespace Devolution.Multiplayer
             NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Owner);
         public readonly NetworkVariable<bool> Crouching = new NetworkVariable<bool>(false,
             NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Owner);
-        public readonly NetworkVariable<int> Health = new NetworkVariable<int>(100);
+        public readonly NetworkVariable<int> Health = new NetworkVariable<int>(WeaponCombat.MaximumHealth);
         public readonly NetworkVariable<Vector3> GetUpPosition = new NetworkVariable<Vector3>();
         public readonly NetworkVariable<double> GetUpStartedAt = new NetworkVariable<double>(-1d);
         public readonly NetworkVariable<double> PunchStartedAt = new NetworkVariable<double>(-1d);
@@ -170,7 +170,7 @@ namespace Devolution.Multiplayer
                 recoveringFromPunch = false;
                 // Only a full knockdown (traffic, lethal combat or a punch to zero) restores 100
                 // health. A punch get-up keeps the health the player had left.
-                if (!getUp) { Health.Value = 100; regenerationRemainder = 0f; }
+                if (!getUp) { Health.Value = WeaponCombat.MaximumHealth; regenerationRemainder = 0f; }
                 KnockedDown.Value = false;
                 GetUpStartedAt.Value = -1;
                 // The respawn goes to the stored spawn point, and TravelWithCrew changes that
@@ -180,7 +180,7 @@ namespace Devolution.Multiplayer
             }
             // Regeneration runs on the host only, while standing with health between 1 and 99, and
             // starts RegenerationDelay seconds after the last damage.
-            if (IsServer && !KnockedDown.Value && Health.Value > 0 && Health.Value < 100 &&
+            if (IsServer && !KnockedDown.Value && Health.Value > 0 && Health.Value < WeaponCombat.MaximumHealth &&
                 Time.time > regenerateAfter)
             {
                 // The first frame past regenerateAfter counts only the time since that moment, not
@@ -192,7 +192,7 @@ namespace Devolution.Multiplayer
                 int gained = Mathf.FloorToInt(regenerationRemainder);
                 if (gained > 0)
                 {
-                    Health.Value = Mathf.Min(100, Health.Value + gained);
+                    Health.Value = Mathf.Min(WeaponCombat.MaximumHealth, Health.Value + gained);
                     regenerationRemainder -= gained;
                 }
             }
