@@ -47,7 +47,7 @@ namespace Devolution.Multiplayer
         /// Taken with PunchAge, this locks out interaction, dancing, slot changes and shots for 0.4
         /// s after a punch starts.
         /// </summary>
-        public bool IsPunching => PunchAge < 0.4f;
+        public bool IsPunching => PunchAge < WeaponCombat.PunchDuration;
         public int ShotsFired { get; private set; }
         public DevolutionFirstPersonController Movement { get; private set; }
         public PlayerPickupController Pickup { get; private set; }
@@ -351,7 +351,7 @@ namespace Devolution.Multiplayer
                 direction.sqrMagnitude < 0.9f || direction.sqrMagnitude > 1.1f) return;
             direction.Normalize();
             if (Vector3.Dot(direction, LookDirection) < 0.7f) return;
-            nextPunch = Time.time + 0.6f;
+            nextPunch = Time.time + WeaponCombat.PunchInterval;
             int slot = SelectedInventorySlot.Value;
             // A punch needs an empty hand. If the selected slot holds an item, the first empty
             // slot of the six is selected; if none is empty, the punch is refused.
@@ -385,7 +385,7 @@ namespace Devolution.Multiplayer
                 Time.time < immuneUntil) return false;
             // Each punch takes 3 health and resets the regeneration delay. Even a punch that
             // leaves health above zero knocks the player down for 1 s.
-            Health.Value = Mathf.Max(0, Health.Value - 3);
+            Health.Value = Mathf.Max(0, Health.Value - WeaponCombat.PunchDamage);
             regenerateAfter = Time.time + RegenerationDelay;
             regenerationRemainder = 0f;
             DanceStartedAt.Value = -1;
@@ -393,7 +393,7 @@ namespace Devolution.Multiplayer
             TrafficCrashState crash = Movement.TrafficCrash.CreateState(
                 direction, 3f, -1, Crash.Value.Sequence + 1, NetworkManager.ServerTime.Time);
             crash.FlyingWreck = false;
-            crash.Duration = 1f;
+            crash.Duration = WeaponCombat.PunchRagdollDuration;
             crash.LaunchDelay = 0f;
             crash.InitialVelocity = crash.LaunchVelocity = direction * 1.5f + Vector3.up * 0.5f;
             crash.Spin = Vector3.Cross(Vector3.up, direction) * 2f;
