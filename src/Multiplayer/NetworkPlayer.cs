@@ -160,7 +160,7 @@ namespace Devolution.Multiplayer
                 if (getUp && GetUpStartedAt.Value < 0)
                 {
                     GetUpPosition.Value = Movement.TrafficCrash.FindGetUpPosition();
-                    recoverAt = Time.time + 0.28f;
+                    recoverAt = Time.time + TrafficCrashPresentation.GetUpDuration;
                     // Immunity lasts until the get-up finishes, so a punch cannot land
                     // mid-animation and restart the knockdown.
                     immuneUntil = recoverAt;
