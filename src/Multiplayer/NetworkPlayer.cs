@@ -231,7 +231,7 @@ namespace Devolution.Multiplayer
         [Rpc(SendTo.Server, RequireOwnership = true)]
         public void SelectInventorySlotRpc(byte slot)
         {
-            if (slot >= 6 || KnockedDown.Value || IsPunching) return;
+            if (slot >= PlayerPickupController.InventoryCapacity || KnockedDown.Value || IsPunching) return;
             SelectedInventorySlot.Value = slot;
         }
 
@@ -358,7 +358,7 @@ namespace Devolution.Multiplayer
             if (world.InventoryItem(OwnerClientId, slot) != null)
             {
                 slot = -1;
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < PlayerPickupController.InventoryCapacity; i++)
                     if (world.InventoryItem(OwnerClientId, i) == null) { slot = i; break; }
                 if (slot < 0)
                 {

@@ -376,7 +376,7 @@ public sealed class WorldSync:MonoBehaviour
     /// </summary>
     public Item InventoryItem(ulong owner,int slot)
     {
-        return slot<0||slot>=6||!inventories.TryGetValue(owner,out Item[] items)?null:items[slot];
+        return slot<0||slot>=PlayerPickupController.InventoryCapacity||!inventories.TryGetValue(owner,out Item[] items)?null:items[slot];
     }
 
     private void AssignInventory(Item item,ulong owner,int slot)
@@ -388,10 +388,10 @@ public sealed class WorldSync:MonoBehaviour
         item.Owner=owner;item.InventorySlot=slot;
         // Nobody or an out-of-range slot leaves the item unowned in the inventory tables, although
         // Owner and InventorySlot are still recorded.
-        if(owner==Nobody||slot<0||slot>=6)
+        if(owner==Nobody||slot<0||slot>=PlayerPickupController.InventoryCapacity)
             return;
         if(!inventories.TryGetValue(owner,out Item[] items))
-            inventories[owner]=items=new Item[6];
+            inventories[owner]=items=new Item[PlayerPickupController.InventoryCapacity];
         items[slot]=item;
     }
     public void ConfigureAdminMode(bool enabled)
@@ -865,7 +865,7 @@ public sealed class WorldSync:MonoBehaviour
         }
         if(!CanReach(player,item.Colliders,3.5f))
             return false;
-        bool[] used=new bool[6];
+        bool[] used=new bool[PlayerPickupController.InventoryCapacity];
         // Prefers the selected slot if it is free, otherwise the lowest free slot. -1 means the
         // inventory is full.
         for(int i=0;i<used.Length;i++)used[i]=InventoryItem(player.OwnerClientId,i)!=null;
