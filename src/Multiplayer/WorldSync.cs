@@ -265,7 +265,7 @@ public sealed class WorldSync:MonoBehaviour
             }
             // Lowest tray slot in 0..5 not used by an unconsumed item, or -1 when all six are
             // taken.
-            int slot=System.Linq.Enumerable.DefaultIfEmpty(System.Linq.Enumerable.Where(System.Linq.Enumerable.Range(0,6),n=>!System.Linq.Enumerable.Any(Items,i=>!i.Consumed&&i.RouletteSlot==n)),-1).First();
+            int slot=System.Linq.Enumerable.DefaultIfEmpty(System.Linq.Enumerable.Where(System.Linq.Enumerable.Range(0,RouletteTable.Capacity),n=>!System.Linq.Enumerable.Any(Items,i=>!i.Consumed&&i.RouletteSlot==n)),-1).First();
             if(slot<0)
             {
                 player.NoticeRpc(new FixedString128Bytes("The roulette tray is full."));
@@ -291,7 +291,7 @@ public sealed class WorldSync:MonoBehaviour
         if(!UnlimitedCash&&SharedCash+(long)stake*RouletteTable.Multiplier(action)>int.MaxValue)
             return false;
         // The upper bound is exclusive, so the pocket is 0..34.
-        int pocket=UnityEngine.Random.Range(0,35);
+        int pocket=UnityEngine.Random.Range(0,RouletteTable.PocketCount);
         // The pocket is chosen when the spin starts and sent right away. Clients can animate
         // toward a known result that is settled 7 seconds later.
         RouletteState=new RouletteState {Spinning=true,Round=RouletteState.Round+1,StartedAt=manager.ServerTime.Time,Pocket=pocket,Bet=action,Stake=stake};
@@ -303,7 +303,7 @@ public sealed class WorldSync:MonoBehaviour
     {
         RouletteState state=RouletteState;
         // The spin lasts 7 seconds of server time measured from StartedAt.
-        if(state.Spinning&&manager.ServerTime.Time>=state.StartedAt+7)
+        if(state.Spinning&&manager.ServerTime.Time>=state.StartedAt+RouletteTable.SpinSeconds)
         {
             state.Spinning=false;
             // The payout is the stake times the bet's multiplier when the pocket's colour matches
