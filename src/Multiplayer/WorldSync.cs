@@ -415,8 +415,8 @@ public sealed class WorldSync:MonoBehaviour
     /// <summary>
     /// Eight customer slots, matching the loops over slots 0..7 in the arrival code.
     /// </summary>
-    private readonly uint[] customerSequences=new uint[8];
-    private readonly List<TimedSnapshot<ArrivalState>>[] customerSnapshots=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0,8),_=>new List<TimedSnapshot<ArrivalState>>()));
+    private readonly uint[] customerSequences=new uint[CarMechanicArrivalButton.VehicleCount];
+    private readonly List<TimedSnapshot<ArrivalState>>[] customerSnapshots=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0,CarMechanicArrivalButton.VehicleCount),_=>new List<TimedSnapshot<ArrivalState>>()));
     private void Awake()
     {
         Instance=this;
@@ -660,7 +660,7 @@ public sealed class WorldSync:MonoBehaviour
     }
     private void RenderArrival(double renderTime)
     {
-        for(int slot=0;slot<8;slot++)
+        for(int slot=0;slot<CarMechanicArrivalButton.VehicleCount;slot++)
             RenderCustomer(slot,renderTime);
     }
 
@@ -1280,9 +1280,9 @@ public sealed class WorldSync:MonoBehaviour
         // perMessage at 4 or fewer.
         int perMessage=Mathf.Max(1,1060/stateSize);
         uint sequence=++this.sequence;
-        for(int start=0;start<8;start+=perMessage)
+        for(int start=0;start<CarMechanicArrivalButton.VehicleCount;start+=perMessage)
         {
-            int count=Mathf.Min(perMessage,8-start);
+            int count=Mathf.Min(perMessage,CarMechanicArrivalButton.VehicleCount-start);
             // 40 bytes covers the header: revision, sequence, time, flag, identity, start and
             // count (29 bytes).
             using var writer=new FastBufferWriter(40+count*stateSize,Allocator.Temp);
@@ -1310,7 +1310,7 @@ public sealed class WorldSync:MonoBehaviour
             return;
         reader.ReadValueSafe(out uint sequence);reader.ReadValueSafe(out double time);reader.ReadValueSafe(out bool activated);
         reader.ReadValueSafe(out int identity);reader.ReadValueSafe(out int start);reader.ReadValueSafe(out int count);
-        if(start<0||count<1||count>4||start+count>8)
+        if(start<0||count<1||count>4||start+count>CarMechanicArrivalButton.VehicleCount)
             return;
         // Button-wide state is applied once per sequence, so the second chunk of the same batch
         // does not reapply it.
