@@ -368,7 +368,7 @@ public sealed class WorldSync:MonoBehaviour
     public bool UnlimitedCash{get;private set;}
     public string ContentSignature{get;private set;}
     public int ReceivedPackets{get;private set;}
-    public int SharedCash{get;private set;}=20;
+    public int SharedCash{get;private set;}=ProductEconomy.StartingCash;
     public Item[] Items{get;private set;}=Array.Empty<Item>();
     public int DynamicItemCount=>dynamicItems.Count;
     /// <summary>
