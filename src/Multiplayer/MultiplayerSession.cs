@@ -786,7 +786,7 @@ namespace Devolution.Multiplayer
             if (!Mathf.Approximately(newVolume, AudioListener.volume)) { AudioListener.volume = newVolume; PlayerPrefs.SetFloat("settings.volume", newVolume); }
             GUI.Label(new Rect(x, top + 482, width, 36), "Mouse sensitivity  " + DevolutionFirstPersonController.SensitivityMultiplier.ToString("0.00") + "x", helpHeading);
             float newSensitivity = GUI.HorizontalSlider(new Rect(x, top + 532, width, 52), DevolutionFirstPersonController.SensitivityMultiplier,
-                0.25f, 3f, volumeTrack, volumeThumb);
+                DevolutionFirstPersonController.MinimumSensitivity, DevolutionFirstPersonController.MaximumSensitivity, volumeTrack, volumeThumb);
             if (!Mathf.Approximately(newSensitivity, DevolutionFirstPersonController.SensitivityMultiplier)) DevolutionFirstPersonController.SetSensitivity(newSensitivity, true);
             GUI.Label(new Rect(x, top + 597, width, 56), "Lower = slower turning. Higher = faster turning.\n1.00x is the original speed.", helpBody);
             if (GUI.Button(new Rect(x, top + 682, 260, 62), "Reset sensitivity", helpTab)) DevolutionFirstPersonController.SetSensitivity(1f, true);
