@@ -918,7 +918,7 @@ namespace Devolution.Multiplayer
                 var targetSelectable = !Busy && !World.Day.ShowDayEnd && self != null
                     && !NetworkPlayer.Players.Values.Any(player => player.KnockedDown.Value);
                 // Three world buttons. Those not loaded, and the current world, are disabled.
-                for (int i = 0; i < 3; i++)
+                for (int i = 0; i < WorldMapController.WorldCount; i++)
                 {
                     GUI.enabled = targetSelectable && World.Maps.HasWorld(i) && i != World.CurrentMap;
                     if (GUI.Button(new Rect(112 + i * 145, top + 784, 135, 62), WorldMapController.NameOf(i), sessionSmallButton))
