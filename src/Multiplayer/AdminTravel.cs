@@ -45,7 +45,7 @@ namespace Devolution.Multiplayer
                     Vector3 candidateXZ = horizontalCenter + new Vector3(Mathf.Cos(angle), 0, Mathf.Sin(angle)) * ring;
                     // A spot needs floor within 6 units below a point 2 units up, with a normal.y
                     // of at least 0.75, and the floor must not belong to a rigidbody.
-                    if (!Physics.Raycast(candidateXZ + Vector3.up * 2, Vector3.down, out RaycastHit floor, 6, ~(1 << 10), QueryTriggerInteraction.Ignore)
+                    if (!Physics.Raycast(candidateXZ + Vector3.up * 2, Vector3.down, out RaycastHit floor, 6, Effects.TrafficCrashPresentation.GameplayMask, QueryTriggerInteraction.Ignore)
                         || floor.normal.y < 0.75f || floor.collider.attachedRigidbody != null)
                     {
                         continue;
@@ -61,7 +61,7 @@ namespace Devolution.Multiplayer
                     Vector3 world = candidateXZ + footOffset;
                     bool clear = true;
                     foreach (Collider hit in Physics.OverlapCapsule(world + Vector3.up * (halfHeight - radius),
-                                 world - Vector3.up * (halfHeight - radius), radius, ~(1 << 10), QueryTriggerInteraction.Ignore))
+                                 world - Vector3.up * (halfHeight - radius), radius, Effects.TrafficCrashPresentation.GameplayMask, QueryTriggerInteraction.Ignore))
                     {
                         // Any overlap other than the player's own colliders rejects the spot.
                         if (!hit.transform.IsChildOf(player.transform))

@@ -944,7 +944,7 @@ public sealed class WorldSync:MonoBehaviour
             Vector3 aim=collider.bounds.center-player.EyePosition;
             if(Vector3.Distance(collider.ClosestPoint(player.EyePosition),player.EyePosition)>distance)
                 continue;
-            RaycastHit hit=System.Linq.Enumerable.Where(Physics.RaycastAll(player.EyePosition,aim.normalized,aim.magnitude+0.1f,~(1<<10),QueryTriggerInteraction.Ignore),h=>!h.transform.IsChildOf(player.transform)).OrderBy(h=>h.distance).FirstOrDefault();
+            RaycastHit hit=System.Linq.Enumerable.Where(Physics.RaycastAll(player.EyePosition,aim.normalized,aim.magnitude+0.1f,Effects.TrafficCrashPresentation.GameplayMask,QueryTriggerInteraction.Ignore),h=>!h.transform.IsChildOf(player.transform)).OrderBy(h=>h.distance).FirstOrDefault();
             if(hit.collider!=null&&Array.IndexOf(colliders,hit.collider)>=0)
                 return true;
         }
@@ -1002,7 +1002,7 @@ public sealed class WorldSync:MonoBehaviour
         Vector3 from=player.transform.position+Vector3.up*1.15f+scatter;
         float distance=1.1f;
         // Stop short of anything in the way other than the player and the item itself.
-        foreach(RaycastHit hit in Physics.SphereCastAll(from,0.18f,aim.normalized,distance,~(1<<10),QueryTriggerInteraction.Ignore))
+        foreach(RaycastHit hit in Physics.SphereCastAll(from,0.18f,aim.normalized,distance,Effects.TrafficCrashPresentation.GameplayMask,QueryTriggerInteraction.Ignore))
             if(!hit.transform.IsChildOf(player.transform)&&Array.IndexOf(item.Colliders,hit.collider)<0)
                 distance=Mathf.Min(distance,Mathf.Max(0,hit.distance-0.05f));
         item.Object.transform.position=from+aim.normalized*distance;
