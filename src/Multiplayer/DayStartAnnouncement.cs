@@ -102,14 +102,14 @@ namespace Devolution.Multiplayer
             punch += exit * .08f;
             // Layout is in a 1200×800 logical space scaled to fit. On 1920×1080 the factor is
             // min(1.6, 1.35) = 1.35.
-            float area = Mathf.Min(Screen.width / 1200f, Screen.height / 800f);
+            float scale = Mathf.Min(Screen.width / 1200f, Screen.height / 800f);
             // The card rises 90 logical px into place on entry and lifts up to 75 px on exit.
-            float baseY = Screen.height * .44f + (90f * (1f - ease) - 75f * exit * exit) * area;
+            float baseY = Screen.height * .44f + (90f * (1f - ease) - 75f * exit * exit) * scale;
             Matrix4x4 oldMatrix = GUI.matrix; Color oldColour = GUI.color; int oldDepth = GUI.depth;
             GUI.depth = -15; GUI.matrix = Matrix4x4.identity;
             GUI.color = new Color(0, 0, 0, alpha * .48f);
-            GUI.DrawTexture(new Rect(Screen.width * .5f - 470f * area, baseY - 230f * area, 940f * area, 460f * area), shade);
-            GUI.matrix = Matrix4x4.TRS(new Vector3(Screen.width * .5f, baseY, 0), Quaternion.identity, Vector3.one * (area * punch));
+            GUI.DrawTexture(new Rect(Screen.width * .5f - 470f * scale, baseY - 230f * scale, 940f * scale, 460f * scale), shade);
+            GUI.matrix = Matrix4x4.TRS(new Vector3(Screen.width * .5f, baseY, 0), Quaternion.identity, Vector3.one * (scale * punch));
             // The width never drops below 390 so short labels keep the same underline length.
             string label = $"DAY {PresentedDay}"; float width = Mathf.Max(390f, title.CalcSize(new GUIContent(label)).x + 24f);
             // Shrink only numbers that cannot fit the intended 900-logical-px
@@ -220,13 +220,13 @@ namespace Devolution.Multiplayer
             if (animator == null || !animator.isHuman || shader == null) { enabled = false; return; }
             head = animator.GetBoneTransform(HumanBodyBones.Head);
             if (head == null) { enabled = false; return; }
-            Bounds aim=new Bounds();
+            Bounds bounds=new Bounds();
             foreach (var renderer in animator.GetComponentsInChildren<Renderer>(true))
             {
                 var skin=renderer as SkinnedMeshRenderer; var source= skin!=null?skin.sharedMesh:renderer.GetComponent<MeshFilter>()?.sharedMesh; if(source==null)continue;
                 // The first renderer found initialises the bounds. This is needed because a
                 // default Bounds would wrongly include the origin.
-                if(parts.Count == 0) aim=renderer.bounds; else aim.Encapsulate(renderer.bounds);
+                if(parts.Count == 0) bounds=renderer.bounds; else bounds.Encapsulate(renderer.bounds);
                 var original=renderer.sharedMaterials; var replacement=new Material[original.Length];
                 for(int i=0;i<original.Length;i++)
                 {
@@ -248,7 +248,7 @@ namespace Devolution.Multiplayer
             // Height relative to a 1.8-unit character. Bounds 1.8 tall give 1, and 0.9 tall give
             // 0.5. The 0.1 floor stops empty or tiny bounds from collapsing the framing and clip
             // range.
-            characterScale=Mathf.Max(.1f,aim.size.y/1.8f);
+            characterScale=Mathf.Max(.1f,bounds.size.y/1.8f);
             previousYaw = transform.eulerAngles.y;
             Texture = new RenderTexture(160, 160, 24, RenderTextureFormat.ARGB32)
             { name = "Live portrait " + player.OwnerClientId, hideFlags = HideFlags.HideAndDontSave, filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp };
