@@ -1113,7 +1113,7 @@ public sealed class WorldSync:MonoBehaviour
         {
             using var writer=new FastBufferWriter(1024,Allocator.Temp);
             int count=Mathf.Min(8,Items.Length-start);
-            bool woke=false;
+            bool fellAsleep=false;
             // Header: sequence, server time, first id, count. ReceiveItems reads the same fields
             // in the same order.
             writer.WriteValueSafe(sequence);writer.WriteValueSafe(time);writer.WriteValueSafe(start);writer.WriteValueSafe(count);
@@ -1125,7 +1125,7 @@ public sealed class WorldSync:MonoBehaviour
                 Vector3 angular=sleeping||item.Body==null?Vector3.zero:item.Body.angularVelocity;
                 // An item that fell asleep since the last broadcast forces reliable delivery, so
                 // its final resting pose cannot be lost.
-                woke|=item.Dynamic&&!item.LastSentSleeping&&sleeping;
+                fellAsleep|=item.Dynamic&&!item.LastSentSleeping&&sleeping;
                 // Sends to a single client do not update the broadcast sleep tracking.
                 if(!recipient.HasValue)
                     item.LastSentSleeping=sleeping;
@@ -1135,7 +1135,7 @@ public sealed class WorldSync:MonoBehaviour
                 writer.WriteValueSafe(item.Object.transform.position);writer.WriteValueSafe(item.Object.transform.rotation);
                 writer.WriteValueSafe(linear);writer.WriteValueSafe(angular);
             }
-            NetworkDelivery delivery=reliable||woke?NetworkDelivery.ReliableSequenced:NetworkDelivery.UnreliableSequenced;
+            NetworkDelivery delivery=reliable||fellAsleep?NetworkDelivery.ReliableSequenced:NetworkDelivery.UnreliableSequenced;
             if(recipient.HasValue)
                 manager.CustomMessagingManager.SendNamedMessage("world.items",recipient.Value,writer,delivery);
             else
