@@ -102,14 +102,14 @@ namespace Devolution.Multiplayer
             punch += exit * .08f;
             // Layout is in a 1200×800 logical space scaled to fit. On 1920×1080 the factor is
             // min(1.6, 1.35) = 1.35.
-            float area = Mathf.Min(Screen.width / 1200f, Screen.height / 800f);
+            float scale = Mathf.Min(Screen.width / 1200f, Screen.height / 800f);
             // The card rises 90 logical px into place on entry and lifts up to 75 px on exit.
-            float baseY = Screen.height * .44f + (90f * (1f - ease) - 75f * exit * exit) * area;
+            float baseY = Screen.height * .44f + (90f * (1f - ease) - 75f * exit * exit) * scale;
             Matrix4x4 oldMatrix = GUI.matrix; Color oldColour = GUI.color; int oldDepth = GUI.depth;
             GUI.depth = -15; GUI.matrix = Matrix4x4.identity;
             GUI.color = new Color(0, 0, 0, alpha * .48f);
-            GUI.DrawTexture(new Rect(Screen.width * .5f - 470f * area, baseY - 230f * area, 940f * area, 460f * area), shade);
-            GUI.matrix = Matrix4x4.TRS(new Vector3(Screen.width * .5f, baseY, 0), Quaternion.identity, Vector3.one * (area * punch));
+            GUI.DrawTexture(new Rect(Screen.width * .5f - 470f * scale, baseY - 230f * scale, 940f * scale, 460f * scale), shade);
+            GUI.matrix = Matrix4x4.TRS(new Vector3(Screen.width * .5f, baseY, 0), Quaternion.identity, Vector3.one * (scale * punch));
             // The width never drops below 390 so short labels keep the same underline length.
             string label = $"DAY {PresentedDay}"; float width = Mathf.Max(390f, title.CalcSize(new GUIContent(label)).x + 24f);
             // Shrink only numbers that cannot fit the intended 900-logical-px
@@ -161,11 +161,10 @@ namespace Devolution.Multiplayer
 
         private static Texture2D Texture(string name,int width,int height)
         {
-            var texture = new Texture2D(width, height, TextureFormat.RGBA32, false)
+            return new Texture2D(width, height, TextureFormat.RGBA32, false)
             {
                 name = name, filterMode=FilterMode.Bilinear, wrapMode=TextureWrapMode.Clamp, hideFlags = HideFlags.HideAndDontSave
             };
-            return texture;
         }
 
         void OnDestroy()
@@ -221,24 +220,24 @@ namespace Devolution.Multiplayer
             if (animator == null || !animator.isHuman || shader == null) { enabled = false; return; }
             head = animator.GetBoneTransform(HumanBodyBones.Head);
             if (head == null) { enabled = false; return; }
-            Bounds aim=new Bounds();
+            Bounds bounds=new Bounds();
             foreach (var renderer in animator.GetComponentsInChildren<Renderer>(true))
             {
                 var skin=renderer as SkinnedMeshRenderer; var source= skin!=null?skin.sharedMesh:renderer.GetComponent<MeshFilter>()?.sharedMesh; if(source==null)continue;
                 // The first renderer found initialises the bounds. This is needed because a
                 // default Bounds would wrongly include the origin.
-                if(parts.Count == 0) aim=renderer.bounds; else aim.Encapsulate(renderer.bounds);
+                if(parts.Count == 0) bounds=renderer.bounds; else bounds.Encapsulate(renderer.bounds);
                 var original=renderer.sharedMaterials; var replacement=new Material[original.Length];
                 for(int i=0;i<original.Length;i++)
                 {
-                    var source_material=original[i]; if(source_material==null)continue;
-                    if(!materials.TryGetValue(source_material,out var copy))
+                    var sourceMaterial=original[i]; if(sourceMaterial==null)continue;
+                    if(!materials.TryGetValue(sourceMaterial,out var copy))
                     {
                         copy=new Material(shader){hideFlags=HideFlags.HideAndDontSave};
-                        copy.SetColor("_BaseColor",source_material.HasProperty("_BaseColor")?source_material.GetColor("_BaseColor"):source_material.color);
-                        string mapName=source_material.HasProperty("_BaseMap")?"_BaseMap":"_MainTex";
-                        if(source_material.HasProperty(mapName)){ copy.SetTexture("_BaseMap",source_material.GetTexture(mapName)); copy.SetTextureScale("_BaseMap",source_material.GetTextureScale(mapName)); copy.SetTextureOffset("_BaseMap",source_material.GetTextureOffset(mapName)); }
-                        materials.Add(source_material,copy);
+                        copy.SetColor("_BaseColor",sourceMaterial.HasProperty("_BaseColor")?sourceMaterial.GetColor("_BaseColor"):sourceMaterial.color);
+                        string mapName=sourceMaterial.HasProperty("_BaseMap")?"_BaseMap":"_MainTex";
+                        if(sourceMaterial.HasProperty(mapName)){ copy.SetTexture("_BaseMap",sourceMaterial.GetTexture(mapName)); copy.SetTextureScale("_BaseMap",sourceMaterial.GetTextureScale(mapName)); copy.SetTextureOffset("_BaseMap",sourceMaterial.GetTextureOffset(mapName)); }
+                        materials.Add(sourceMaterial,copy);
                     }
                     replacement[i]=copy;
                 }
@@ -249,7 +248,7 @@ namespace Devolution.Multiplayer
             // Height relative to a 1.8-unit character. Bounds 1.8 tall give 1, and 0.9 tall give
             // 0.5. The 0.1 floor stops empty or tiny bounds from collapsing the framing and clip
             // range.
-            characterScale=Mathf.Max(.1f,aim.size.y/1.8f);
+            characterScale=Mathf.Max(.1f,bounds.size.y/1.8f);
             previousYaw = transform.eulerAngles.y;
             Texture = new RenderTexture(160, 160, 24, RenderTextureFormat.ARGB32)
             { name = "Live portrait " + player.OwnerClientId, hideFlags = HideFlags.HideAndDontSave, filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp };

@@ -639,9 +639,9 @@ namespace Devolution.Multiplayer
             {
                 Fill(new Rect(0, 0, width, height), new Color(.04f, .04f, .04f, .98f));
                 GUI.Label(new Rect(width / 2 - 260, 80, 520, 60), "Account notification", codeStyle);
-                float height2 = body.CalcHeight(new GUIContent(accountNotice), 480);
-                noticeScroll = GUI.BeginScrollView(new Rect(width / 2 - 260, 160, 520, height - 290), noticeScroll, new Rect(0, 0, 480, height2));
-                GUI.Label(new Rect(0, 0, 480, height2), accountNotice, body);
+                float noticeHeight = body.CalcHeight(new GUIContent(accountNotice), 480);
+                noticeScroll = GUI.BeginScrollView(new Rect(width / 2 - 260, 160, 520, height - 290), noticeScroll, new Rect(0, 0, 480, noticeHeight));
+                GUI.Label(new Rect(0, 0, 480, noticeHeight), accountNotice, body);
                 GUI.EndScrollView();
                 if (ActionButton(new Rect(width / 2 - 260, height - 100, 520, 48), "Continue", true))
                 {
@@ -786,7 +786,7 @@ namespace Devolution.Multiplayer
             if (!Mathf.Approximately(newVolume, AudioListener.volume)) { AudioListener.volume = newVolume; PlayerPrefs.SetFloat("settings.volume", newVolume); }
             GUI.Label(new Rect(x, top + 482, width, 36), "Mouse sensitivity  " + DevolutionFirstPersonController.SensitivityMultiplier.ToString("0.00") + "x", helpHeading);
             float newSensitivity = GUI.HorizontalSlider(new Rect(x, top + 532, width, 52), DevolutionFirstPersonController.SensitivityMultiplier,
-                0.25f, 3f, volumeTrack, volumeThumb);
+                DevolutionFirstPersonController.MinimumSensitivity, DevolutionFirstPersonController.MaximumSensitivity, volumeTrack, volumeThumb);
             if (!Mathf.Approximately(newSensitivity, DevolutionFirstPersonController.SensitivityMultiplier)) DevolutionFirstPersonController.SetSensitivity(newSensitivity, true);
             GUI.Label(new Rect(x, top + 597, width, 56), "Lower = slower turning. Higher = faster turning.\n1.00x is the original speed.", helpBody);
             if (GUI.Button(new Rect(x, top + 682, 260, 62), "Reset sensitivity", helpTab)) DevolutionFirstPersonController.SetSensitivity(1f, true);
@@ -918,7 +918,7 @@ namespace Devolution.Multiplayer
                 var targetSelectable = !Busy && !World.Day.ShowDayEnd && self != null
                     && !NetworkPlayer.Players.Values.Any(player => player.KnockedDown.Value);
                 // Three world buttons. Those not loaded, and the current world, are disabled.
-                for (int i = 0; i < 3; i++)
+                for (int i = 0; i < WorldMapController.WorldCount; i++)
                 {
                     GUI.enabled = targetSelectable && World.Maps.HasWorld(i) && i != World.CurrentMap;
                     if (GUI.Button(new Rect(112 + i * 145, top + 784, 135, 62), WorldMapController.NameOf(i), sessionSmallButton))

@@ -27,7 +27,7 @@ namespace Devolution.Multiplayer
             NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Owner);
         public readonly NetworkVariable<bool> Crouching = new NetworkVariable<bool>(false,
             NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Owner);
-        public readonly NetworkVariable<int> Health = new NetworkVariable<int>(100);
+        public readonly NetworkVariable<int> Health = new NetworkVariable<int>(WeaponCombat.MaximumHealth);
         public readonly NetworkVariable<Vector3> GetUpPosition = new NetworkVariable<Vector3>();
         public readonly NetworkVariable<double> GetUpStartedAt = new NetworkVariable<double>(-1d);
         public readonly NetworkVariable<double> PunchStartedAt = new NetworkVariable<double>(-1d);
@@ -47,7 +47,7 @@ namespace Devolution.Multiplayer
         /// Taken with PunchAge, this locks out interaction, dancing, slot changes and shots for 0.4
         /// s after a punch starts.
         /// </summary>
-        public bool IsPunching => PunchAge < 0.4f;
+        public bool IsPunching => PunchAge < WeaponCombat.PunchDuration;
         public int ShotsFired { get; private set; }
         public DevolutionFirstPersonController Movement { get; private set; }
         public PlayerPickupController Pickup { get; private set; }
@@ -160,7 +160,7 @@ namespace Devolution.Multiplayer
                 if (getUp && GetUpStartedAt.Value < 0)
                 {
                     GetUpPosition.Value = Movement.TrafficCrash.FindGetUpPosition();
-                    recoverAt = Time.time + 0.28f;
+                    recoverAt = Time.time + TrafficCrashPresentation.GetUpDuration;
                     // Immunity lasts until the get-up finishes, so a punch cannot land
                     // mid-animation and restart the knockdown.
                     immuneUntil = recoverAt;
@@ -170,7 +170,7 @@ namespace Devolution.Multiplayer
                 recoveringFromPunch = false;
                 // Only a full knockdown (traffic, lethal combat or a punch to zero) restores 100
                 // health. A punch get-up keeps the health the player had left.
-                if (!getUp) { Health.Value = 100; regenerationRemainder = 0f; }
+                if (!getUp) { Health.Value = WeaponCombat.MaximumHealth; regenerationRemainder = 0f; }
                 KnockedDown.Value = false;
                 GetUpStartedAt.Value = -1;
                 // The respawn goes to the stored spawn point, and TravelWithCrew changes that
@@ -180,7 +180,7 @@ namespace Devolution.Multiplayer
             }
             // Regeneration runs on the host only, while standing with health between 1 and 99, and
             // starts RegenerationDelay seconds after the last damage.
-            if (IsServer && !KnockedDown.Value && Health.Value > 0 && Health.Value < 100 &&
+            if (IsServer && !KnockedDown.Value && Health.Value > 0 && Health.Value < WeaponCombat.MaximumHealth &&
                 Time.time > regenerateAfter)
             {
                 // The first frame past regenerateAfter counts only the time since that moment, not
@@ -192,7 +192,7 @@ namespace Devolution.Multiplayer
                 int gained = Mathf.FloorToInt(regenerationRemainder);
                 if (gained > 0)
                 {
-                    Health.Value = Mathf.Min(100, Health.Value + gained);
+                    Health.Value = Mathf.Min(WeaponCombat.MaximumHealth, Health.Value + gained);
                     regenerationRemainder -= gained;
                 }
             }
@@ -231,7 +231,7 @@ namespace Devolution.Multiplayer
         [Rpc(SendTo.Server, RequireOwnership = true)]
         public void SelectInventorySlotRpc(byte slot)
         {
-            if (slot >= 6 || KnockedDown.Value || IsPunching) return;
+            if (slot >= PlayerPickupController.InventoryCapacity || KnockedDown.Value || IsPunching) return;
             SelectedInventorySlot.Value = slot;
         }
 
@@ -351,14 +351,14 @@ namespace Devolution.Multiplayer
                 direction.sqrMagnitude < 0.9f || direction.sqrMagnitude > 1.1f) return;
             direction.Normalize();
             if (Vector3.Dot(direction, LookDirection) < 0.7f) return;
-            nextPunch = Time.time + 0.6f;
+            nextPunch = Time.time + WeaponCombat.PunchInterval;
             int slot = SelectedInventorySlot.Value;
             // A punch needs an empty hand. If the selected slot holds an item, the first empty
             // slot of the six is selected; if none is empty, the punch is refused.
             if (world.InventoryItem(OwnerClientId, slot) != null)
             {
                 slot = -1;
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < PlayerPickupController.InventoryCapacity; i++)
                     if (world.InventoryItem(OwnerClientId, i) == null) { slot = i; break; }
                 if (slot < 0)
                 {
@@ -385,7 +385,7 @@ namespace Devolution.Multiplayer
                 Time.time < immuneUntil) return false;
             // Each punch takes 3 health and resets the regeneration delay. Even a punch that
             // leaves health above zero knocks the player down for 1 s.
-            Health.Value = Mathf.Max(0, Health.Value - 3);
+            Health.Value = Mathf.Max(0, Health.Value - WeaponCombat.PunchDamage);
             regenerateAfter = Time.time + RegenerationDelay;
             regenerationRemainder = 0f;
             DanceStartedAt.Value = -1;
@@ -393,7 +393,7 @@ namespace Devolution.Multiplayer
             TrafficCrashState crash = Movement.TrafficCrash.CreateState(
                 direction, 3f, -1, Crash.Value.Sequence + 1, NetworkManager.ServerTime.Time);
             crash.FlyingWreck = false;
-            crash.Duration = 1f;
+            crash.Duration = WeaponCombat.PunchRagdollDuration;
             crash.LaunchDelay = 0f;
             crash.InitialVelocity = crash.LaunchVelocity = direction * 1.5f + Vector3.up * 0.5f;
             crash.Spin = Vector3.Cross(Vector3.up, direction) * 2f;

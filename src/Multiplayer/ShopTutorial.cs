@@ -154,7 +154,7 @@ namespace Devolution.Multiplayer
             if (!shopping && current == null) return;
             // The warehouse asks for the tomato until bit 1 is set; at the counter the order's
             // missing first item decides.
-            ProductKind current_kind = shopping
+            ProductKind currentKind = shopping
                 ? ((Purchased & 1) == 0 ? ProductKind.Tomato : ProductKind.WaterBottle)
                 : (!current.HasFirstItem ? ProductKind.Tomato : ProductKind.WaterBottle);
             // An item of the needed kind already held by a player means that product is on its way
@@ -162,16 +162,16 @@ namespace Devolution.Multiplayer
             bool trayPending = false;
             if (!shopping)
                 foreach (var item in world.Items)
-                    if (!item.Consumed && item.Object.Kind == current_kind && item.Owner != ulong.MaxValue) { trayPending = true; break; }
+                    if (!item.Consumed && item.Object.Kind == currentKind && item.Owner != ulong.MaxValue) { trayPending = true; break; }
             // If the tomato is held and the water is still missing, guide to the water instead.
-            if (trayPending && current_kind == ProductKind.Tomato && !current.HasSecondItem)
-                current_kind = ProductKind.WaterBottle; // A two-product order may already carry the first item.
+            if (trayPending && currentKind == ProductKind.Tomato && !current.HasSecondItem)
+                currentKind = ProductKind.WaterBottle; // A two-product order may already carry the first item.
             else if (trayPending)
                 return;                                  // Do not guide the player to a duplicate.
             float distance = float.MaxValue;
             foreach (var item in world.Items)
             {
-                if (!item.Consumed && item.Object.Kind == current_kind && item.Object.gameObject.activeInHierarchy &&
+                if (!item.Consumed && item.Object.Kind == currentKind && item.Object.gameObject.activeInHierarchy &&
                     item.Owner == ulong.MaxValue && (!shopping || !item.Paid && item.Object.RequiresPurchase))
                 {
                     // Unpaid items get a 10000 penalty so any paid item wins over an unpaid one up
@@ -237,7 +237,7 @@ namespace Devolution.Multiplayer
             // Three bytes: phase, served, purchased, in that order; Receive reads them the same
             // way.
             using (FastBufferWriter writer = new FastBufferWriter(3, Allocator.Temp))
-            { byte phase = (byte)Phase; writer.WriteValueSafe(phase); byte served = Served; writer.WriteValueSafe(served); byte purchased = Purchased; writer.WriteValueSafe(purchased); manager.CustomMessagingManager.SendNamedMessage("world.tutorial", id, writer, NetworkDelivery.ReliableFragmentedSequenced); }
+            { writer.WriteValueSafe((byte)Phase); writer.WriteValueSafe(Served); writer.WriteValueSafe(Purchased); manager.CustomMessagingManager.SendNamedMessage("world.tutorial", id, writer, NetworkDelivery.ReliableFragmentedSequenced); }
         }
         private void Receive(ulong sender, FastBufferReader reader)
         {
@@ -247,7 +247,7 @@ namespace Devolution.Multiplayer
             reader.ReadValueSafe(out byte phase); reader.ReadValueSafe(out byte served); reader.ReadValueSafe(out byte purchased);
             // Out-of-range values are dropped whole, so a bad message never leaves a partly
             // applied state.
-            if (phase > 3 || served > 2 || purchased > 3) return;
+            if (phase > (byte)Step.Complete || served > 2 || purchased > 3) return;
             Phase = (Step)phase; Served = served; Purchased = purchased;
         }
         private void OnDestroy()

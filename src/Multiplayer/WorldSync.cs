@@ -94,7 +94,7 @@ public sealed class WorldSync:MonoBehaviour
         using var writer=new FastBufferWriter(sizeof(int)+1+3*sizeof(float),Allocator.Temp);
         // The position is always written, as zero when absent, so the packet layout is fixed. The
         // flag tells the receiver whether to use it.
-        writer.WriteValueSafe(amount);bool hasPosition=rewardPosition.HasValue;writer.WriteValueSafe(hasPosition);writer.WriteValueSafe(rewardPosition.GetValueOrDefault());
+        writer.WriteValueSafe(amount);writer.WriteValueSafe(rewardPosition.HasValue);writer.WriteValueSafe(rewardPosition.GetValueOrDefault());
         Broadcast("world.cash-reward",writer,NetworkDelivery.ReliableSequenced);return true;
     }
 
@@ -167,7 +167,7 @@ public sealed class WorldSync:MonoBehaviour
         using var writer=new FastBufferWriter(sizeof(int)+sizeof(bool),Allocator.Temp);
         // The unlimited-cash flag travels with the amount, so clients mirror admin mode as well as
         // the balance.
-        int amount=SharedCash;writer.WriteValueSafe(amount);bool enabled=UnlimitedCash;writer.WriteValueSafe(enabled);
+        writer.WriteValueSafe(SharedCash);writer.WriteValueSafe(UnlimitedCash);
         Broadcast("world.cash",writer,NetworkDelivery.ReliableSequenced);
     }
 
@@ -178,7 +178,7 @@ public sealed class WorldSync:MonoBehaviour
         if(!manager.IsServer||clientId==NetworkManager.ServerClientId)
             return;
         using var writer=new FastBufferWriter(sizeof(int)+sizeof(bool),Allocator.Temp);
-        int amount=SharedCash;writer.WriteValueSafe(amount);bool enabled=UnlimitedCash;writer.WriteValueSafe(enabled);
+        writer.WriteValueSafe(SharedCash);writer.WriteValueSafe(UnlimitedCash);
         manager.CustomMessagingManager.SendNamedMessage("world.cash",clientId,writer,NetworkDelivery.ReliableSequenced);
     }
 
@@ -265,7 +265,7 @@ public sealed class WorldSync:MonoBehaviour
             }
             // Lowest tray slot in 0..5 not used by an unconsumed item, or -1 when all six are
             // taken.
-            int slot=System.Linq.Enumerable.DefaultIfEmpty(System.Linq.Enumerable.Where(System.Linq.Enumerable.Range(0,6),n=>!System.Linq.Enumerable.Any(Items,i=>!i.Consumed&&i.RouletteSlot==n)),-1).First();
+            int slot=System.Linq.Enumerable.DefaultIfEmpty(System.Linq.Enumerable.Where(System.Linq.Enumerable.Range(0,RouletteTable.Capacity),n=>!System.Linq.Enumerable.Any(Items,i=>!i.Consumed&&i.RouletteSlot==n)),-1).First();
             if(slot<0)
             {
                 player.NoticeRpc(new FixedString128Bytes("The roulette tray is full."));
@@ -291,7 +291,7 @@ public sealed class WorldSync:MonoBehaviour
         if(!UnlimitedCash&&SharedCash+(long)stake*RouletteTable.Multiplier(action)>int.MaxValue)
             return false;
         // The upper bound is exclusive, so the pocket is 0..34.
-        int pocket=UnityEngine.Random.Range(0,35);
+        int pocket=UnityEngine.Random.Range(0,RouletteTable.PocketCount);
         // The pocket is chosen when the spin starts and sent right away. Clients can animate
         // toward a known result that is settled 7 seconds later.
         RouletteState=new RouletteState {Spinning=true,Round=RouletteState.Round+1,StartedAt=manager.ServerTime.Time,Pocket=pocket,Bet=action,Stake=stake};
@@ -303,7 +303,7 @@ public sealed class WorldSync:MonoBehaviour
     {
         RouletteState state=RouletteState;
         // The spin lasts 7 seconds of server time measured from StartedAt.
-        if(state.Spinning&&manager.ServerTime.Time>=state.StartedAt+7)
+        if(state.Spinning&&manager.ServerTime.Time>=state.StartedAt+RouletteTable.SpinSeconds)
         {
             state.Spinning=false;
             // The payout is the stake times the bet's multiplier when the pocket's colour matches
@@ -342,8 +342,7 @@ public sealed class WorldSync:MonoBehaviour
         if(!manager.IsServer)
             return;
         using var writer=new FastBufferWriter(64,Allocator.Temp);
-        RouletteState state=RouletteState;
-        writer.WriteValueSafe(state);
+        writer.WriteValueSafe(RouletteState);
         if(recipient.HasValue)
             manager.CustomMessagingManager.SendNamedMessage("world.roulette",recipient.Value,writer,NetworkDelivery.ReliableSequenced);
         else
@@ -369,7 +368,7 @@ public sealed class WorldSync:MonoBehaviour
     public bool UnlimitedCash{get;private set;}
     public string ContentSignature{get;private set;}
     public int ReceivedPackets{get;private set;}
-    public int SharedCash{get;private set;}=20;
+    public int SharedCash{get;private set;}=ProductEconomy.StartingCash;
     public Item[] Items{get;private set;}=Array.Empty<Item>();
     public int DynamicItemCount=>dynamicItems.Count;
     /// <summary>
@@ -377,7 +376,7 @@ public sealed class WorldSync:MonoBehaviour
     /// </summary>
     public Item InventoryItem(ulong owner,int slot)
     {
-        return slot<0||slot>=6||!inventories.TryGetValue(owner,out Item[] items)?null:items[slot];
+        return slot<0||slot>=PlayerPickupController.InventoryCapacity||!inventories.TryGetValue(owner,out Item[] items)?null:items[slot];
     }
 
     private void AssignInventory(Item item,ulong owner,int slot)
@@ -389,10 +388,10 @@ public sealed class WorldSync:MonoBehaviour
         item.Owner=owner;item.InventorySlot=slot;
         // Nobody or an out-of-range slot leaves the item unowned in the inventory tables, although
         // Owner and InventorySlot are still recorded.
-        if(owner==Nobody||slot<0||slot>=6)
+        if(owner==Nobody||slot<0||slot>=PlayerPickupController.InventoryCapacity)
             return;
         if(!inventories.TryGetValue(owner,out Item[] items))
-            inventories[owner]=items=new Item[6];
+            inventories[owner]=items=new Item[PlayerPickupController.InventoryCapacity];
         items[slot]=item;
     }
     public void ConfigureAdminMode(bool enabled)
@@ -416,8 +415,8 @@ public sealed class WorldSync:MonoBehaviour
     /// <summary>
     /// Eight customer slots, matching the loops over slots 0..7 in the arrival code.
     /// </summary>
-    private readonly uint[] customerSequences=new uint[8];
-    private readonly List<TimedSnapshot<ArrivalState>>[] customerSnapshots=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0,8),_=>new List<TimedSnapshot<ArrivalState>>()));
+    private readonly uint[] customerSequences=new uint[CarMechanicArrivalButton.VehicleCount];
+    private readonly List<TimedSnapshot<ArrivalState>>[] customerSnapshots=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0,CarMechanicArrivalButton.VehicleCount),_=>new List<TimedSnapshot<ArrivalState>>()));
     private void Awake()
     {
         Instance=this;
@@ -462,7 +461,7 @@ public sealed class WorldSync:MonoBehaviour
         gameObject.AddComponent<WarehouseStockVisibility>();
         if(!RenderingRegression.Skip("prices"))gameObject.AddComponent<WarehousePriceTags>();
         Day=gameObject.AddComponent<ShopDay>();
-        ((DayStartAnnouncement)gameObject.AddComponent<DayStartAnnouncement>()).enabled=!RenderingRegression.Skip("day");
+        gameObject.AddComponent<DayStartAnnouncement>().enabled=!RenderingRegression.Skip("day");
         gameObject.AddComponent<QuotaCollectorCutscene>();
         manager.OnServerStarted+=Register;
         manager.OnClientStarted+=Register;
@@ -518,8 +517,7 @@ public sealed class WorldSync:MonoBehaviour
     private void SendMap(ulong client)
     {
         using var writer=new FastBufferWriter(sizeof(int)*2,Allocator.Temp);
-        int world=CurrentMap;
-        writer.WriteValueSafe(world);writer.WriteValueSafe(mapRevision);
+        writer.WriteValueSafe(CurrentMap);writer.WriteValueSafe(mapRevision);
         manager.CustomMessagingManager.SendNamedMessage("world.map",client,writer,NetworkDelivery.ReliableSequenced);
     }
 
@@ -583,15 +581,14 @@ public sealed class WorldSync:MonoBehaviour
             // Sends when the timer expires. Movement also pulls a pending 0.2 s resting deadline
             // forward. For example, if a drop starts motion 0.15 s before a resting send is due,
             // the send goes out now instead.
-            if(Time.unscaledTime>=nextItems||(moving&&nextItems>Time.unscaledTime+0.05f))
+            if(Time.unscaledTime>=nextItems||(moving&&nextItems>Time.unscaledTime+MovingItemSendInterval))
             {
-                nextItems=Time.unscaledTime+(moving?0.05f:0.2f);
+                nextItems=Time.unscaledTime+(moving?MovingItemSendInterval:RestingItemSendInterval);
                 SendItems(false);
             }
             return;
         }
-        // The literal 0.1 matches WorldInterpolationDelay.
-        double renderTime=manager.ServerTime.Time-0.1;
+        double renderTime=manager.ServerTime.Time-WorldInterpolationDelay;
         RenderItems(renderTime);
         RenderTraffic(renderTime);
         RenderArrival(renderTime);
@@ -663,7 +660,7 @@ public sealed class WorldSync:MonoBehaviour
     }
     private void RenderArrival(double renderTime)
     {
-        for(int slot=0;slot<8;slot++)
+        for(int slot=0;slot<CarMechanicArrivalButton.VehicleCount;slot++)
             RenderCustomer(slot,renderTime);
     }
 
@@ -736,7 +733,7 @@ public sealed class WorldSync:MonoBehaviour
             amount=Mathf.Clamp01((float)((renderTime-first.Time)/span));to=second.State;
         }
         else if(renderTime>first.Time)
-            extrapolation=(float)Math.Min(renderTime-first.Time,0.1);
+            extrapolation=(float)Math.Min(renderTime-first.Time,WorldExtrapolationLimit);
     }
     private static Quaternion IntegrateRotation(Quaternion rotation,Vector3 angularVelocity,float seconds)
     {
@@ -868,7 +865,7 @@ public sealed class WorldSync:MonoBehaviour
         }
         if(!CanReach(player,item.Colliders,3.5f))
             return false;
-        bool[] used=new bool[6];
+        bool[] used=new bool[PlayerPickupController.InventoryCapacity];
         // Prefers the selected slot if it is free, otherwise the lowest free slot. -1 means the
         // inventory is full.
         for(int i=0;i<used.Length;i++)used[i]=InventoryItem(player.OwnerClientId,i)!=null;
@@ -947,7 +944,7 @@ public sealed class WorldSync:MonoBehaviour
             Vector3 aim=collider.bounds.center-player.EyePosition;
             if(Vector3.Distance(collider.ClosestPoint(player.EyePosition),player.EyePosition)>distance)
                 continue;
-            RaycastHit hit=System.Linq.Enumerable.Where(Physics.RaycastAll(player.EyePosition,aim.normalized,aim.magnitude+0.1f,~(1<<10),QueryTriggerInteraction.Ignore),h=>!h.transform.IsChildOf(player.transform)).OrderBy(h=>h.distance).FirstOrDefault();
+            RaycastHit hit=System.Linq.Enumerable.Where(Physics.RaycastAll(player.EyePosition,aim.normalized,aim.magnitude+0.1f,Effects.TrafficCrashPresentation.GameplayMask,QueryTriggerInteraction.Ignore),h=>!h.transform.IsChildOf(player.transform)).OrderBy(h=>h.distance).FirstOrDefault();
             if(hit.collider!=null&&Array.IndexOf(colliders,hit.collider)>=0)
                 return true;
         }
@@ -966,7 +963,7 @@ public sealed class WorldSync:MonoBehaviour
         RefreshInventoryPresentation();
         SendItemChunks([id/8*8],true);
         // Pulls the next item send forward to 0.05 s so the drop motion reaches clients quickly.
-        nextItems=Time.unscaledTime+0.05f;
+        nextItems=Time.unscaledTime+MovingItemSendInterval;
     }
 
     public void DropFor(NetworkPlayer player)
@@ -988,7 +985,7 @@ public sealed class WorldSync:MonoBehaviour
         }
         RefreshInventoryPresentation();
         SendItemChunks(chunks,true);
-        nextItems=Time.unscaledTime+0.05f;
+        nextItems=Time.unscaledTime+MovingItemSendInterval;
     }
     private void DropItem(NetworkPlayer player,Item item,Vector3 scatter)
     {
@@ -1005,7 +1002,7 @@ public sealed class WorldSync:MonoBehaviour
         Vector3 from=player.transform.position+Vector3.up*1.15f+scatter;
         float distance=1.1f;
         // Stop short of anything in the way other than the player and the item itself.
-        foreach(RaycastHit hit in Physics.SphereCastAll(from,0.18f,aim.normalized,distance,~(1<<10),QueryTriggerInteraction.Ignore))
+        foreach(RaycastHit hit in Physics.SphereCastAll(from,0.18f,aim.normalized,distance,Effects.TrafficCrashPresentation.GameplayMask,QueryTriggerInteraction.Ignore))
             if(!hit.transform.IsChildOf(player.transform)&&Array.IndexOf(item.Colliders,hit.collider)<0)
                 distance=Mathf.Min(distance,Mathf.Max(0,hit.distance-0.05f));
         item.Object.transform.position=from+aim.normalized*distance;
@@ -1030,8 +1027,8 @@ public sealed class WorldSync:MonoBehaviour
         if(Day!=null&&!Day.IsOpen)return false;
         if(!manager.IsServer||player.KnockedDown.Value||Arrival==null||Arrival.Order==null||!Arrival.Order.CanInteract(player.EyePosition,player.LookDirection,player.transform))
             return false;
-        int id=player.SelectedInventorySlot.Value;
-        Item item=InventoryItem(player.OwnerClientId,id);
+        int slot=player.SelectedInventorySlot.Value;
+        Item item=InventoryItem(player.OwnerClientId,slot);
         if(item==null)
         {
             player.NoticeRpc(new FixedString128Bytes("Pick up an item, then press E to give it to the customer."));
@@ -1116,7 +1113,7 @@ public sealed class WorldSync:MonoBehaviour
         {
             using var writer=new FastBufferWriter(1024,Allocator.Temp);
             int count=Mathf.Min(8,Items.Length-start);
-            bool woke=false;
+            bool fellAsleep=false;
             // Header: sequence, server time, first id, count. ReceiveItems reads the same fields
             // in the same order.
             writer.WriteValueSafe(sequence);writer.WriteValueSafe(time);writer.WriteValueSafe(start);writer.WriteValueSafe(count);
@@ -1128,7 +1125,7 @@ public sealed class WorldSync:MonoBehaviour
                 Vector3 angular=sleeping||item.Body==null?Vector3.zero:item.Body.angularVelocity;
                 // An item that fell asleep since the last broadcast forces reliable delivery, so
                 // its final resting pose cannot be lost.
-                woke|=item.Dynamic&&!item.LastSentSleeping&&sleeping;
+                fellAsleep|=item.Dynamic&&!item.LastSentSleeping&&sleeping;
                 // Sends to a single client do not update the broadcast sleep tracking.
                 if(!recipient.HasValue)
                     item.LastSentSleeping=sleeping;
@@ -1138,7 +1135,7 @@ public sealed class WorldSync:MonoBehaviour
                 writer.WriteValueSafe(item.Object.transform.position);writer.WriteValueSafe(item.Object.transform.rotation);
                 writer.WriteValueSafe(linear);writer.WriteValueSafe(angular);
             }
-            NetworkDelivery delivery=reliable||woke?NetworkDelivery.ReliableSequenced:NetworkDelivery.UnreliableSequenced;
+            NetworkDelivery delivery=reliable||fellAsleep?NetworkDelivery.ReliableSequenced:NetworkDelivery.UnreliableSequenced;
             if(recipient.HasValue)
                 manager.CustomMessagingManager.SendNamedMessage("world.items",recipient.Value,writer,delivery);
             else
@@ -1179,7 +1176,7 @@ public sealed class WorldSync:MonoBehaviour
             if(owner==Nobody&&dynamic&&!sleeping)
             {
                 item.Snapshots.Add(new TimedSnapshot<MotionState> {Time=time,State=new MotionState{Position=position,Rotation=rotation,LinearVelocity=linear,AngularVelocity=angular}});
-                if(item.Snapshots.Count>6)
+                if(item.Snapshots.Count>MaxWorldSnapshots)
                     item.Snapshots.RemoveAt(0);
             }
             // Dynamic and Sleeping are updated before ApplyItemPhysics uses them. AssignInventory
@@ -1217,16 +1214,16 @@ public sealed class WorldSync:MonoBehaviour
             {
                 var car=Traffic.Cars[id];
                 writer.WriteValueSafe(car.Active);
-                Vector3 position=car.Transform.position;writer.WriteValueSafe(position);
-                Quaternion rotation=car.Transform.rotation;writer.WriteValueSafe(rotation);
+                writer.WriteValueSafe(car.Transform.position);
+                writer.WriteValueSafe(car.Transform.rotation);
                 writer.WriteValueSafe(car.Speed);writer.WriteValueSafe(car.Braking);
-                int health=car.Occupant.Health;writer.WriteValueSafe(health);writer.WriteValueSafe(car.Pass);
+                writer.WriteValueSafe(car.Occupant.Health);writer.WriteValueSafe(car.Pass);
                 bool driverOutside=car.Occupant.DriverOutside;writer.WriteValueSafe(driverOutside);
                 // The attacker state is written only when the driver is outside, and the receiver
                 // reads it under the same flag.
                 if(driverOutside)
                 {
-                    var occupantState=car.Occupant.Dinosaur.CaptureNetwork();writer.WriteValueSafe(occupantState);
+                    writer.WriteValueSafe(car.Occupant.Dinosaur.CaptureNetwork());
                 }
             }
             Broadcast("world.traffic",writer,NetworkDelivery.UnreliableSequenced);
@@ -1263,7 +1260,7 @@ public sealed class WorldSync:MonoBehaviour
             {
                 // Velocity is derived from heading and speed, for extrapolation.
                 carSnapshots[id].Add(new TimedSnapshot<TrafficState>{Time=time,State=new TrafficState{Position=position,Rotation=rotation,LinearVelocity=rotation*Vector3.forward*speed,Speed=speed,Braking=braking,Dinosaur=dinosaur}});
-                if(carSnapshots[id].Count>6)carSnapshots[id].RemoveAt(0);
+                if(carSnapshots[id].Count>MaxWorldSnapshots)carSnapshots[id].RemoveAt(0);
             }
             carReceived[id]=true;carSequences[id]=sequence;
             car.Pass=pass;car.Occupant.Apply(health,pass);
@@ -1283,22 +1280,20 @@ public sealed class WorldSync:MonoBehaviour
         // perMessage at 4 or fewer.
         int perMessage=Mathf.Max(1,1060/stateSize);
         uint sequence=++this.sequence;
-        for(int start=0;start<8;start+=perMessage)
+        for(int start=0;start<CarMechanicArrivalButton.VehicleCount;start+=perMessage)
         {
-            int count=Mathf.Min(perMessage,8-start);
+            int count=Mathf.Min(perMessage,CarMechanicArrivalButton.VehicleCount-start);
             // 40 bytes covers the header: revision, sequence, time, flag, identity, start and
             // count (29 bytes).
             using var writer=new FastBufferWriter(40+count*stateSize,Allocator.Temp);
             writer.WriteValueSafe(mapRevision);
             writer.WriteValueSafe(sequence);
-            double time=manager.ServerTime.Time;writer.WriteValueSafe(time);
-            bool activated=Button.HasActivated;writer.WriteValueSafe(activated);
-            int identity=Button.CurrentSlot;
-            writer.WriteValueSafe(identity);writer.WriteValueSafe(start);writer.WriteValueSafe(count);
+            writer.WriteValueSafe(manager.ServerTime.Time);
+            writer.WriteValueSafe(Button.HasActivated);
+            writer.WriteValueSafe(Button.CurrentSlot);writer.WriteValueSafe(start);writer.WriteValueSafe(count);
             for(int slot=start;slot<start+count;slot++)
             {
-                ArrivalState state=Button.GetVehicle(slot).CaptureNetworkState();
-                writer.WriteValueSafe(state);
+                writer.WriteValueSafe(Button.GetVehicle(slot).CaptureNetworkState());
             }
             Broadcast("world.arrival",writer,NetworkDelivery.UnreliableSequenced);
         }
@@ -1315,7 +1310,7 @@ public sealed class WorldSync:MonoBehaviour
             return;
         reader.ReadValueSafe(out uint sequence);reader.ReadValueSafe(out double time);reader.ReadValueSafe(out bool activated);
         reader.ReadValueSafe(out int identity);reader.ReadValueSafe(out int start);reader.ReadValueSafe(out int count);
-        if(start<0||count<1||count>4||start+count>8)
+        if(start<0||count<1||count>4||start+count>CarMechanicArrivalButton.VehicleCount)
             return;
         // Button-wide state is applied once per sequence, so the second chunk of the same batch
         // does not reapply it.
@@ -1341,7 +1336,7 @@ public sealed class WorldSync:MonoBehaviour
             // Active and identity transitions are discrete; retain them only at the sampled time they belong to.
             if(hardLocalState)snapshots.Clear();
             snapshots.Add(new TimedSnapshot<ArrivalState>{Time=time,State=state});
-            if(snapshots.Count>6)snapshots.RemoveAt(0);
+            if(snapshots.Count>MaxWorldSnapshots)snapshots.RemoveAt(0);
             // After a discontinuity, snap straight to the freshly received authoritative state.
             if(hardLocalState)vehicle.ApplyNetworkState(state,1f);
         }
