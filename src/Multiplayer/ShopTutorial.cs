@@ -4,6 +4,7 @@ using Unity.Netcode;
 using Unity.Netcode.Components;
 using UnityEngine;
 using UnityEngine.Rendering;
+using Devolution.CarMechanic;
 using Devolution.Player;
 
 namespace Devolution.Multiplayer
@@ -113,7 +114,7 @@ namespace Devolution.Multiplayer
             Phase = Step.Complete;
             // Map 0 is the only map where finishing also opens the shop, and only while the day is
             // open.
-            if (world.CurrentMap == 0 && world.Day.IsOpen) world.Button?.OpenShop();
+            if (world.CurrentMap == CityDefinition.CarMechanicMap && world.Day.IsOpen) world.Button?.OpenShop();
             Broadcast();
         }
 
@@ -123,7 +124,7 @@ namespace Devolution.Multiplayer
             if (manager.IsServer && MultiplayerSession.Instance.InGame)
             {
                 // Leaving map 0 ends the tutorial at once.
-                if (world.CurrentMap != 0) Finish();
+                if (world.CurrentMap != CityDefinition.CarMechanicMap) Finish();
                 if (Phase == Step.ReturnToStore)
                 {
                     // If the restocking player has left, any player reaching the shelves finishes
